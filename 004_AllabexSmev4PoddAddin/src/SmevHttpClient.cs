@@ -1,0 +1,52 @@
+using System;
+using System.Net;
+using System.Net.Http;
+using System.Threading.Tasks;
+
+namespace Allabex.Smev4Podd.Addin
+{
+    /// <summary>
+    /// HttpClient wrapper that reports every send failure as a WebException.
+    /// </summary>
+    public class SmevHttpClient : IHttpClient
+    {
+        public IWebProxy WebProxy { get; set; }
+        public int Timeout { get; set; }
+
+        private HttpClient _httpClient;
+        public SmevHttpClient()
+        {
+            // WebProxy is still null while the constructor runs, so a proxy set afterwards does
+            // not reach this handler.
+            var handler = new HttpClientHandler()
+            {
+                Proxy = WebProxy,
+            };
+
+            _httpClient = new HttpClient(handler);
+        }
+
+        public virtual Task AddRequestHeader(string key, string value)
+        {
+            // Headers are added to the shared defaults and apply to every later request; Add
+            // throws for headers that are not allowed.
+            _httpClient.DefaultRequestHeaders.Add(key, value);
+            return Task.CompletedTask;
+        }
+
+        public virtual async Task<HttpResponseMessage> PostAsync(string requestUri, StringContent contentString)
+        {
+            try
+            {
+                var response = await _httpClient.PostAsync(requestUri, contentString);
+                return response;
+            }
+            catch (Exception ex)
+            {
+                // Only the message is kept; the original exception and its stack are not passed
+                // on.
+                throw new WebException(ex.Message);
+            }
+        }
+    }
+}

@@ -1,0 +1,134 @@
+using System;
+using System.Collections.Generic;
+using System.Xml;
+
+namespace Allabex.Smev3Producer.Addin
+{
+    public class PlaceAttachType
+    {
+        /// <summary>
+        /// элемент в который подставляется Attachment, 
+        /// например MessagePrimaryContent в SendRequestRequest
+        /// </summary>
+        private readonly string _xmlName;
+
+        /// <summary>
+        /// имя файла в полученном сообщении для поиска (из него получаем хеш и мим)
+        /// в котором находится элемент с содержимым вложения
+        /// </summary>
+        private readonly string _attachmentName;
+
+        /// <summary>
+        /// тег в _xmlName в котором искать место для вставки хеша (SignaturePKCS7)
+        /// </summary>
+        public readonly string PlaceHashTag;
+
+        /// <summary>
+        /// выражение, которое должен владеть целевой элемент, чтобы в него вставить значение
+        /// </summary>
+        private readonly string _placeHashCondition;
+
+        /// <summary>
+        /// NS элемента в который вставлять хеш
+        /// </summary>
+        private readonly string _placeHashNs;
+
+        /// <summary>
+        /// тег в _xmlName в котором искать место для вставки MIME-Type
+        /// </summary>
+        public readonly string PlaceMimeTag;
+
+        /// <summary>
+        /// выражение, которое должен владеть целевой элемент, чтобы в него вставить значение
+        /// </summary>
+        private readonly string _placeMimeCondition;
+
+        /// <summary>
+        /// NS элемента в который вставлять мимы
+        /// </summary>
+        private readonly string _placeMimeNs;
+
+        public string Hash;
+
+        public string Mime;
+
+        public PlaceAttachType(string xmlName, string attachName,
+            string placeHashTag, string placeHashCondition, string placeHashNs,
+            string placeMimeTag, string placeMimeCondition, string placeMimeNs)
+        {
+            _xmlName = xmlName;
+            _attachmentName = attachName;
+
+            PlaceHashTag = placeHashTag;
+            _placeHashCondition = String.IsNullOrEmpty(placeHashCondition) ? "." : placeHashCondition;
+            _placeHashNs = placeHashNs;
+
+            PlaceMimeTag = placeMimeTag;
+            _placeMimeCondition = String.IsNullOrEmpty(placeMimeCondition) ? "." : placeMimeCondition;
+            _placeMimeNs = placeMimeNs;
+        }
+
+
+
+        public void ReplaceHashNode(XmlDocument xmlDocument)
+        {
+            if (xmlDocument == null) return;
+            if (!String.IsNullOrEmpty(PlaceHashTag)) //если содержит элемент - замена хэша
+            {
+                //если указан namespace ищем им, если нет - без него
+                XmlNodeList refSignedIdNodes = !String.IsNullOrEmpty(_placeHashNs)
+                    ? xmlDocument.GetElementsByTagName(PlaceHashTag, _placeHashNs)
+                    : xmlDocument.GetElementsByTagName(PlaceHashTag);
+
+                foreach (XmlNode refSignedIdNode in refSignedIdNodes)
+                {
+                    if (string.IsNullOrEmpty(refSignedIdNode.Value) &&
+                        (_placeHashCondition.Equals(".") || refSignedIdNode.SelectSingleNode(_placeHashCondition) != null))
+                    {
+                        refSignedIdNode.InnerXml = Hash;
+                        break;
+                    }
+                }
+            }
+        }
+
+        public void ReplaceMimeNode(XmlDocument xmlDocument)
+        {
+            if (xmlDocument == null) return;
+            if (!String.IsNullOrEmpty(PlaceMimeTag)) //если содержит элемент - замена MIME-Type
+            {
+                //если указан namespace ищем им, если нет - без него
+                XmlNodeList refSignedIdNodes = !String.IsNullOrEmpty(_placeMimeNs)
+                    ? xmlDocument.GetElementsByTagName(PlaceMimeTag, _placeMimeNs)
+                    : xmlDocument.GetElementsByTagName(PlaceMimeTag);
+
+                foreach (XmlNode refSignedIdNode in refSignedIdNodes)
+                {
+                    if (string.IsNullOrEmpty(refSignedIdNode.Value) &&
+                        (_placeMimeCondition.Equals(".") || refSignedIdNode.SelectSingleNode(_placeMimeCondition) != null))
+                    {
+                        refSignedIdNode.InnerXml = Mime;
+                        break;
+                    }
+                }
+            }
+        }
+
+        public static PlaceAttachType FirstByAttachmentName(List<PlaceAttachType> where, string attachmentName)
+        {
+            foreach (var placeAttachType in where)
+                if (placeAttachType._attachmentName.Equals(attachmentName)) return placeAttachType;
+            
+            return null;
+        }
+
+        public static List<PlaceAttachType> GetListByXmlName(List<PlaceAttachType> where, string xmlName)
+        {
+            var res = new List<PlaceAttachType>();
+            foreach (var placeAttachType in where)
+                if (placeAttachType._xmlName.Equals(xmlName)) res.Add(placeAttachType);
+
+            return res;
+        }
+    }
+}

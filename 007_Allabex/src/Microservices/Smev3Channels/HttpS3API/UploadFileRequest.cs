@@ -1,0 +1,12 @@
+using Amazon.S3.Model;
+
+namespace Microservices.Smev3Channels.HttpS3API
+{
+    /// <summary>
+    /// Own type so the marshaller's cast accepts it; a plain PutObjectRequest would throw
+    /// InvalidCastException.
+    /// </summary>
+    public class UploadFileRequest : PutObjectRequest
+    {
+    }
+}
