@@ -1,0 +1,147 @@
+using System;
+using System.Drawing;
+using System.Threading;
+using System.Windows.Forms;
+using Allabex.RemoteMessaging.Setup;
+
+namespace Allabex.RemoteMessaging.Setups.DatabaseSetup
+{
+    /// <summary>
+    /// Шаг 3 мастера: создание базы данных и выполнение скриптов с отображением хода работы.
+    /// </summary>
+    public class Step3Form : FormBase
+    {
+        private DatabaseConfig dbConfig;
+
+        private Label lblStatus;
+        private ProgressBar progressBar;
+        private ListView lvScripts;
+        private TextBox txtError;
+        private Button btnCancel;
+        private Button btnNext;
+
+        public Step3Form(ViewConfig viewConfig, DatabaseConfig dbConfig)
+        {
+            InitializeComponent();
+            InitializeView(viewConfig);
+            this.dbConfig = dbConfig;
+        }
+
+        protected override void OnFormLoad()
+        {
+            progressBar.Maximum = dbConfig.SqlScripts.Count;
+            btnCancel.Enabled = false;
+            btnNext.Enabled = false;
+
+            // Работа идет в отдельном потоке, события передаются в поток формы
+            new Thread(Execute) { IsBackground = true }.Start();
+        }
+
+        private void Execute()
+        {
+            try
+            {
+                using (DatabaseManager manager = new DatabaseManager(dbConfig))
+                {
+                    manager.ScriptExecute += (s, e) => BeginInvoke(new Action(() => OnScriptExecute(e)));
+                    manager.ScriptExecuteCompleted += (s, e) => BeginInvoke(new Action(() => OnScriptExecuteCompleted(e)));
+
+                    ShowStatus("Проверка базы данных...");
+                    if (!manager.DatabaseExists())
+                    {
+                        ShowStatus(string.Format("Создание базы данных \"{0}\"...", dbConfig.Database));
+                        manager.CreateDatabase();
+                    }
+
+                    ShowStatus("Выполнение скриптов...");
+                    manager.ExecuteScripts(dbConfig.SqlScripts);
+                }
+                BeginInvoke(new Action(() => OnCompleted(null)));
+            }
+            catch (Exception error)
+            {
+                BeginInvoke(new Action(() => OnCompleted(error)));
+            }
+        }
+
+        private void ShowStatus(string text)
+        {
+            BeginInvoke(new Action(() => lblStatus.Text = text));
+        }
+
+        private void OnScriptExecute(ScriptExecuteEventArgs args)
+        {
+            lvScripts.Items.Add(new ListViewItem(new[] { args.FileName, "выполняется..." }));
+        }
+
+        private void OnScriptExecuteCompleted(ScriptExecuteEventArgs args)
+        {
+            ListViewItem item = lvScripts.Items[lvScripts.Items.Count - 1];
+            item.SubItems[1].Text = args.Error == null ? "выполнен" : "ошибка: " + args.Error.Message;
+            progressBar.Value = Math.Min(progressBar.Value + 1, progressBar.Maximum);
+        }
+
+        private void OnCompleted(Exception error)
+        {
+            btnCancel.Enabled = true;
+            if (error == null)
+            {
+                lblStatus.Text = "База данных готова, все скрипты выполнены.";
+                btnNext.Enabled = true;
+            }
+            else
+            {
+                // Изменения скриптов отменены менеджером
+                lblStatus.Text = "Ошибка, изменения скриптов отменены:";
+                txtError.Text = error.Message;
+                txtError.Visible = true;
+            }
+        }
+
+        private void InitializeComponent()
+        {
+            lblStatus = new Label { AutoSize = true, Location = new Point(12, 86) };
+            progressBar = new ProgressBar
+            {
+                Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right,
+                Location = new Point(12, 108),
+                Size = new Size(473, 20)
+            };
+            lvScripts = new ListView
+            {
+                Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right,
+                FullRowSelect = true,
+                Location = new Point(12, 136),
+                Size = new Size(473, 110),
+                View = View.Details
+            };
+            lvScripts.Columns.Add("Скрипт", 180);
+            lvScripts.Columns.Add("Результат", 270);
+            txtError = new TextBox
+            {
+                Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right,
+                ForeColor = Color.Red,
+                Location = new Point(12, 252),
+                Multiline = true,
+                ReadOnly = true,
+                ScrollBars = ScrollBars.Vertical,
+                Size = new Size(473, 72),
+                Visible = false
+            };
+            btnCancel = new Button();
+            btnNext = new Button();
+            btnCancel.Click += (s, e) => CloseForm(DialogResult.Cancel, true);
+            btnNext.Click += (s, e) => CloseForm(DialogResult.OK, false);
+
+            SuspendLayout();
+            StepLayout.AddFrame(this, "Установка базы данных",
+                "Создание базы данных и выполнение скриптов.", btnCancel, btnNext);
+            Controls.Add(lblStatus);
+            Controls.Add(progressBar);
+            Controls.Add(lvScripts);
+            Controls.Add(txtError);
+            ResumeLayout(false);
+            PerformLayout();
+        }
+    }
+}
