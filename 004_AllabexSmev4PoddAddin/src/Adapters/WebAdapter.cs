@@ -5,6 +5,7 @@ using System.Security.Cryptography.X509Certificates;
 using Allabex.RemoteMessaging;
 using Allabex.RemoteMessaging.Adapters;
 using Allabex.RemoteMessaging.DAO;
+using Allabex.RemoteMessaging.Services.Channels;
 using Allabex.RemoteMessaging.Services.Logging;
 using Allabex.Smev4Podd.Addin.Channels;
 using Allabex.Smev4Podd.Addin.Configuration;
