@@ -43,9 +43,10 @@ namespace Allabex.RemoteMessaging.Setup
 
         public virtual void CloseForm(DialogResult dialogResult, bool confirm)
         {
-            DialogResult = dialogResult;
-            // Passing confirm as false skips the quit prompt for this close.
+            // Passing confirm as false skips the quit prompt for this close. Set before
+            // DialogResult, since Mono raises the closing events as soon as it is set.
             closeEnabled = !confirm;
+            DialogResult = dialogResult;
 
             Close();
         }
