@@ -9,7 +9,6 @@ using Allabex.RMS.Setup.msi;
 using Allabex.RemoteMessaging.Setups.IisappSetup;
 using Allabex.RemoteMessaging.Setups.WakeupSetup;
 using Allabex.RemoteMessaging.Setups.DatabaseSetup;
-using SqlScripts = Allabex.RMS.Setup.msi.SqlScripts;
 using File = System.IO.File;
 
 namespace Allabex.RMS.Install
@@ -46,7 +45,7 @@ namespace Allabex.RMS.Install
             InstanceConfig instanceConfig = null;
 
 
-            var setupVer = Version.Parse(Settings.PROJECT_VERSION);
+            var setupVer = Settings.PROJECT_VERSION;
             var viewConfig = new ViewConfig { Text = Program.PROJECT_TITLE };
             DialogResult result;
 
@@ -179,9 +178,9 @@ namespace Allabex.RMS.Install
                                             {
                                                 databaseConfig = DatabaseConfig.Open(rmsConfigFile, databaseConfig.Name);
                                                 if (instanceConfig.SelectedInstance != null)
-                                                    databaseConfig.Mode = DatabaseSetupMode.Append;
+                                                    databaseConfig.Mode = DatabaseSetupMode.ModifyConnectionString;
                                                 else if (instanceConfig.Mode == InstanceMode.First)
-                                                    databaseConfig.Mode = DatabaseSetupMode.Install;
+                                                    databaseConfig.Mode = DatabaseSetupMode.CreateDatabase;
                                             }
                                             else
                                             {
