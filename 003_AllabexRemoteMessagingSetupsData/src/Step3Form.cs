@@ -12,6 +12,8 @@ namespace Allabex.RemoteMessaging.Setups.DatabaseSetup
     public class Step3Form : FormBase
     {
         private DatabaseConfig dbConfig;
+        // True while the database work runs; the form does not close until it ends.
+        private bool executing;
 
         private Label lblStatus;
         private ProgressBar progressBar;
@@ -32,6 +34,7 @@ namespace Allabex.RemoteMessaging.Setups.DatabaseSetup
             progressBar.Maximum = dbConfig.SqlScripts.Count;
             btnCancel.Enabled = false;
             btnNext.Enabled = false;
+            executing = true;
 
             // Работа идет в отдельном потоке, события передаются в поток формы
             new Thread(Execute) { IsBackground = true }.Start();
@@ -77,12 +80,13 @@ namespace Allabex.RemoteMessaging.Setups.DatabaseSetup
         private void OnScriptExecuteCompleted(ScriptExecuteEventArgs args)
         {
             ListViewItem item = lvScripts.Items[lvScripts.Items.Count - 1];
-            item.SubItems[1].Text = args.Error == null ? "выполнен" : "ошибка: " + args.Error.Message;
+            item.SubItems[1].Text = args.Error == null ? "выполнен" : "ошибка";
             progressBar.Value = Math.Min(progressBar.Value + 1, progressBar.Maximum);
         }
 
         private void OnCompleted(Exception error)
         {
+            executing = false;
             btnCancel.Enabled = true;
             if (error == null)
             {
@@ -96,6 +100,14 @@ namespace Allabex.RemoteMessaging.Setups.DatabaseSetup
                 txtError.Text = error.Message;
                 txtError.Visible = true;
             }
+        }
+
+        protected override void OnFormClosing(FormClosingEventArgs e)
+        {
+            if (executing)
+                e.Cancel = true;
+            else
+                base.OnFormClosing(e);
         }
 
         private void InitializeComponent()
