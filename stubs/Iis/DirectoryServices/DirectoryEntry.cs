@@ -10,7 +10,7 @@ namespace System.DirectoryServices
 {
     public class DirectoryEntry : IDisposable
     {
-        readonly bool isNew;
+        bool isNew;
         string schemaClassName;
         PropertyCollection properties;
 
@@ -73,19 +73,22 @@ namespace System.DirectoryServices
         {
             Bind();
             XDocument doc = Metabase.Load();
-            XElement key = Metabase.Find(doc, KeyPath);
-            if (isNew && key == null)
+            XElement key;
+            if (isNew)
             {
+                if (Metabase.Find(doc, KeyPath) != null)
+                    throw new COMException("The metabase path " + KeyPath + " already exists.", unchecked((int)0x800700B7));
                 int slash = KeyPath.LastIndexOf('/');
                 key = new XElement("Key", new XAttribute("Name", Name), new XAttribute("Class", schemaClassName));
                 Metabase.Get(doc, slash < 0 ? string.Empty : KeyPath.Substring(0, slash)).Add(key);
             }
-            else if (isNew || key == null)
-                throw new COMException("The metabase path " + KeyPath + (isNew ? " already exists." : " is not found."), unchecked((int)0x800700B7));
+            else
+                key = Metabase.Get(doc, KeyPath);
             foreach (PropertyValueCollection values in properties.Changed)
                 Metabase.Write(key, values);
             Metabase.Save(doc);
             properties.Changed.ForEach(values => values.IsChanged = false);
+            isNew = false;
         }
 
         public object InvokeGet(string propertyName)
