@@ -1,8 +1,103 @@
-// Stand-in for the message bus host program: starts the channels named in a settings file.
+// Stand-in for the message bus host program: reads a settings file naming the channels to host,
+// opens each in its own application domain (with its web application on 127.0.0.1 when a web
+// port is set), then takes message files from the in folder and routes them; what leaves the bus
+// is written to the out folder, the host's log to the log file.
+//
+//   mono BusHost.exe <settings.xml> [--once]
+//
+// <bus inbox="in" outbox="out" log="bus.log" work="work" webProxy="">
+//   <channel sid="1" type="SMEV4PODD" addin="path/Smev4Podd.Addin.dll" virtAddress="PODD"
+//            realAddress="http://127.0.0.1:8171/" timeout="30" logLevel="TRACE" webPort="8801">
+//     <property name="MESSAGE.CONVERT.CONTENT.ENABLED" value="Yes" />
+//   </channel>
+// </bus>
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Web.Hosting;
+using System.Xml.Linq;
+using Allabex.RemoteMessaging.Services;
+using Allabex.RemoteMessaging.Services.Channels;
+
 namespace Allabex.RemoteMessaging.Host
 {
     public static class Program
     {
-        public static int Main(string[] args) => 0;
+        public static int Main(string[] args)
+        {
+            if (args.Length == 0)
+            {
+                Console.WriteLine("usage: mono BusHost.exe <settings.xml> [--once]");
+                return 2;
+            }
+            var settingsPath = Path.GetFullPath(args[0]);
+            var baseDir = Path.GetDirectoryName(settingsPath);
+            var bus = XElement.Load(settingsPath);
+            string Dir(string attribute, string fallback) => Path.Combine(baseDir, (string)bus.Attribute(attribute) ?? fallback);
+
+            var inbox = Dir("inbox", "in");
+            var work = Dir("work", "work");
+            Directory.CreateDirectory(inbox);
+            Directory.CreateDirectory(Path.Combine(work, "temp"));
+            var log = new HostLog(Dir("log", "bus.log"));
+            var router = new Bus(new MessageStore(), log, Dir("outbox", "out"));
+            var service = new MessageService(log, new ChannelManager(router.FindChannel),
+                new ServiceConfig { TempDir = Path.Combine(work, "temp") },
+                new ServiceInfo { WebProxySettings = new WebProxySettings { Address = (string)bus.Attribute("webProxy") } });
+
+            var servers = bus.Elements("channel").Select(c => OpenChannel(c, baseDir, work, router, service)).Where(s => s != null).ToList();
+
+            var stop = new ManualResetEvent(false);
+            Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
+            var once = args.Contains("--once");
+            do
+            {
+                foreach (var file in Directory.GetFiles(inbox, "*.xml").OrderBy(f => f))
+                {
+                    var msg = MessageFile.Read(file, router.Store);
+                    File.Delete(file);
+                    log.LogInfo($"Принято сообщение {msg} из {Path.GetFileName(file)}");
+                    router.Send(msg.LINK);
+                }
+            } while (!once && !stop.WaitOne(1000));
+
+            servers.ForEach(s => s.Stop());
+            foreach (var channel in router.Channels) channel.Stop();
+            return 0;
+        }
+
+        static WebServer OpenChannel(XElement c, string baseDir, string work, Bus bus, IMessageService service)
+        {
+            var info = new ChannelInfo
+            {
+                SID = (string)c.Attribute("sid"),
+                Type = (string)c.Attribute("type"),
+                VirtAddress = (string)c.Attribute("virtAddress"),
+                RealAddress = (string)c.Attribute("realAddress"),
+                Timeout = (int?)c.Attribute("timeout") ?? 30,
+                Online = true,
+                Settings = new ChannelSettings { LogLevel = (string)c.Attribute("logLevel") ?? "INFO" },
+                Properties = c.Elements("property").Select(p => new ChannelProperty { Name = (string)p.Attribute("name"), Value = (string)p.Attribute("value") }).ToArray(),
+            };
+            // The channel's application root: the add-in's folder copied into bin, with the host beside it.
+            var addin = Path.Combine(baseDir, (string)c.Attribute("addin"));
+            var webRoot = Path.Combine(work, info.VirtAddress);
+            var bin = Path.Combine(webRoot, "bin");
+            Directory.CreateDirectory(bin);
+            foreach (var file in Directory.GetFiles(Path.GetDirectoryName(addin)).Where(f => f.EndsWith(".dll") || f.EndsWith(".exe")))
+                File.Copy(file, Path.Combine(bin, Path.GetFileName(file)), true);
+            File.Copy(typeof(Program).Assembly.Location, Path.Combine(bin, Path.GetFileName(typeof(Program).Assembly.Location)), true);
+
+            var domain = (ChannelDomain)ApplicationHost.CreateApplicationHost(typeof(ChannelDomain), "/", webRoot);
+            var host = new ChannelHost(info, bus.Store, bus.Send, bus.Log);
+            var application = domain.Start(Path.Combine(bin, Path.GetFileName(addin)), info.Type, service, host);
+            bus.Add(info.VirtAddress, domain);
+            if (application != null)
+                File.WriteAllText(Path.Combine(webRoot, "Global.asax"),
+                    $"<%@ Assembly Name=\"{typeof(Program).Assembly.GetName().Name}\" %>\n<%@ Application Inherits=\"{application}\" %>\n");
+            var port = (int?)c.Attribute("webPort");
+            return port == null ? null : new WebServer(domain, port.Value);
+        }
     }
 }
