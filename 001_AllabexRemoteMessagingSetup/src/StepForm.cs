@@ -22,8 +22,8 @@ namespace Allabex.RemoteMessaging.Setup
             header.Controls.Add(new Label { Text = description, Location = new Point(24, 30), Size = new Size(400, 28) });
             header.Controls.Add(new PictureBox { Image = Properties.Resources.Setup48x48Image, Location = new Point(437, 6), Size = new Size(48, 48) });
             var line = new Label { BorderStyle = BorderStyle.Fixed3D, Location = new Point(0, 333), Size = new Size(497, 2), Anchor = AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right };
-            btnCancel = new Button { Text = "Отмена", Location = new Point(397, 346), Size = new Size(88, 24), Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
-            btnNext = new Button { Text = "Далее >", Location = new Point(303, 346), Size = new Size(88, 24), Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
+            btnCancel = new Button { Text = "Отмена", Location = new Point(303, 346), Size = new Size(88, 24), Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
+            btnNext = new Button { Text = "Далее >", Location = new Point(397, 346), Size = new Size(88, 24), Anchor = AnchorStyles.Bottom | AnchorStyles.Right };
             btnCancel.Click += (s, e) => CloseForm(DialogResult.Cancel, true);
             btnNext.Click += (s, e) => OnNext();
             Controls.AddRange(new Control[] { header, line, btnNext, btnCancel });

@@ -33,7 +33,7 @@ namespace Allabex.RemoteMessaging.Setups.WakeupSetup
         private WakeupConfig(string configFile)
         {
             ConfigFile = configFile;
-            document = XDocument.Load(configFile, LoadOptions.PreserveWhitespace);
+            document = XDocument.Load(configFile);
             Wakeups = new BindingList<Wakeup>();
             foreach (XElement add in Entries())
             {
