@@ -23,7 +23,7 @@ namespace Allabex.RemoteMessaging.Setup
             bool completed = finishConfig.Result == DialogResult.OK || finishConfig.Result == DialogResult.Yes;
             lblResult.Text = completed
                 ? "Установка успешно завершена."
-                : "Установка была прервана. Изменения, внесенные до этого момента, сохранены.";
+                : "Установка была прервана.";
         }
 
         private void InitializeComponent()

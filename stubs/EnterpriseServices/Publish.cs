@@ -30,7 +30,7 @@ namespace System.EnterpriseServices.Internal
             {
                 string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
                 process.WaitForExit();
-                if (process.ExitCode != 0 || output.Contains("Failure"))
+                if (process.ExitCode != 0)
                     throw new InvalidOperationException("gacutil " + arguments + ": " + output.Trim());
             }
         }

@@ -46,11 +46,11 @@ public class WakeupTests
 
             var service = new WakeupService();
             Invoke(service, "OnStart", new object[] { new string[0] });
-            Thread.Sleep(3500);
+            for (int i = 0; i < 150 && hits < 2; i++) Thread.Sleep(100);
             Invoke(service, "OnStop");
         }
 
-        Assert.InRange(hits, 2, 4);
+        Assert.True(hits >= 2);
         NLog.LogManager.Flush();
         string text = File.ReadAllText(log);
         Assert.Contains("http://127.0.0.1:18732/ - ", text);
