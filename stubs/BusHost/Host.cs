@@ -211,6 +211,9 @@ namespace Allabex.RemoteMessaging.Host
         public string Outbox { get; }
         public IEnumerable<ChannelDomain> Channels => channels.Values;
 
+        /// <summary>Where a message with no To goes, by its Subject (the settings' route elements).</summary>
+        public Dictionary<string, string> Routes { get; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+
         public void Add(string virtAddress, ChannelDomain channel) => channels[virtAddress] = channel;
 
         public IChannelRuntime FindChannel(string virtAddress) => channels.TryGetValue(virtAddress ?? "", out var c) ? c.Runtime : null;
@@ -219,6 +222,11 @@ namespace Allabex.RemoteMessaging.Host
         public int? Send(int link)
         {
             var msg = Store.FindMessage(link);
+            if (string.IsNullOrEmpty(msg.To) && Routes.TryGetValue(msg.Subject ?? "", out var to))
+            {
+                msg.To = to;
+                Store.SaveMessage(msg);
+            }
             if (!channels.TryGetValue(msg.To ?? "", out var channel))
             {
                 MessageFile.Write(Outbox, msg, Store);

@@ -10,7 +10,9 @@
 //            realAddress="http://127.0.0.1:8171/" timeout="30" logLevel="TRACE" webPort="8801">
 //     <property name="MESSAGE.CONVERT.CONTENT.ENABLED" value="Yes" />
 //   </channel>
+//   <route subject="CH_TS_REQUEST" to="TRANSIT.OUT" />   (where a message with no "to" goes)
 // </bus>
+// A channel's content="folder" attribute copies that folder's files into its web root.
 using System;
 using System.IO;
 using System.Linq;
@@ -46,6 +48,7 @@ namespace Allabex.RemoteMessaging.Host
                 new ServiceConfig { TempDir = Path.Combine(work, "temp") },
                 new ServiceInfo { WebProxySettings = new WebProxySettings { Address = (string)bus.Attribute("webProxy") } });
 
+            foreach (var route in bus.Elements("route")) router.Routes[(string)route.Attribute("subject")] = (string)route.Attribute("to");
             var servers = bus.Elements("channel").Select(c => OpenChannel(c, baseDir, work, router, service)).Where(s => s != null).ToList();
 
             var stop = new ManualResetEvent(false);
@@ -88,6 +91,9 @@ namespace Allabex.RemoteMessaging.Host
             foreach (var file in Directory.GetFiles(Path.GetDirectoryName(addin)).Where(f => f.EndsWith(".dll") || f.EndsWith(".exe")))
                 File.Copy(file, Path.Combine(bin, Path.GetFileName(file)), true);
             File.Copy(typeof(Program).Assembly.Location, Path.Combine(bin, Path.GetFileName(typeof(Program).Assembly.Location)), true);
+            if (c.Attribute("content") != null)
+                foreach (var file in Directory.GetFiles(Path.Combine(baseDir, (string)c.Attribute("content"))))
+                    File.Copy(file, Path.Combine(webRoot, Path.GetFileName(file)), true);
 
             var domain = (ChannelDomain)ApplicationHost.CreateApplicationHost(typeof(ChannelDomain), "/", webRoot);
             var host = new ChannelHost(info, bus.Store, bus.Send, bus.Log);

@@ -22,7 +22,21 @@ namespace Allabex.RemoteMessaging.Services.Web
 
         protected void Application_Start() => RegisterRoutes(RouteTable.Routes);
 
-        protected virtual void RegisterRoutes(RouteCollection routes) { }
+        /// <summary>The base routes: requests under service.ashx/&lt;SID&gt; go to the add-in's router, if it has one.</summary>
+        protected virtual void RegisterRoutes(RouteCollection routes)
+        {
+            var router = Channel?.GetType().Assembly.GetTypes().FirstOrDefault(t => !t.IsAbstract && t.BaseType != null
+                && t.BaseType.IsGenericType && t.BaseType.GetGenericTypeDefinition() == typeof(ServiceRouterBase<>));
+            if (router != null)
+                routes.Add(new Route("service.ashx/" + Channel.Info.SID + "/{*path}", new RouterRouteHandler(router)));
+        }
+
+        class RouterRouteHandler : IRouteHandler
+        {
+            readonly Type router;
+            public RouterRouteHandler(Type router) { this.router = router; }
+            public IHttpHandler GetHttpHandler(RequestContext requestContext) => (IHttpHandler)Activator.CreateInstance(router);
+        }
 
         protected virtual void Application_End() { }
     }
@@ -86,7 +100,9 @@ namespace Allabex.RemoteMessaging.Services.Web
         void IHttpHandler.ProcessRequest(HttpContext context)
         {
             var wrapper = new HttpContextWrapper(context);
-            var routeData = RouteTable.Routes.GetRouteData(wrapper) ?? new RouteData();
+            // The route of the controller, not the router's base route in front of it.
+            var routeData = RouteTable.Routes.OfType<Route>().Where(r => r.RouteHandler is MvcRouteHandler)
+                .Select(r => r.GetRouteData(wrapper)).FirstOrDefault(d => d != null) ?? new RouteData();
             routeData.Values["controller"] = GetControllerName();
             ((IController)this).Execute(new RequestContext(wrapper, routeData));
         }
