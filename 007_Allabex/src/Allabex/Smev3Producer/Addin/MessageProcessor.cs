@@ -193,7 +193,7 @@ namespace Allabex.Smev3Producer.Addin
             // A group is valid only as exactly "ALL" or as two non-empty parts. A group with three
             // or more parts passes this check.
             if (timerArray.Any(s => s.Length == 0 || (s.Length == 1 && !s[0].Equals("ALL")) || (s.Length == 2 && (string.IsNullOrEmpty(s[0]) || string.IsNullOrEmpty(s[1])))))
-                throw new SettingsException("Неправильно указана настройка", "SMEV3CONS.SCAN.THREADS.SELECTOR");
+                throw new SettingsException("Неправильно указана настройка", "SMEV3PROD.SCAN.THREADS.SELECTOR");
             if (timerArray.Count == 0)
                 timerArray.Add(new[] { "ALL" });
 
@@ -230,6 +230,7 @@ namespace Allabex.Smev3Producer.Addin
             if (reliable == null) throw new ArgumentNullException("reliable");
 
             string messageId;
+            string soap;
             NameValueCollection responseHeaders;
             string mtomBoundary = null;
             bool useS3 = false;
@@ -602,13 +603,13 @@ namespace Allabex.Smev3Producer.Addin
                     standCertNumber = messageCertNumberProperty.Value;
 
                 // Формирование SOAP сообщения для СМЭВ.
-                var soap = templates.SendResponseRequest(messageId, personOrgName, personalContentValue, personalSign, refAttachmentHeaders, attachmentHeaders);
+                soap = templates.SendResponseRequest(messageId, personOrgName, personalContentValue, personalSign, refAttachmentHeaders, attachmentHeaders);
                 soap = SignSoapMessage(soap, standCertNumber);
                 if (channel.Settings.SaveNamespace)
                 {
                     var t = XmlNamespaceHelper.ExtractNamespaceAndVersion(soap, channel);
-                    namespaceInfo = t.namespaceInfo;
-                    version = t.version;
+                    namespaceInfo = t.Namespaces;
+                    version = t.Version;
                 }
 
                 // Сохранение контента с запросом в хранилище.
@@ -1161,7 +1162,7 @@ namespace Allabex.Smev3Producer.Addin
                 var nums = Channel.Settings.CertNumber.Split(';');
                 if (!nums.Contains(certificateProp))
                 {
-                    throw new ChannelSettingsException($"Указанный сертификат {certificateProp} не найден в настройках канала", "SMEV3CONS.CERT_NUMBER");
+                    throw new ChannelSettingsException($"Указанный сертификат {certificateProp} не найден в настройках канала", "SMEV3PROD.CERT_NUMBER");
                 }
                 var serial = certificateProp;
                 var store = new X509Store(StoreName.My, StoreLocation.LocalMachine);
@@ -1215,7 +1216,7 @@ namespace Allabex.Smev3Producer.Addin
                 .And(m => m.Direction == "OUT")
                 .And(m => m.Name == "GetRequestResponse")
                 .And(m => m.Subject == messageId)
-                .OrderBy(m => m.LINK).Desc.Take(1);
+                .OrderBy(m => m.LINK).Desc.Take(1) as NHibernate.IQueryOver<DAO.Message, DAO.Message>;
         }
 
         /// <summary>
@@ -1228,7 +1229,7 @@ namespace Allabex.Smev3Producer.Addin
                 .And(m => m.Direction == "OUT")
                 .And(m => m.Name == "SendResponseRequest")
                 .And(m => m.Subject == messageId)
-                .OrderBy(m => m.LINK).Desc.Take(1);
+                .OrderBy(m => m.LINK).Desc.Take(1) as NHibernate.IQueryOver<DAO.Message, DAO.Message>;
         }
         /// <summary>
         /// Отправка сообщения в канал.
@@ -1251,8 +1252,8 @@ namespace Allabex.Smev3Producer.Addin
             if (Channel.Settings.SaveNamespace)
             {
                 var t = XmlNamespaceHelper.ExtractNamespaceAndVersion(responseText, channel);
-                ns = t.namespaceInfo;
-                ver = t.version;
+                ns = t.Namespaces;
+                ver = t.Version;
             }
             // The message is saved first so it gets a LINK, which the properties and contents
             // below need.

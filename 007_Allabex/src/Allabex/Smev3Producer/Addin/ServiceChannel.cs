@@ -280,7 +280,7 @@ namespace Allabex.Smev3Producer.Addin
                     switch (msg.Name)
                     {
                         // Загрузка файла в Ftp сервер
-                        case UploadFileToFtpCommand.MessageName:
+                        case UploadFileToFtpCommand.NAME:
                             // A command the switch does not handle is rejected with an
                             // unknown-command error, which is then recorded on the message.
                             using (var command = new UploadFileToFtpCommand(MessageService, this))

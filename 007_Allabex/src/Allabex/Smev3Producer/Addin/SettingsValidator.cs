@@ -37,13 +37,13 @@ namespace Allabex.Smev3Producer.Addin
                 if (settings.HttpS3Url.EndsWith("/"))
                 {
                     if (string.IsNullOrWhiteSpace(settings.HttpS3Login))
-                        throw new RemoteMessaging.Services.Channels.ChannelSettingsException("Не указан логин HttpS3.", "SMEV3CONS.HTTPS3.LOGIN");
+                        throw new RemoteMessaging.Services.Channels.ChannelSettingsException("Не указан логин HttpS3.", "SMEV3PROD.HTTPS3.LOGIN");
                     if (string.IsNullOrWhiteSpace(settings.HttpS3Password))
-                        throw new RemoteMessaging.Services.Channels.ChannelSettingsException("Не указан пароль HttpS3.", "SMEV3CONS.HTTPS3.PASSWORD");
+                        throw new RemoteMessaging.Services.Channels.ChannelSettingsException("Не указан пароль HttpS3.", "SMEV3PROD.HTTPS3.PASSWORD");
                 }
                 else
                 {
-                    throw new RemoteMessaging.Services.Channels.ChannelSettingsException("URL адрес S3 хранилища не содержит '/' на конце", "SMEV3CONS.HTTPS3.URL");
+                    throw new RemoteMessaging.Services.Channels.ChannelSettingsException("URL адрес S3 хранилища не содержит '/' на конце", "SMEV3PROD.HTTPS3.URL");
                 }
             }
         }

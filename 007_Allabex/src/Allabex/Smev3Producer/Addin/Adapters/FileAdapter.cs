@@ -11,7 +11,7 @@ namespace Allabex.Smev3Producer.Addin.Adapters
     {
         private static List<NetworkConnection> networkConnections = new List<NetworkConnection>();
 
-        public static FileStream ReadFile(string filePath)
+        public static Stream ReadFile(string filePath)
         {
             return File.OpenRead(filePath);
         }
