@@ -80,7 +80,8 @@ namespace Allabex.RemoteMessaging.Services.Web
         protected void FinishRequest(HttpContext httpContext, HttpStatusResult result)
         {
             result.Write(new HttpResponseWrapper(httpContext.Response));
-            httpContext.Response.End();
+            // Not Response.End: its ThreadAbortException would reach the router's own catch blocks.
+            httpContext.ApplicationInstance.CompleteRequest();
         }
 
         public void LogTrace(string text) => Channel.LogTrace(text);
