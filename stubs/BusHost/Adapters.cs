@@ -20,7 +20,8 @@ namespace Allabex.RemoteMessaging.Adapters
 
         public HttpClient(RemoteCertificateValidationCallback validation) { this.validation = validation; }
 
-        public int Timeout { get; set; } = 100000;
+        /// <summary>Timeout in seconds (007 sets the channel's Timeout and its HTTP.TIMEOUT in whole seconds).</summary>
+        public int Timeout { get; set; } = 100;
         public CookieContainer CookieContainer { get; set; }
         public bool Expect100Continue { get; set; }
         public bool PreAuthenticate { get; set; }
@@ -35,7 +36,7 @@ namespace Allabex.RemoteMessaging.Adapters
         protected override WebRequest GetWebRequest(Uri address)
         {
             var request = base.GetWebRequest(address);
-            request.Timeout = Timeout;
+            request.Timeout = Timeout * 1000;
             request.PreAuthenticate = PreAuthenticate;
             if (request is HttpWebRequest http)
             {
@@ -116,6 +117,7 @@ namespace Allabex.RemoteMessaging.DAO
         public virtual string Direction { get; set; }
         public virtual string Name { get; set; }
         public virtual string Subject { get; set; }
+        public virtual string Status { get; set; }
     }
 }
 

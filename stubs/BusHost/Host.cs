@@ -20,6 +20,9 @@ namespace Allabex.RemoteMessaging.Host
         readonly Dictionary<int, MessageContent> contents = new Dictionary<int, MessageContent>();
         int lastLink;
 
+        /// <summary>The header rows the channels' message queries read, when the host keeps them.</summary>
+        public MessageDatabase Database { get; set; }
+
         public int SaveMessage(Message msg)
         {
             lock (this)
@@ -29,6 +32,7 @@ namespace Allabex.RemoteMessaging.Host
                 copy.Contents = new MessageContentInfo[0];
                 foreach (var p in copy.Properties) p.MsgLINK = copy.LINK;
                 messages[copy.LINK] = copy;
+                Database?.Save(copy);
                 return copy.LINK;
             }
         }

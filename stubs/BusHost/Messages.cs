@@ -215,7 +215,7 @@ namespace Allabex.RemoteMessaging
 
         /// <summary>The message of a stored header row, or null for none.</summary>
         public static Message ToObj(DAO.Message row) =>
-            row == null ? null : new Message { LINK = row.LINK, Channel = row.Channel, Direction = row.Direction, Name = row.Name, Subject = row.Subject };
+            row == null ? null : new Message { LINK = row.LINK, Channel = row.Channel, Direction = row.Direction, Name = row.Name, Subject = row.Subject, Status = new MessageStatus(row.Status) };
     }
 
     /// <summary>Token of a reliable operation; cancelled when the event it was made for happens.</summary>

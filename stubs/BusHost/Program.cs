@@ -43,13 +43,14 @@ namespace Allabex.RemoteMessaging.Host
             Directory.CreateDirectory(inbox);
             Directory.CreateDirectory(Path.Combine(work, "temp"));
             var log = new HostLog(Dir("log", "bus.log"));
-            var router = new Bus(new MessageStore(), log, Dir("outbox", "out"));
+            var database = Path.Combine(work, "messages.db");
+            var router = new Bus(new MessageStore { Database = new MessageDatabase(database, true) }, log, Dir("outbox", "out"));
             var service = new MessageService(log, new ChannelManager(router.FindChannel),
                 new ServiceConfig { TempDir = Path.Combine(work, "temp") },
                 new ServiceInfo { WebProxySettings = new WebProxySettings { Address = (string)bus.Attribute("webProxy") } });
 
             foreach (var route in bus.Elements("route")) router.Routes[(string)route.Attribute("subject")] = (string)route.Attribute("to");
-            var servers = bus.Elements("channel").Select(c => OpenChannel(c, baseDir, work, router, service)).Where(s => s != null).ToList();
+            var servers = bus.Elements("channel").Select(c => OpenChannel(c, baseDir, work, router, service, database)).Where(s => s != null).ToList();
 
             var stop = new ManualResetEvent(false);
             Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
@@ -70,7 +71,7 @@ namespace Allabex.RemoteMessaging.Host
             return 0;
         }
 
-        static WebServer OpenChannel(XElement c, string baseDir, string work, Bus bus, IMessageService service)
+        static WebServer OpenChannel(XElement c, string baseDir, string work, Bus bus, IMessageService service, string database)
         {
             var info = new ChannelInfo
             {
@@ -96,6 +97,7 @@ namespace Allabex.RemoteMessaging.Host
                     File.Copy(file, Path.Combine(webRoot, Path.GetFileName(file)), true);
 
             var domain = (ChannelDomain)ApplicationHost.CreateApplicationHost(typeof(ChannelDomain), "/", webRoot);
+            domain.UseDatabase(database);
             var host = new ChannelHost(info, bus.Store, bus.Send, bus.Log);
             var application = domain.Start(Path.Combine(bin, Path.GetFileName(addin)), info.Type, service, host);
             bus.Add(info.VirtAddress, domain);

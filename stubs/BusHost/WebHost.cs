@@ -40,6 +40,10 @@ namespace Allabex.RemoteMessaging.Host
     {
         WebappRutimeBase runtime;
         ReliableToken token;
+        MessageDatabase database;
+
+        /// <summary>Lets the runtime's message queries read the host's message database file.</summary>
+        public void UseDatabase(string path) => database = new MessageDatabase(path);
 
         public IChannelRuntime Runtime => runtime;
 
@@ -56,9 +60,20 @@ namespace Allabex.RemoteMessaging.Host
             var runtimeType = Type.GetType(description.ServiceTypeName, true);
             runtime = (WebappRutimeBase)Activator.CreateInstance(runtimeType, service, host);
             ServiceApplicationBase.Channel = runtime;
+            if (database != null) runtime.MessageDataAdapter.QueryFactory = t => database.OpenQuery();
             token = runtime.GetReliableToken(CancelToken.CancelEvent.Closing);
-            runtime.Open();
-            runtime.Run();
+            try
+            {
+                runtime.Open();
+                runtime.Run();
+            }
+            catch (Exception ex)
+            {
+                // A channel that fails to open stays on the bus, closed; the host goes on.
+                runtime.SetError(ex);
+                runtime.LogInfo($"Канал {channelType} не открыт: {ex.Message} {(ex as ChannelSettingsException)?.PropertyName}");
+                return null;
+            }
             runtime.LogInfo($"Канал {channelType} открыт ({runtimeType.FullName})");
             return types.FirstOrDefault(t => typeof(ServiceApplicationBase).IsAssignableFrom(t))?.FullName;
         }
