@@ -17,10 +17,8 @@ namespace Allabex.TransitService.Addin
   using System.Web.Routing;
   using Allabex.RemoteMessaging.Crypto;
   using Allabex.RemoteMessaging.Lib;
-  using Allabex.Core.Smev;
   using Allabex.RemoteMessaging.Lib.Reflection;
   using System.Security.Cryptography.X509Certificates;
-  using Allabex.Core.Smev.Crypto;
   using System.Security.Cryptography;
   using System.IO;
   using System.Net.Security;

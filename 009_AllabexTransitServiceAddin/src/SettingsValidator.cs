@@ -1,19 +1,10 @@
 using Allabex.RemoteMessaging.Services;
 using Allabex.RemoteMessaging;
-using Allabex.RemoteMessaging.Technical.Addins;
 using Allabex.RemoteMessaging.Services.Channels;
-using Allabex.RemoteMessaging.Technical;
-using Allabex.RemoteMessaging.Messages;
-using Allabex.Core.Smev;
-using Allabex.TransitService.Addin.Services;
 
-using Allabex.RemoteMessaging.Technical.Logging;
 
-using Allabex.Core.Smev.M2M;
-using Allabex.Core.Smev.M2M.AttributeDictionaries;
 using System.Xml.Serialization;
 
-using Allabex.Core.Smev.AdapterContracts;
 
 
 using System.Security.Cryptography;
@@ -21,17 +12,11 @@ using System.Security.Cryptography;
 
 using System.Web;
 
-using Allabex.TransitService.Addin.Messages;
 
 using System.Security.Cryptography.X509Certificates;
 
 
-using Allabex.WinCrypto;
-using Allabex.WinCrypto.EnvelopedSignature;
-using Allabex.WinCrypto.EnvelopedEncryption;
-using MimeKit;
 
-using System.Web;
 
 namespace Allabex.TransitService.Addin {
 	/// <summary>
