@@ -170,8 +170,8 @@ namespace Allabex.RMS.Install
                                         };
                                         // With RMS installed, settings are read from its config
                                         // file, replacing the defaults above; a selected earlier
-                                        // instance means the database is appended to, a first
-                                        // instance means a fresh install.
+                                        // instance keeps its database (only the connection string
+                                        // is confirmed), a first instance creates it.
                                         if (componentsConfig.RmsSetup.IsCurrentlyInstalled)
                                         {
                                             if (File.Exists(rmsConfigFile))
