@@ -25,7 +25,10 @@ namespace Allabex.RemoteMessaging.Services.Web
         /// <summary>The base routes: requests under service.ashx/&lt;SID&gt; go to the add-in's router, if it has one.</summary>
         protected virtual void RegisterRoutes(RouteCollection routes)
         {
-            var router = Channel?.GetType().Assembly.GetTypes().FirstOrDefault(t => !t.IsAbstract && t.BaseType != null
+            Type[] types;
+            try { types = Channel?.GetType().Assembly.GetTypes() ?? new Type[0]; }
+            catch (System.Reflection.ReflectionTypeLoadException ex) { types = ex.Types.Where(t => t != null).ToArray(); }
+            var router = types.FirstOrDefault(t => !t.IsAbstract && t.BaseType != null
                 && t.BaseType.IsGenericType && t.BaseType.GetGenericTypeDefinition() == typeof(ServiceRouterBase<>));
             if (router != null)
                 routes.Add(new Route("service.ashx/" + Channel.Info.SID + "/{*path}", new RouterRouteHandler(router)));
