@@ -233,7 +233,7 @@ namespace Allabex.TransitService.Addin
     {
       var adapter = new ChannelHttpAdapter(Info.RealAddress);
       if (Info.Timeout > 0)
-        adapter.Timeout = Info.Timeout * 1000;
+        adapter.Timeout = Info.Timeout;
       if (Settings.UseWebProxy)
       {
         // Настройки веб-прокси: адрес из настроек службы, учетные данные канала
