@@ -117,7 +117,7 @@ namespace BytesRoad.Net.Ftp
             request.Credentials = credential;
             request.UsePassive = PassiveMode;
             request.UseBinary = true;
-            request.Timeout = timeout;
+            request.Timeout = timeout > 0 ? timeout : System.Threading.Timeout.Infinite; // 0: no timeout
             request.Proxy = null;
             try
             {

@@ -1,6 +1,7 @@
 // Stand-in for the SMEV3 message exchange: the queue of requests for the producer, their
 // acknowledgements and the responses kept, in a folder (see Program.cs).
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -20,9 +21,13 @@ namespace Smev3Server
             acks = Path.Combine(folder, "acks.log");
         }
 
-        /// <summary>The GetRequestResponse body with the first queued request that fits the selector; an empty one when none does.</summary>
-        public string GetRequest(string namespaceUri, string rootName, string version)
+        /// <summary>
+        /// The GetRequestResponse body with the first queued request that fits the selector; an empty one when none does.
+        /// The request's attachment elements (name, mime, base64 text) become MTOM parts, given by content id.
+        /// </summary>
+        public string GetRequest(string namespaceUri, string rootName, string version, out List<(string ContentId, string Mime, byte[] Data)> parts)
         {
+            parts = new List<(string ContentId, string Mime, byte[] Data)>();
             lock (this)
             {
                 foreach (var file in Directory.GetFiles(queue, "*.xml").OrderBy(f => f))
@@ -39,17 +44,27 @@ namespace Smev3Server
                     }
                     XNamespace types = Types + version, basic = Types + "basic/" + version;
                     var fs = root.Name.LocalName == "request" ? root.Element("FSAttachmentsList") : null;
+                    var attachments = root.Elements("attachment").ToList();
+                    foreach (var a in attachments)
+                        parts.Add(((string)a.Attribute("name"), (string)a.Attribute("mime") ?? "application/octet-stream", Convert.FromBase64String(a.Value.Trim())));
+                    XNamespace xop = "http://www.w3.org/2004/08/xop/include";
                     var response = new XElement(types + "GetRequestResponse",
                         new XAttribute(XNamespace.Xmlns + "ns2", types.NamespaceName), new XAttribute(XNamespace.Xmlns + "ns", basic.NamespaceName),
                         new XElement(types + "RequestMessage",
                             new XElement(types + "Request", new XAttribute("Id", "SIGNED_BY_SMEV"),
                                 new XElement(types + "SenderProvidedRequestData", new XAttribute("Id", "SIGNED_BY_CONSUMER"),
                                     new XElement(types + "MessageID", id),
-                                    new XElement(basic + "MessagePrimaryContent", content)),
+                                    new XElement(basic + "MessagePrimaryContent", content),
+                                    attachments.Count == 0 ? null : new XElement(basic + "AttachmentHeaderList", attachments.Select(a =>
+                                        new XElement(basic + "AttachmentHeader", new XElement(basic + "contentId", (string)a.Attribute("name")),
+                                            new XElement(basic + "MimeType", (string)a.Attribute("mime") ?? "application/octet-stream"))))),
                                 new XElement(types + "MessageMetadata", new XElement(types + "MessageId", id),
                                     new XElement(types + "SendingTimestamp", DateTime.Now.ToString("o"))),
                                 fs == null ? null : new XElement(basic + "FSAttachmentsList", fs.Elements().Select(e => Rename(e, basic))),
-                                new XElement(types + "ReplyTo", "reply-to-" + id))));
+                                new XElement(types + "ReplyTo", "reply-to-" + id)),
+                            attachments.Count == 0 ? null : new XElement(basic + "AttachmentContentList", attachments.Select(a =>
+                                new XElement(basic + "AttachmentContent", new XElement(basic + "Id", (string)a.Attribute("name")),
+                                    new XElement(basic + "Content", new XElement(xop + "Include", new XAttribute("href", $"cid:{a.Attribute("name").Value}"))))))));
                     return response.ToString(SaveOptions.DisableFormatting);
                 }
                 return $"<ns2:GetRequestResponse xmlns:ns2=\"{Types}{version}\"/>";

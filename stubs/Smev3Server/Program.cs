@@ -3,18 +3,22 @@
 //   mono Smev3Server.exe <folder> <port>
 //
 // <folder>/queue holds the requests waiting for the producer, one file each: the business XML that
-// becomes MessagePrimaryContent, or <request><content>business XML</content>[<FSAttachmentsList>..]</request>.
+// becomes MessagePrimaryContent, or <request><content>business XML</content>[<FSAttachmentsList>..]
+// [<attachment name="a.pdf" mime="application/pdf">base64</attachment>..]</request>; attachments go
+// out as MTOM parts.
 // A file named <guid>.xml keeps that MessageID; any other is renamed to a new one when first handed out.
 // GetRequestRequest gives the first queued request that fits the selector (or an empty answer),
 // AckRequest moves it to <folder>/acked and appends "<id> accepted=<true|false>" to acks.log,
 // SendResponseRequest is kept as <folder>/responses/<MessageID>.xml, GET ?wsdl gives the WSDL.
 // Each request's CallerInformationSystemSignature is checked; a bad signature gets a SOAP fault.
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Security.Cryptography.Xml;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml;
 using System.Xml.Linq;
 
@@ -61,10 +65,18 @@ namespace Smev3Server
             string body;
             using (var reader = new StreamReader(request.InputStream, Encoding.UTF8)) body = reader.ReadToEnd();
             Console.WriteLine($"{DateTime.Now:HH:mm:ss} {request.Headers["SOAPAction"]} {body.Length} bytes");
-            var start = body.IndexOf("<", StringComparison.Ordinal);
-            var end = body.LastIndexOf(">", StringComparison.Ordinal);
+            var xml = body;
+            var boundary = Regex.Match(request.ContentType ?? "", "boundary=\"?([^\";]+)").Groups[1].Value;
+            if (boundary != "")
+            {
+                // MTOM: the envelope is the first part, after its headers.
+                var root = body.Split(new[] { "--" + boundary }, StringSplitOptions.RemoveEmptyEntries).First(p => p.Trim().Length > 0);
+                xml = root.Substring(root.IndexOf("\r\n\r\n", StringComparison.Ordinal) + 4);
+            }
+            var start = xml.IndexOf("<", StringComparison.Ordinal);
+            var end = xml.LastIndexOf(">", StringComparison.Ordinal);
             var doc = new XmlDocument { PreserveWhitespace = true };
-            doc.LoadXml(body.Substring(start, end - start + 1));
+            doc.LoadXml(xml.Substring(start, end - start + 1));
             if (!SignatureIsValid(doc, out var why))
             {
                 Answer(context, 500, Fault(why));
@@ -74,10 +86,11 @@ namespace Smev3Server
                 ?? throw new InvalidOperationException("Нет тела SOAP");
             var version = operation.NamespaceURI.Substring(operation.NamespaceURI.LastIndexOf('/') + 1);
             string answer;
+            var parts = new List<(string ContentId, string Mime, byte[] Data)>();
             switch (operation.LocalName)
             {
                 case "GetRequestRequest":
-                    answer = exchange.GetRequest(Text(operation, "NamespaceURI"), Text(operation, "RootElementLocalName"), version);
+                    answer = exchange.GetRequest(Text(operation, "NamespaceURI"), Text(operation, "RootElementLocalName"), version, out parts);
                     break;
                 case "AckRequest":
                     var target = (XmlElement)operation.SelectSingleNode("*[local-name()='AckTargetMessage']");
@@ -93,7 +106,30 @@ namespace Smev3Server
                     Answer(context, 500, Fault($"Неизвестная операция {operation.LocalName}"));
                     return;
             }
-            Answer(context, 200, Envelope(answer));
+            if (parts.Count == 0) Answer(context, 200, Envelope(answer));
+            else AnswerMtom(context, Envelope(answer), parts);
+        }
+
+        /// <summary>An MTOM answer: the envelope as the root part, then each attachment as a binary part.</summary>
+        static void AnswerMtom(HttpListenerContext context, string envelope, List<(string ContentId, string Mime, byte[] Data)> parts)
+        {
+            var boundary = "uuid:" + Guid.NewGuid();
+            var body = new MemoryStream();
+            void Write(string text) { var data = Encoding.UTF8.GetBytes(text); body.Write(data, 0, data.Length); }
+            Write($"--{boundary}\r\nContent-Type: application/xop+xml; charset=UTF-8; type=\"text/xml\"\r\nContent-Transfer-Encoding: binary\r\nContent-ID: <root.message@cxf.apache.org>\r\n\r\n{envelope}\r\n");
+            foreach (var part in parts)
+            {
+                Write($"--{boundary}\r\nContent-Type: {part.Mime}\r\nContent-Transfer-Encoding: binary\r\nContent-ID: <{part.ContentId}>\r\n\r\n");
+                body.Write(part.Data, 0, part.Data.Length);
+                Write("\r\n");
+            }
+            Write($"--{boundary}--\r\n");
+            context.Response.StatusCode = 200;
+            context.Response.ContentType = $"multipart/related; type=\"application/xop+xml\"; boundary=\"{boundary}\"; start=\"<root.message@cxf.apache.org>\"; start-info=\"text/xml\"";
+            context.Response.ContentLength64 = body.Length;
+            body.Position = 0;
+            body.CopyTo(context.Response.OutputStream);
+            context.Response.Close();
         }
 
         static string Text(XmlElement parent, string localName) =>
