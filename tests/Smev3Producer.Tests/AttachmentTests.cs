@@ -31,6 +31,48 @@ namespace Smev3Producer.Tests
             }
         }
 
+        [Fact]
+        public void MtomAnswerCarriesThePartsWithTheHashAndMimePlacedInTheXmlAttachment()
+        {
+            using (var smev = new Smev3Channel())
+            {
+                smev.Channel.Open();
+                var sent = Send(smev, ("{IS_MTOM}", ""), ("{REF_ATTACHMENT_TEXT}_doc.txt", "document"),
+                    ("{REF_ATTACHMENT_TEXT}_desc.xml", "<desc><Hash/><Mime/></desc>"), ("{PLACE_ATTACH_ATT_TO_XML}", "desc.xml\\doc.txt\\Hash\\\\\\Mime"));
+
+                var request = Request(smev, sent);
+                var ids = request.SelectNodes("//*[local-name()='AttachmentHeader']/*[local-name()='contentId']").Cast<XmlNode>().Select(n => n.InnerText);
+                Assert.Equal(new[] { "doc.txt", "desc.xml" }, ids);
+                var body = File.ReadAllText(Path.Combine(Smev3Channel.Responses, sent.Subject + ".xml"));
+                var hash = Convert.ToBase64String(System.Security.Cryptography.SHA256.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes("document")));
+                Assert.Contains("Content-ID: <doc.txt>", body);
+                Assert.Contains("document", body);
+                Assert.Contains($"<desc><Hash>{hash}</Hash><Mime>text/plain</Mime></desc>", body);
+            }
+        }
+
+        [Fact]
+        public void PackedAnswerGoesToFtpAsOneZipWithTheSignatureOfTheNamedFile()
+        {
+            using (var smev = new Smev3Channel(("SMEV3PROD.FTP.URL", FtpUrl), ("SMEV3PROD.FTP.LOGIN", "smev"), ("SMEV3PROD.FTP.PASSWORD", "smev")))
+            {
+                smev.Channel.Open();
+                var sent = Send(smev, ("{PACK_NAME}", "docs"), ("{SIGN_NAME}", "doc.txt"),
+                    ("{REF_ATTACHMENT_TEXT}_doc.txt", "document"), ("{REF_ATTACHMENT_BASE64}_raw.bin", Convert.ToBase64String(new byte[] { 1, 2, 3 })));
+
+                var uuid = Request(smev, sent).SelectSingleNode("//*[local-name()='RefAttachmentHeader']/*[local-name()='uuid']").InnerText;
+                using (var zip = Ionic.Zip.ZipFile.Read(Path.Combine(FtpRoot, uuid, "docs.zip")))
+                {
+                    Assert.Equal(new[] { "doc.txt", "raw.bin", "doc.txt.sig" }, zip.Entries.Select(e => e.FileName));
+                    var signature = new MemoryStream();
+                    zip["doc.txt.sig"].Extract(signature);
+                    var cms = new System.Security.Cryptography.Pkcs.SignedCms(new System.Security.Cryptography.Pkcs.ContentInfo(System.Text.Encoding.UTF8.GetBytes("document")), true);
+                    cms.Decode(Convert.FromBase64String(System.Text.Encoding.UTF8.GetString(signature.ToArray())));
+                    cms.CheckSignature(true);
+                }
+            }
+        }
+
         internal static Message Send(Smev3Channel smev, params (string Name, string Value)[] properties)
         {
             var answer = new Message { To = "SMEV3", From = "PRODUCER", Name = "Response" };

@@ -11,6 +11,8 @@ using Allabex.RemoteMessaging.Services;
 using Allabex.RemoteMessaging.Services.Channels;
 using Allabex.Smev3Producer.Addin;
 
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Smev3Producer.Tests
 {
     /// <summary>
