@@ -9,7 +9,7 @@ namespace Allabex.RemoteMessaging.Setups.DatabaseSetup
     /// <summary>
     /// Шаг 1 мастера: подключение к серверу базы данных и режим установки.
     /// </summary>
-    public class Step1Form : FormBase
+    public class Step1Form : StepForm
     {
         private DatabaseConfig dbConfig;
 
@@ -20,15 +20,14 @@ namespace Allabex.RemoteMessaging.Setups.DatabaseSetup
         private TextBox txtDatabase;
         private RadioButton rbCreateDatabase;
         private RadioButton rbModifyConnectionString;
-        private Button btnCancel;
-        private Button btnNext;
         private ErrorProvider errorProvider;
         private IContainer components;
 
         public Step1Form(ViewConfig viewConfig, DatabaseConfig dbConfig)
+            : base(viewConfig, "Настройка базы данных",
+                "Задайте параметры подключения к серверу базы данных и режим установки.")
         {
             InitializeComponent();
-            InitializeView(viewConfig);
             this.dbConfig = dbConfig;
         }
 
@@ -43,12 +42,7 @@ namespace Allabex.RemoteMessaging.Setups.DatabaseSetup
             rbCreateDatabase.Checked = !rbModifyConnectionString.Checked;
         }
 
-        private void btnCancel_Click(object sender, EventArgs e)
-        {
-            CloseForm(DialogResult.Cancel, true);
-        }
-
-        private void btnNext_Click(object sender, EventArgs e)
+        protected override void OnNext()
         {
             if (!ValidateControls())
                 return;
@@ -117,25 +111,30 @@ namespace Allabex.RemoteMessaging.Setups.DatabaseSetup
             txtDatabase = new TextBox();
             rbCreateDatabase = new RadioButton { AutoSize = true, Location = new Point(150, 230), Text = "Создать базу данных и выполнить скрипты" };
             rbModifyConnectionString = new RadioButton { AutoSize = true, Location = new Point(150, 253), Text = "Только изменить строку подключения" };
-            btnCancel = new Button();
-            btnNext = new Button();
-            btnCancel.Click += btnCancel_Click;
-            btnNext.Click += btnNext_Click;
 
             SuspendLayout();
-            StepLayout.AddFrame(this, "Настройка базы данных",
-                "Задайте параметры подключения к серверу базы данных и режим установки.", btnCancel, btnNext);
-            StepLayout.AddField(this, "Провайдер:", cmbProvider, 86);
-            StepLayout.AddField(this, "Сервер:", txtServer, 113);
-            StepLayout.AddField(this, "Имя пользователя:", txtLogin, 140);
-            StepLayout.AddField(this, "Пароль:", txtPassword, 167);
-            StepLayout.AddField(this, "База данных:", txtDatabase, 194);
+            AddField( "Провайдер:", cmbProvider, 86);
+            AddField( "Сервер:", txtServer, 113);
+            AddField( "Имя пользователя:", txtLogin, 140);
+            AddField( "Пароль:", txtPassword, 167);
+            AddField( "База данных:", txtDatabase, 194);
             Controls.Add(new Label { AutoSize = true, Location = new Point(12, 232), Text = "Режим:" });
             Controls.Add(rbCreateDatabase);
             Controls.Add(rbModifyConnectionString);
-            AcceptButton = btnNext;
             ResumeLayout(false);
             PerformLayout();
+        }
+
+        /// <summary>
+        /// Добавить подпись и поле ввода строкой формы.
+        /// </summary>
+        private void AddField(string text, Control input, int top)
+        {
+            Controls.Add(new Label { AutoSize = true, Location = new Point(12, top + 3), Text = text });
+            input.Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right;
+            input.Location = new Point(150, top);
+            input.Size = new Size(315, 20);
+            Controls.Add(input);
         }
     }
 }

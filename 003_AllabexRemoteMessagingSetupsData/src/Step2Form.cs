@@ -8,7 +8,7 @@ namespace Allabex.RemoteMessaging.Setups.DatabaseSetup
     /// <summary>
     /// Шаг 2 мастера: выбор файлов скриптов SQL и порядка их выполнения.
     /// </summary>
-    public class Step2Form : FormBase
+    public class Step2Form : StepForm
     {
         private DatabaseConfig dbConfig;
         private InstallConfig installConfig;
@@ -18,13 +18,11 @@ namespace Allabex.RemoteMessaging.Setups.DatabaseSetup
         private Button btnRemove;
         private Button btnUp;
         private Button btnDown;
-        private Button btnCancel;
-        private Button btnNext;
 
         public Step2Form(ViewConfig viewConfig, DatabaseConfig dbConfig, InstallConfig installConfig)
+            : base(viewConfig, "Скрипты базы данных", "Выберите файлы скриптов SQL; они выполняются в порядке списка.")
         {
             InitializeComponent();
-            InitializeView(viewConfig);
             this.dbConfig = dbConfig;
             this.installConfig = installConfig;
         }
@@ -35,12 +33,7 @@ namespace Allabex.RemoteMessaging.Setups.DatabaseSetup
                 lstScripts.Items.Add(script.Name);
         }
 
-        private void btnCancel_Click(object sender, EventArgs e)
-        {
-            CloseForm(DialogResult.Cancel, true);
-        }
-
-        private void btnNext_Click(object sender, EventArgs e)
+        protected override void OnNext()
         {
             // Скрипты выполняются в порядке списка
             dbConfig.SqlScripts.Clear();
@@ -99,8 +92,6 @@ namespace Allabex.RemoteMessaging.Setups.DatabaseSetup
             btnRemove = new Button { Location = new Point(397, 135), Text = "Удалить" };
             btnUp = new Button { Location = new Point(397, 175), Text = "Вверх" };
             btnDown = new Button { Location = new Point(397, 205), Text = "Вниз" };
-            btnCancel = new Button();
-            btnNext = new Button();
             foreach (Button button in new[] { btnAdd, btnRemove, btnUp, btnDown })
             {
                 button.Anchor = AnchorStyles.Top | AnchorStyles.Right;
@@ -111,12 +102,8 @@ namespace Allabex.RemoteMessaging.Setups.DatabaseSetup
             btnRemove.Click += btnRemove_Click;
             btnUp.Click += (s, e) => MoveSelected(-1);
             btnDown.Click += (s, e) => MoveSelected(1);
-            btnCancel.Click += btnCancel_Click;
-            btnNext.Click += btnNext_Click;
 
             SuspendLayout();
-            StepLayout.AddFrame(this, "Скрипты базы данных",
-                "Выберите файлы скриптов SQL; они выполняются в порядке списка.", btnCancel, btnNext);
             Controls.Add(new Label { AutoSize = true, Location = new Point(12, 86), Text = "Скрипты:" });
             Controls.Add(lstScripts);
             ResumeLayout(false);

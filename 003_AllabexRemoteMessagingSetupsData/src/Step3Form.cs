@@ -9,7 +9,7 @@ namespace Allabex.RemoteMessaging.Setups.DatabaseSetup
     /// <summary>
     /// Шаг 3 мастера: создание базы данных и выполнение скриптов с отображением хода работы.
     /// </summary>
-    public class Step3Form : FormBase
+    public class Step3Form : StepForm
     {
         private DatabaseConfig dbConfig;
         // True while the database work runs; the form does not close until it ends.
@@ -19,13 +19,11 @@ namespace Allabex.RemoteMessaging.Setups.DatabaseSetup
         private ProgressBar progressBar;
         private ListView lvScripts;
         private TextBox txtError;
-        private Button btnCancel;
-        private Button btnNext;
 
         public Step3Form(ViewConfig viewConfig, DatabaseConfig dbConfig)
+            : base(viewConfig, "Установка базы данных", "Создание базы данных и выполнение скриптов.")
         {
             InitializeComponent();
-            InitializeView(viewConfig);
             this.dbConfig = dbConfig;
         }
 
@@ -140,14 +138,8 @@ namespace Allabex.RemoteMessaging.Setups.DatabaseSetup
                 Size = new Size(473, 72),
                 Visible = false
             };
-            btnCancel = new Button();
-            btnNext = new Button();
-            btnCancel.Click += (s, e) => CloseForm(DialogResult.Cancel, true);
-            btnNext.Click += (s, e) => CloseForm(DialogResult.OK, false);
 
             SuspendLayout();
-            StepLayout.AddFrame(this, "Установка базы данных",
-                "Создание базы данных и выполнение скриптов.", btnCancel, btnNext);
             Controls.Add(lblStatus);
             Controls.Add(progressBar);
             Controls.Add(lvScripts);
