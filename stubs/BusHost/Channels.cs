@@ -355,6 +355,9 @@ namespace Allabex.RemoteMessaging.Services.Channels
         public void DeleteMessageContent(int link, ReliableToken token) => host.DeleteMessageContent(link);
 
         public override object InitializeLifetimeService() => null;
+
+        /// <summary>The channel's text: its virtual address.</summary>
+        public override string ToString() => VirtAddress;
     }
 
     /// <summary>Base of an add-in's handler of the messages its channel receives.</summary>

@@ -12,7 +12,7 @@
 //   </channel>
 //   <route subject="CH_TS_REQUEST" to="TRANSIT.OUT" />   (where a message with no "to" goes)
 // </bus>
-// A channel's content="folder" attribute copies that folder's files into its web root.
+// A channel's content="folder" attribute copies that folder's files, with its subfolders, into its web root.
 using System;
 using System.IO;
 using System.Linq;
@@ -93,8 +93,15 @@ namespace Allabex.RemoteMessaging.Host
                 File.Copy(file, Path.Combine(bin, Path.GetFileName(file)), true);
             File.Copy(typeof(Program).Assembly.Location, Path.Combine(bin, Path.GetFileName(typeof(Program).Assembly.Location)), true);
             if (c.Attribute("content") != null)
-                foreach (var file in Directory.GetFiles(Path.Combine(baseDir, (string)c.Attribute("content"))))
-                    File.Copy(file, Path.Combine(webRoot, Path.GetFileName(file)), true);
+            {
+                var content = Path.GetFullPath(Path.Combine(baseDir, (string)c.Attribute("content")));
+                foreach (var file in Directory.GetFiles(content, "*", SearchOption.AllDirectories))
+                {
+                    var target = Path.Combine(webRoot, file.Substring(content.Length).TrimStart(Path.DirectorySeparatorChar));
+                    Directory.CreateDirectory(Path.GetDirectoryName(target));
+                    File.Copy(file, target, true);
+                }
+            }
 
             var domain = (ChannelDomain)ApplicationHost.CreateApplicationHost(typeof(ChannelDomain), "/", webRoot);
             domain.UseDatabase(database);
