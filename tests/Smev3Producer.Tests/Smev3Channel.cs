@@ -89,6 +89,11 @@ namespace Smev3Producer.Tests
             }
         }
 
+        public static int ServerPort
+        {
+            get { StartServer(); return serverPort; }
+        }
+
         static void StartServer()
         {
             lock (serverLock)

@@ -1,0 +1,103 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Xml.Linq;
+using Xunit;
+
+namespace Smev3Producer.Tests
+{
+    /// <summary>The channel's web application in the stand-in bus host (BusHost.exe, run as a process).</summary>
+    public class WebTests : IClassFixture<WebTests.Host>
+    {
+        readonly Host host;
+
+        public WebTests(Host host) { this.host = host; }
+
+        [Fact]
+        public void PushNotificationAppendsEachQueuesSizeRegistersItAndChecksTheLimit()
+        {
+            var notification = "<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body><PushNotification xmlns=\"urn://x-artefacts-smev-gov-ru/smev/1.0\">" +
+                $"<InformationTimestamp>{DateTime.Now:s}</InformationTimestamp>" +
+                "<QueueInformation><QueueName>passport</QueueName><Size>800</Size></QueueInformation>" +
+                "<QueueInformation><QueueName>snils</QueueName><Size>1200</Size></QueueInformation></PushNotification></soap:Body></soap:Envelope>";
+
+            Assert.Equal(HttpStatusCode.OK, host.Post("smev3-push", notification));
+            Assert.Equal(HttpStatusCode.OK, host.Post("smev3-push", notification));
+
+            var channelDir = Path.Combine(host.Work, "SMEV3", "App_Data", "Channels", "SMEV3");
+            Assert.Equal(new[] { "passport", "snils" }, XElement.Load(Path.Combine(channelDir, "QueueList.xml")).Elements("Element").Select(e => (string)e.Element("Name")));
+            Assert.Equal(new[] { "800", "800" }, XElement.Load(Path.Combine(channelDir, "Queues", "passport.xml")).Elements("Queue").Select(q => (string)q.Element("Size")));
+            var log = File.ReadAllText(Path.Combine(host.Dir, "bus.log"));
+            Assert.Contains("больше 70% от максимально допустимого значения: 1 000", log);
+            Assert.Contains("превышает допустимое максимальное значение: 1 000 (см. настройку SMEV3PROD.SCAN.MAX_MESSAGES). Текущее количество входящих сообщений в очереди на", log);
+        }
+
+        [Fact]
+        public void PagesGiveTheWsdlWithTheServiceAddressTheQueueListAndTheChannelText()
+        {
+            Assert.Contains($"<soap:address location=\"http://127.0.0.1:{host.Port}/service.ashx/7\" />", host.Get("smev3-push?wsdl"));
+            Assert.Contains("<h1>Очереди СМЭВ канала SMEV3</h1>", host.Get("service.ashx/7/"));
+            Assert.Contains("очередь snils за 4 ч", host.Get("service.ashx/7/ViewDiagram?queueName=snils&interval=4"));
+            Assert.Equal("SMEV3", host.Get("service.ashx/7/ChannelInfo"));
+        }
+
+        public sealed class Host : IDisposable
+        {
+            readonly Process process;
+            public readonly string Dir, Work;
+            public readonly int Port;
+
+            public Host()
+            {
+                var bin = AppDomain.CurrentDomain.BaseDirectory;
+                var repo = bin;
+                while (!File.Exists(Path.Combine(repo, "BackEnd.sln"))) repo = Path.GetDirectoryName(repo.TrimEnd('/'));
+                Dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "smev3-host-" + Guid.NewGuid().ToString("N"))).FullName;
+                Work = Path.Combine(Dir, "work");
+                var probe = new TcpListener(IPAddress.Loopback, 0);
+                probe.Start();
+                Port = ((IPEndPoint)probe.LocalEndpoint).Port;
+                probe.Stop();
+                new XElement("bus", new XAttribute("work", "work"),
+                    new XElement("channel", new XAttribute("sid", "6"), new XAttribute("type", "FOLDER"), new XAttribute("addin", Path.Combine(bin, "BusHost.exe")), new XAttribute("virtAddress", "PRODUCER")),
+                    new XElement("channel", new XAttribute("sid", "7"), new XAttribute("type", "SMEV3PROD"), new XAttribute("addin", Path.Combine(bin, "Allabex.Smev3Producer.Addin.dll")),
+                        new XAttribute("virtAddress", "SMEV3"), new XAttribute("realAddress", $"http://127.0.0.1:{Smev3Channel.ServerPort}/smev/v1.2/ws"),
+                        new XAttribute("logLevel", "TRACE"), new XAttribute("webPort", Port), new XAttribute("content", Path.Combine(repo, "007_Allabex", "www")),
+                        new[] { ("CHANNEL", "PRODUCER"), ("CERT_NUMBER", "5E3A0001"), ("SMEV.VERSION", "1.2"), ("SMEV.TEMPLATES", Path.Combine(bin, "Templates")),
+                                ("SCAN.INTERVAL", "01:00:00"), ("SMEV.QUEUE_STATUS.ENABLED", "Yes"), ("SCAN.MAX_MESSAGES", "1000") }
+                            .Select(p => new XElement("property", new XAttribute("name", "SMEV3PROD." + p.Item1), new XAttribute("value", p.Item2)))))
+                    .Save(Path.Combine(Dir, "bushost.xml"));
+                process = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(bin, "BusHost.exe")}\" bushost.xml") { WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardOutput = true });
+                process.OutputDataReceived += (s, e) => { };
+                process.BeginOutputReadLine();
+                Smev3Channel.WaitFor(() => File.Exists(Path.Combine(Dir, "bus.log")) && File.ReadAllText(Path.Combine(Dir, "bus.log")).Contains("Канал SMEV3PROD открыт"), 60);
+            }
+
+            public string Get(string path)
+            {
+                using (var client = new WebClient { Encoding = Encoding.UTF8 })
+                    return client.DownloadString($"http://127.0.0.1:{Port}/{path}");
+            }
+
+            public HttpStatusCode Post(string path, string xml)
+            {
+                var request = (HttpWebRequest)WebRequest.Create($"http://127.0.0.1:{Port}/{path}");
+                request.Method = "POST";
+                request.ContentType = "text/xml; charset=utf-8";
+                var data = Encoding.UTF8.GetBytes(xml);
+                using (var body = request.GetRequestStream()) body.Write(data, 0, data.Length);
+                using (var response = (HttpWebResponse)request.GetResponse()) return response.StatusCode;
+            }
+
+            public void Dispose()
+            {
+                if (!process.HasExited) process.Kill();
+                process.Dispose();
+            }
+        }
+    }
+}
