@@ -83,5 +83,23 @@ namespace Smev3Producer.Tests
                 Assert.Equal("first", File.ReadAllText(Path.Combine(boundaryDir, "pack.zip", "a.txt")));
             }
         }
+        [Fact]
+        public void PartGoesToTheUploadServiceWithAShortcutToItsDownload()
+        {
+            var port = 18300 + new Random().Next(500);
+            var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            new System.Threading.Thread(() => UploadService.Program.Main(new[] { folder, port.ToString() })) { IsBackground = true }.Start();
+            System.Threading.Thread.Sleep(500);
+            using (var smev = new Smev3Channel(("SMEV3PROD.CONTENT.STORAGE_TYPE", "UploadService"), ("SMEV3PROD.CONTENT.STORAGE_URL", $"http://127.0.0.1:{port}/UploadService")))
+            {
+                var msg = Receive(smev, $"<request><content>{Content}</content>{Attachment("passport.txt", "text/plain", Encoding.UTF8.GetBytes("uploaded"))}</request>");
+
+                var shortcut = Text(smev, msg, "passport.txt.url");
+                var url = shortcut.Substring(shortcut.IndexOf("URL=", StringComparison.Ordinal) + 4);
+                Assert.StartsWith($"http://127.0.0.1:{port}/UploadService/UploadService.ashx/DownloadFile?fileLink=", url);
+                using (var client = new System.Net.WebClient())
+                    Assert.Equal("uploaded", client.DownloadString(url));
+            }
+        }
     }
 }
