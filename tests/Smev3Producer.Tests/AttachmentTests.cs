@@ -10,6 +10,7 @@ namespace Smev3Producer.Tests
     /// <summary>Attachments of the producer's answer, placed on the FTP stand-in (a local FTP server, see .ci/run).</summary>
     public class AttachmentTests
     {
+        internal const string S3Url = "http://127.0.0.1:5055/smev/";
         internal const string FtpUrl = "ftp://127.0.0.1:2121/", FtpRoot = "/tmp/smev3-ftp";
 
         [Fact]
@@ -72,6 +73,24 @@ namespace Smev3Producer.Tests
                 }
             }
         }
+
+        [Fact]
+        public void AnswerWithS3SetGoesToTheBucket()
+        {
+            using (var smev = new Smev3Channel(("SMEV3PROD.HTTPS3.URL", S3Url), ("SMEV3PROD.HTTPS3.LOGIN", "smev"), ("SMEV3PROD.HTTPS3.PASSWORD", "smev")))
+            {
+                smev.Channel.Open();
+                var sent = Send(smev, ("{REF_ATTACHMENT_TEXT}_doc.txt", "in the bucket"));
+
+                var uuid = Request(smev, sent).SelectSingleNode("//*[local-name()='RefAttachmentHeader']/*[local-name()='uuid']").InnerText;
+                using (var file = S3Client().DownloadFile($"{uuid}/doc.txt"))
+                    Assert.Equal("in the bucket", new StreamReader(file.ResponseStream).ReadToEnd());
+            }
+        }
+
+        /// <summary>The project's own S3 client over the S3 stand-in (moto's server, see .ci/run).</summary>
+        internal static Microservices.Smev3Channels.HttpS3API.HttpS3Client S3Client() =>
+            new Microservices.Smev3Channels.HttpS3API.HttpS3Client(new Microservices.Smev3Channels.HttpS3API.HttpS3Config { ServiceURL = S3Url, Login = "smev", Password = "smev" });
 
         internal static Message Send(Smev3Channel smev, params (string Name, string Value)[] properties)
         {

@@ -101,5 +101,18 @@ namespace Smev3Producer.Tests
                     Assert.Equal("uploaded", client.DownloadString(url));
             }
         }
+        [Fact]
+        public void S3AttachmentIsDownloadedIntoTheDatabase()
+        {
+            var uuid = Guid.NewGuid().ToString();
+            AttachmentTests.S3Client().UploadFile($"{uuid}/scan.txt", new MemoryStream(Encoding.UTF8.GetBytes("from s3")));
+            using (var smev = new Smev3Channel(("SMEV3PROD.HTTPS3.URL", AttachmentTests.S3Url), ("SMEV3PROD.HTTPS3.LOGIN", "smev"), ("SMEV3PROD.HTTPS3.PASSWORD", "smev")))
+            {
+                var msg = Receive(smev, $"<request><content>{Content}</content><FSAttachmentsList><FSAttachment><uuid>{uuid}</uuid>" +
+                                        "<UserName>smev</UserName><Password>smev</Password><FileName>scan.txt</FileName></FSAttachment></FSAttachmentsList></request>");
+
+                Assert.Equal("from s3", Encoding.UTF8.GetString(Convert.FromBase64String(Text(smev, msg, "scan.txt"))));
+            }
+        }
     }
 }
