@@ -1,7 +1,7 @@
 <%@ Page Language="C#" Inherits="System.Web.Mvc.ViewPage" %>
 <%-- The SMEV queues this channel has been told about; a queue and an interval open its diagram. --%>
 <html>
-<head><title>Очереди СМЭВ: <%: ViewData["channelName"] %></title></head>
+<head><meta charset="utf-8" /><title>Очереди СМЭВ: <%: ViewData["channelName"] %></title></head>
 <body>
   <h1>Очереди СМЭВ канала <%: ViewData["channelName"] %></h1>
   <p>Очередей: <%: ViewData["diagramListCount"] %></p>
