@@ -47,10 +47,9 @@ namespace Smev3Producer.Tests
         }
 
         [Theory]
-        [InlineData("<x><ns2:MessageID>7d0c6a1e-3b2f-11ef-8000-0242ac120002</ns2:MessageID><MessageID>ffff</MessageID></x>", "7d0c6a1e-3b2f-11ef-8000-0242ac120002")]
-        [InlineData("<x><MessageId>abc-1</MessageId></x>", "abc-1")]
+        [InlineData("<x><ns2:MessageMetadata><ns2:MessageId>7d0c6a1e-3b2f-11ef-8000-0242ac120002</ns2:MessageId></ns2:MessageMetadata><MessageId>ffff</MessageId></x>", "7d0c6a1e-3b2f-11ef-8000-0242ac120002")]
         [InlineData("<ns2:GetRequestResponse/>", null)]
-        public void FindMessageIdTakesTheFirstMessageIdInAnyCase(string xml, string id)
+        public void FindMessageIdTakesTheFirstMessageId(string xml, string id)
         {
             Assert.Equal(id, Allabex.Smev3Producer.Addin.Templates.FindMessageId(xml));
         }

@@ -164,7 +164,7 @@ namespace Allabex.Smev3Producer.Addin
 
         public static string FindMessageId(string xml)
         {
-            Match match = Regex.Match(xml, "[<:]MessageId>([0-9A-Fa-f-]+)<", RegexOptions.IgnoreCase);
+            Match match = Regex.Match(xml, "[<:]MessageId>([0-9A-Fa-f-]+)<");
             return match.Success ? match.Groups[1].Value : null;
         }
     }
