@@ -1,7 +1,11 @@
 using Allabex.RemoteMessaging.Services;
 using Allabex.RemoteMessaging;
+using Allabex.RemoteMessaging.Technical.Addins;
 using Allabex.RemoteMessaging.Services.Channels;
+using Allabex.RemoteMessaging.Technical;
+using Allabex.RemoteMessaging.Messages;
 
+using Allabex.RemoteMessaging.Technical.Logging;
 
 using System.Xml.Serialization;
 
@@ -17,6 +21,7 @@ using System.Security.Cryptography.X509Certificates;
 
 
 
+using System.Web;
 
 namespace Allabex.TransitService.Addin {
 	/// <summary>

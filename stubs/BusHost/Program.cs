@@ -12,6 +12,7 @@
 //   </channel>
 //   <route subject="CH_TS_REQUEST" to="TRANSIT.OUT" />   (where a message with no "to" goes)
 // </bus>
+// webPort="0" takes a free port; the log names each web application's address once it listens.
 // A channel's content="folder" attribute copies that folder's files, with its subfolders, into its web root.
 using System;
 using System.IO;
@@ -112,7 +113,10 @@ namespace Allabex.RemoteMessaging.Host
                 File.WriteAllText(Path.Combine(webRoot, "Global.asax"),
                     $"<%@ Assembly Name=\"{typeof(Program).Assembly.GetName().Name}\" %>\n<%@ Application Inherits=\"{application}\" %>\n");
             var port = (int?)c.Attribute("webPort");
-            return port == null ? null : new WebServer(domain, port.Value);
+            if (port == null) return null;
+            var server = new WebServer(domain, port.Value);
+            bus.Log.LogInfo($"Веб-приложение канала {info.VirtAddress} на http://127.0.0.1:{server.Port}/");
+            return server;
         }
     }
 }

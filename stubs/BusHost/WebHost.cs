@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Threading.Tasks;
@@ -185,20 +186,34 @@ namespace Allabex.RemoteMessaging.Host
         }
     }
 
-    /// <summary>Passes HTTP requests on 127.0.0.1:port to a channel's application domain.</summary>
+    /// <summary>Passes HTTP requests on 127.0.0.1:port to a channel's application domain (port 0: a free one).</summary>
     public class WebServer
     {
-        readonly HttpListener listener = new HttpListener();
+        HttpListener listener;
         readonly ChannelDomain domain;
-        readonly int port;
+
+        public int Port { get; }
 
         public WebServer(ChannelDomain domain, int port)
         {
             this.domain = domain;
-            this.port = port;
-            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
-            listener.Start();
+            for (var tries = 1; ; tries++)
+            {
+                Port = port != 0 ? port : FreePort();
+                listener = new HttpListener();
+                listener.Prefixes.Add($"http://127.0.0.1:{Port}/");
+                try { listener.Start(); break; }
+                catch (Exception) when (port == 0 && tries < 10) { } // taken since it was free: another one
+            }
             Task.Run(Loop);
+        }
+
+        static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            try { return ((IPEndPoint)probe.LocalEndpoint).Port; }
+            finally { probe.Stop(); }
         }
 
         async Task Loop()
@@ -229,7 +244,7 @@ namespace Allabex.RemoteMessaging.Host
                 Path = context.Request.Url.AbsolutePath,
                 Query = context.Request.Url.Query.TrimStart('?'),
                 RemoteAddress = context.Request.RemoteEndPoint.Address.ToString(),
-                LocalPort = port,
+                LocalPort = Port,
             };
             foreach (string name in context.Request.Headers) request.Headers[name] = context.Request.Headers[name];
             using (var input = new MemoryStream())

@@ -89,7 +89,7 @@ namespace Smev3Producer.Tests
             var port = 18300 + new Random().Next(500);
             var folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             new System.Threading.Thread(() => UploadService.Program.Main(new[] { folder, port.ToString() })) { IsBackground = true }.Start();
-            System.Threading.Thread.Sleep(500);
+            Smev3Channel.WaitForPort(port);
             using (var smev = new Smev3Channel(("SMEV3PROD.CONTENT.STORAGE_TYPE", "UploadService"), ("SMEV3PROD.CONTENT.STORAGE_URL", $"http://127.0.0.1:{port}/UploadService")))
             {
                 var msg = Receive(smev, $"<request><content>{Content}</content>{Attachment("passport.txt", "text/plain", Encoding.UTF8.GetBytes("uploaded"))}</request>");

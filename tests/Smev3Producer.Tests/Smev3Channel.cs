@@ -89,6 +89,13 @@ namespace Smev3Producer.Tests
             }
         }
 
+        /// <summary>Waits until a server listens on the port of 127.0.0.1.</summary>
+        public static void WaitForPort(int port) => WaitFor(() =>
+        {
+            try { using (new TcpClient("127.0.0.1", port)) return true; }
+            catch (SocketException) { return false; }
+        }, 10);
+
         public static int ServerPort
         {
             get { StartServer(); return serverPort; }
@@ -105,8 +112,7 @@ namespace Smev3Producer.Tests
                 serverPort = ((IPEndPoint)probe.LocalEndpoint).Port;
                 probe.Stop();
                 new Thread(() => Smev3Server.Program.Main(new[] { serverDir, serverPort.ToString() })) { IsBackground = true }.Start();
-                WaitFor(() => Directory.Exists(Path.Combine(serverDir, "queue")), 5);
-                Thread.Sleep(300);
+                WaitForPort(serverPort);
             }
         }
 

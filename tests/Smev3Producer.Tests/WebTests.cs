@@ -3,8 +3,8 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Xunit;
 
@@ -58,15 +58,11 @@ namespace Smev3Producer.Tests
                 while (!File.Exists(Path.Combine(repo, "BackEnd.sln"))) repo = Path.GetDirectoryName(repo.TrimEnd('/'));
                 Dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "smev3-host-" + Guid.NewGuid().ToString("N"))).FullName;
                 Work = Path.Combine(Dir, "work");
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                Port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
                 new XElement("bus", new XAttribute("work", "work"),
                     new XElement("channel", new XAttribute("sid", "6"), new XAttribute("type", "FOLDER"), new XAttribute("addin", Path.Combine(bin, "BusHost.exe")), new XAttribute("virtAddress", "PRODUCER")),
                     new XElement("channel", new XAttribute("sid", "7"), new XAttribute("type", "SMEV3PROD"), new XAttribute("addin", Path.Combine(bin, "Allabex.Smev3Producer.Addin.dll")),
                         new XAttribute("virtAddress", "SMEV3"), new XAttribute("realAddress", $"http://127.0.0.1:{Smev3Channel.ServerPort}/smev/v1.2/ws"),
-                        new XAttribute("logLevel", "TRACE"), new XAttribute("webPort", Port), new XAttribute("content", Path.Combine(repo, "007_Allabex", "www")),
+                        new XAttribute("logLevel", "TRACE"), new XAttribute("webPort", 0), new XAttribute("content", Path.Combine(repo, "007_Allabex", "www")),
                         new[] { ("CHANNEL", "PRODUCER"), ("CERT_NUMBER", "5E3A0001"), ("SMEV.VERSION", "1.2"), ("SMEV.TEMPLATES", Path.Combine(bin, "Templates")),
                                 ("SCAN.INTERVAL", "01:00:00"), ("SMEV.QUEUE_STATUS.ENABLED", "Yes"), ("SCAN.MAX_MESSAGES", "1000") }
                             .Select(p => new XElement("property", new XAttribute("name", "SMEV3PROD." + p.Item1), new XAttribute("value", p.Item2)))))
@@ -74,7 +70,11 @@ namespace Smev3Producer.Tests
                 process = Process.Start(new ProcessStartInfo("mono", $"\"{Path.Combine(bin, "BusHost.exe")}\" bushost.xml") { WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardOutput = true });
                 process.OutputDataReceived += (s, e) => { };
                 process.BeginOutputReadLine();
-                Smev3Channel.WaitFor(() => File.Exists(Path.Combine(Dir, "bus.log")) && File.ReadAllText(Path.Combine(Dir, "bus.log")).Contains("Канал SMEV3PROD открыт"), 60);
+                // The host names the web application's address once its port listens.
+                Match listening = null;
+                Smev3Channel.WaitFor(() => File.Exists(Path.Combine(Dir, "bus.log")) &&
+                    (listening = Regex.Match(File.ReadAllText(Path.Combine(Dir, "bus.log")), @"канала SMEV3 на http://127\.0\.0\.1:(\d+)/")).Success, 60);
+                Port = int.Parse(listening.Groups[1].Value);
             }
 
             public string Get(string path)
