@@ -47,6 +47,7 @@ namespace Smev3Producer.Tests
                 ["SMEV3PROD.CERT_NUMBER"] = "5E3A0001",
                 ["SMEV3PROD.SMEV.VERSION"] = "1.2",
                 ["SMEV3PROD.SCAN.INTERVAL"] = "00:00:01",
+                ["SMEV3PROD.SMEV.TEMPLATES"] = TemplatesDir,
             };
             foreach (var p in properties) settings[p.Name] = p.Value;
             var info = new ChannelInfo
@@ -66,6 +67,13 @@ namespace Smev3Producer.Tests
             Channel = new ServiceChannel(service, host);
             Channel.MessageDataAdapter.QueryFactory = token => database.OpenQuery();
         }
+
+        /// <summary>The repository's root folder.</summary>
+        public static readonly string Repo = FindRepo(AppDomain.CurrentDomain.BaseDirectory);
+        /// <summary>The add-in's message templates where no build writes them (a build beside a test run may rewrite the copies in bin).</summary>
+        public static readonly string TemplatesDir = Path.Combine(Repo, "007_Allabex", "Templates");
+
+        static string FindRepo(string dir) => File.Exists(Path.Combine(dir, "BackEnd.sln")) ? dir : FindRepo(Path.GetDirectoryName(dir.TrimEnd('/')));
 
         public static string Queue => Path.Combine(serverDir, "queue");
         public static string Responses => Path.Combine(serverDir, "responses");

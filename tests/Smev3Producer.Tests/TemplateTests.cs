@@ -11,7 +11,7 @@ namespace Smev3Producer.Tests
     public class TemplateTests
     {
         static Templates Templates(string version) =>
-            new Templates(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Templates"), version, "http://schemas.xmlsoap.org/soap/envelope/");
+            new Templates(Smev3Channel.TemplatesDir, version, "http://schemas.xmlsoap.org/soap/envelope/");
 
         [Theory]
         [InlineData("1.1")]
