@@ -337,24 +337,27 @@ namespace Allabex.RMS.Install
                         var addinsConfig = new AddinsConfig(addinsFolder);
                         addinsConfig.ScanAddins();
                         using (var addinForm = new AddinsForm(viewConfig, addinsConfig))
-                            addinForm.ShowDialog();
-                        string instAddinsFolder = Path.Combine(installConfig.InstallDir, "ADDINS");
-                        if (!Directory.Exists(instAddinsFolder))
-                            Directory.CreateDirectory(instAddinsFolder);
-                        foreach (var addinKey in addinsConfig.Addins.Keys)
+                            result = addinForm.ShowDialog();
+                        if (Continue(result))
                         {
-                            var addinFolder = addinsConfig.Addins[addinKey];
-                            var instAddinFolder = Path.Combine(instAddinsFolder, Path.GetFileName(addinFolder));
-                            foreach (var addinFile in Directory.GetFiles(addinFolder, "*.*", SearchOption.AllDirectories))
+                            string instAddinsFolder = Path.Combine(installConfig.InstallDir, "ADDINS");
+                            if (!Directory.Exists(instAddinsFolder))
+                                Directory.CreateDirectory(instAddinsFolder);
+                            foreach (var addinKey in addinsConfig.Addins.Keys)
                             {
-                                // Removing the add-in folder prefix leaves the path relative to
-                                // it, e.g. "...\ADDINS\Foo\bin\a.dll" becomes "bin\a.dll".
-                                var fileName = addinFile.Replace(addinFolder, "").Trim('\\', '/');
-                                var instAddinFile = Path.Combine(instAddinFolder, fileName);
-                                string instAddinFileDir = Path.GetDirectoryName(instAddinFile);
-                                if (!Directory.Exists(instAddinFileDir))
-                                    Directory.CreateDirectory(instAddinFileDir);
-                                File.Copy(addinFile, instAddinFile, true);
+                                var addinFolder = addinsConfig.Addins[addinKey];
+                                var instAddinFolder = Path.Combine(instAddinsFolder, Path.GetFileName(addinFolder));
+                                foreach (var addinFile in Directory.GetFiles(addinFolder, "*.*", SearchOption.AllDirectories))
+                                {
+                                    // Removing the add-in folder prefix leaves the path relative to
+                                    // it, e.g. "...\ADDINS\Foo\bin\a.dll" becomes "bin\a.dll".
+                                    var fileName = addinFile.Replace(addinFolder, "").Trim('\\', '/');
+                                    var instAddinFile = Path.Combine(instAddinFolder, fileName);
+                                    string instAddinFileDir = Path.GetDirectoryName(instAddinFile);
+                                    if (!Directory.Exists(instAddinFileDir))
+                                        Directory.CreateDirectory(instAddinFileDir);
+                                    File.Copy(addinFile, instAddinFile, true);
+                                }
                             }
                         }
                     }
