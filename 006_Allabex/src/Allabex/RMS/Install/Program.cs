@@ -170,15 +170,15 @@ namespace Allabex.RMS.Install
                                         };
                                         // With RMS installed, settings are read from its config
                                         // file, replacing the defaults above; a selected earlier
-                                        // instance keeps its database (only the connection string
-                                        // is confirmed), a first instance creates it.
+                                        // instance means the database is appended to, a first
+                                        // instance means a fresh install.
                                         if (componentsConfig.RmsSetup.IsCurrentlyInstalled)
                                         {
                                             if (File.Exists(rmsConfigFile))
                                             {
                                                 databaseConfig = DatabaseConfig.Open(rmsConfigFile, databaseConfig.Name);
                                                 if (instanceConfig.SelectedInstance != null)
-                                                    databaseConfig.Mode = DatabaseSetupMode.ModifyConnectionString;
+                                                    databaseConfig.Mode = DatabaseSetupMode.CreateDatabase;
                                                 else if (instanceConfig.Mode == InstanceMode.First)
                                                     databaseConfig.Mode = DatabaseSetupMode.CreateDatabase;
                                             }
