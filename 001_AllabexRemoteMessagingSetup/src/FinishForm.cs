@@ -28,6 +28,7 @@ namespace Allabex.RemoteMessaging.Setup
 
         private void InitializeComponent()
         {
+            SuspendLayout();
             lblResult = new Label
             {
                 Location = new Point(12, 12),
@@ -46,6 +47,11 @@ namespace Allabex.RemoteMessaging.Setup
             Controls.Add(lblResult);
             Controls.Add(btnFinish);
             AcceptButton = btnFinish;
+            // As in StepForm.
+            AutoScaleDimensions = new SizeF(6F, 13F);
+            AutoScaleMode = AutoScaleMode.Font;
+            ClientSize = new Size(497, 382);
+            ResumeLayout(false);
         }
     }
 }

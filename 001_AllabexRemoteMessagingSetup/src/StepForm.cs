@@ -17,6 +17,7 @@ namespace Allabex.RemoteMessaging.Setup
         public StepForm(ViewConfig viewConfig, string title, string description)
             : base()
         {
+            SuspendLayout();
             var header = new Panel { Dock = DockStyle.Top, Height = 60, BackColor = Color.White };
             header.Controls.Add(new Label { Text = title, Font = new Font(Font, FontStyle.Bold), Location = new Point(12, 10), Size = new Size(410, 18) });
             header.Controls.Add(new Label { Text = description, Location = new Point(24, 30), Size = new Size(400, 28) });
@@ -28,6 +29,12 @@ namespace Allabex.RemoteMessaging.Setup
             btnNext.Click += (s, e) => OnNext();
             Controls.AddRange(new Control[] { header, line, btnNext, btnCancel });
             AcceptButton = btnNext;
+            // Sized as the designer forms (IisForm) are, so that under another font scaling (Mono)
+            // the size handed on through ViewConfig fits them.
+            AutoScaleDimensions = new SizeF(6F, 13F);
+            AutoScaleMode = AutoScaleMode.Font;
+            ClientSize = new Size(497, 382);
+            ResumeLayout(false);
 
             InitializeView(viewConfig);
         }
