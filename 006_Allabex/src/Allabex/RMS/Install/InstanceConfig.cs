@@ -41,17 +41,7 @@ namespace Allabex.RMS.Install
         public void Init()
         {
             Instances.Clear();
-            ServiceController[] services;
-            try
-            {
-                services = ServiceController.GetServices();
-            }
-            catch (NotImplementedException)
-            {
-                // No service manager (Mono): no instance can be found.
-                services = new ServiceController[0];
-            }
-            foreach (var service in services)
+            foreach (var service in ServiceController.GetServices())
             {
                 string exeFile = service.ServiceExeFile();
                 if (string.IsNullOrEmpty(exeFile)) continue;
