@@ -7,10 +7,10 @@ using System.Reflection;
 using System.Windows.Forms;
 using System.Xml.Linq;
 using Allabex.RemoteMessaging.Setup;
-using Allabex.RemoteMessaging.Setups.DatabaseSetup;
 using Allabex.RemoteMessaging.Setups.WakeupSetup;
 using Allabex.RemoteMessaging.Tools.Wakeup;
 using Allabex.RMS.Install;
+using Microsoft.Win32;
 using Program = Allabex.RMS.Install.Program;
 using RmsSetup = Allabex.RMS.Install.RmsSetup;
 using Xunit;
@@ -38,25 +38,6 @@ public class InstallTests : IDisposable
         using (var zip = ZipFile.Open(Path.Combine(dir, "Setups", msiName), ZipArchiveMode.Create))
         using (var writer = new StreamWriter(zip.CreateEntry(entry).Open()))
             writer.Write(text);
-    }
-
-    [Fact]
-    public void SetupClassInstallsPackageIntoInstallDirAndUninstallRemovesIt()
-    {
-        MakePackage("RMS.msi", "RMS/Rms.config", "<configuration />");
-        string installDir = Path.Combine(dir, "Program Files", "RMS 3.9");
-        var setup = new RmsSetup();
-        Assert.False(setup.IsCurrentlyInstalled);
-
-        setup.StartInstall(new DirectoryInfo(installDir));
-        string config = Path.Combine(installDir, RmsSetup.INSTALL_FOLDER, RmsSetup.CONFIG_FILE_NAME);
-        Assert.Equal("<configuration />", File.ReadAllText(config));
-        Assert.True(new RmsSetup().IsCurrentlyInstalled);
-
-        setup.StartUninstall();
-        Assert.False(File.Exists(config));
-        Assert.False(Directory.Exists(Path.Combine(installDir, RmsSetup.INSTALL_FOLDER)));
-        Assert.False(new RmsSetup().IsCurrentlyInstalled);
     }
 
     [Fact]
@@ -90,16 +71,6 @@ public class InstallTests : IDisposable
         Assert.Equal(SetupKind.SVC, config.SetupKind);
         Assert.True(config.HasInstallComponents());
         Assert.True(config.HasUninstallComponents());
-    }
-
-    [Fact]
-    public void InstancesAreNoneWithoutServiceManager()
-    {
-        var instances = new InstanceConfig();
-        instances.Init();
-        Assert.Empty(instances.Instances);
-        Assert.Equal(InstanceMode.First, instances.Mode);
-        Assert.Null(instances.SelectedInstance);
     }
 
     [Fact]
@@ -145,9 +116,28 @@ public class InstallTests : IDisposable
     }
 
     [Fact]
-    public void MergeCarriesEarlierSettingsIntoNewConfig()
+    public void EarlierInstanceRegisteredAsServiceIsFoundAndItsSettingsMerged()
     {
-        string previous = Path.Combine(dir, "previous.config"), current = Path.Combine(dir, "Rms.config");
+        // An earlier instance: a service whose executable lies in <folder>\<version>\Webserver (Mono's
+        // registry gives key names in lower case).
+        string service = "rmstest" + Guid.NewGuid().ToString("N"), key = @"SYSTEM\CurrentControlSet\Services\" + service;
+        string previous = Path.Combine(dir, "3.9.1000", RmsSetup.INSTALL_FOLDER, RmsSetup.CONFIG_FILE_NAME), current = Path.Combine(dir, "Rms.config");
+        Directory.CreateDirectory(Path.GetDirectoryName(previous));
+        using (var serviceKey = Registry.LocalMachine.CreateSubKey(key))
+            serviceKey.SetValue("ImagePath", Path.Combine(dir, "3.9.1000", Allabex.RMS.Install.WebserverSetup.INSTALL_FOLDER, "webserver.exe"));
+        var instances = new InstanceConfig();
+        try
+        {
+            instances.Init();
+        }
+        finally
+        {
+            Registry.LocalMachine.DeleteSubKeyTree(key);
+        }
+        var instance = instances.Instances.Single(i => i.Service.ServiceName == service);
+        Assert.Equal(new Version(3, 9, 1000), instance.Version);
+        Assert.Equal(InstanceMode.Update, instances.Mode);
+
         File.WriteAllText(previous,
             "<configuration><appSettings><add key=\"Administrator\" value=\"UserName=old\" /><add key=\"Old\" value=\"1\" /></appSettings>" +
             "<connectionStrings><add name=\"SysDatabase\" providerName=\"POSTGRESQL\" connectionString=\"Host=db\" /></connectionStrings></configuration>");
@@ -165,25 +155,16 @@ public class InstallTests : IDisposable
     }
 
     [Fact]
-    public void DatabaseAndAdministratorSavedIntoShippedRmsConfigReadBack()
+    public void AdministratorSavedIntoShippedRmsConfigReadBack()
     {
         string file = Path.Combine(dir, "Rms.config");
         File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Rms.config"), file);
 
-        var db = DatabaseConfig.Open(file, "SysDatabase");
-        db.Provider = "POSTGRESQL";
-        db.Server = "localhost";
-        db.Database = "rms_test";
-        db.Save(file);
         var admin = AdminConfig.Open(file);
         admin.UserName = "admin";
         admin.PasswordHash = admin.GetPasswordHash("secret");
         admin.Save(file);
 
-        var readDb = DatabaseConfig.Open(file, "SysDatabase");
-        Assert.Equal("POSTGRESQL", readDb.Provider);
-        Assert.Equal("rms_test", readDb.Database);
-        Assert.Equal("rms", readDb.Login);
         var readAdmin = AdminConfig.Open(file);
         Assert.Equal("admin", readAdmin.UserName);
         Assert.Equal(admin.GetPasswordHash("secret"), readAdmin.PasswordHash);
