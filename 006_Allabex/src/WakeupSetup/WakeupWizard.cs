@@ -32,7 +32,7 @@ namespace Allabex.RemoteMessaging.Setups.WakeupSetup
             // Rows are added and removed by these buttons: the grid's own new row fails under Mono.
             var btnAdd = new Button { Text = "Добавить", Location = new Point(Body.X, btnCancel.Top), Size = btnCancel.Size, Anchor = AnchorStyles.Bottom | AnchorStyles.Left };
             var btnDelete = new Button { Text = "Удалить", Location = new Point(btnAdd.Right + 6, btnCancel.Top), Size = btnCancel.Size, Anchor = AnchorStyles.Bottom | AnchorStyles.Left };
-            btnAdd.Click += (s, e) => { wakeupConfig.Wakeups.Add(new Wakeup()); grid.CurrentCell = grid.Rows[grid.Rows.Count - 1].Cells[0]; };
+            btnAdd.Click += (s, e) => { wakeupConfig.Wakeups.Add(new Wakeup()); grid.CurrentCell = grid.Rows[grid.Rows.Count - 1].Cells[0]; grid.Focus(); };
             btnDelete.Click += (s, e) => { if (grid.CurrentRow != null) wakeupConfig.Wakeups.RemoveAt(grid.CurrentRow.Index); };
             Controls.AddRange(new Control[] { grid, btnAdd, btnDelete });
         }
