@@ -12,5 +12,7 @@ namespace Allabex.RemoteMessaging.Host
     public class FolderChannel : WebappRutimeBase
     {
         public FolderChannel(IMessageService service, ChannelHostBase host) : base(service, host) { }
+
+        public override void Open() => IsOpened = true;
     }
 }

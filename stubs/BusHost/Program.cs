@@ -3,7 +3,7 @@
 // port is set), then takes message files from the in folder and routes them; what leaves the bus
 // is written to the out folder, the host's log to the log file.
 //
-//   mono BusHost.exe <settings.xml> [--once]
+//   mono BusHost.exe <settings.xml> [--once | --check]
 //
 // <bus inbox="in" outbox="out" log="bus.log" work="work" webProxy="">
 //   <channel sid="1" type="SMEV4PODD" addin="path/Smev4Podd.Addin.dll" virtAddress="PODD"
@@ -13,6 +13,8 @@
 //   <route subject="CH_TS_REQUEST" to="TRANSIT.OUT" />   (where a message with no "to" goes)
 // </bus>
 // webPort="0" takes a free port; the log names each web application's address once it listens.
+// A channel's properties are its description's values (Value, else DefaultValue), the settings
+// overriding them. --check calls CheckState, Repair and Ping of each channel, logs each result and stops.
 // A channel's content="folder" attribute copies that folder's files, with its subfolders, into its web root.
 using System;
 using System.IO;
@@ -22,6 +24,7 @@ using System.Web.Hosting;
 using System.Xml.Linq;
 using Allabex.RemoteMessaging.Services;
 using Allabex.RemoteMessaging.Services.Channels;
+using Newtonsoft.Json.Linq;
 
 namespace Allabex.RemoteMessaging.Host
 {
@@ -31,7 +34,7 @@ namespace Allabex.RemoteMessaging.Host
         {
             if (args.Length == 0)
             {
-                Console.WriteLine("usage: mono BusHost.exe <settings.xml> [--once]");
+                Console.WriteLine("usage: mono BusHost.exe <settings.xml> [--once | --check]");
                 return 2;
             }
             var settingsPath = Path.GetFullPath(args[0]);
@@ -51,28 +54,34 @@ namespace Allabex.RemoteMessaging.Host
                 new ServiceInfo { WebProxySettings = new WebProxySettings { Address = (string)bus.Attribute("webProxy") } });
 
             foreach (var route in bus.Elements("route")) router.Routes[(string)route.Attribute("subject")] = (string)route.Attribute("to");
-            var servers = bus.Elements("channel").Select(c => OpenChannel(c, baseDir, work, router, service, database)).Where(s => s != null).ToList();
+            // The bus knows all its channels before it opens any.
+            var channels = bus.Elements("channel").Select(c => (Settings: c, Domain: AddChannel(c, baseDir, work, router, service, database))).ToList();
+            var servers = channels.Select(c => OpenChannel(c.Settings, c.Domain, work, router)).Where(s => s != null).ToList();
 
             var stop = new ManualResetEvent(false);
             Console.CancelKeyPress += (s, e) => { e.Cancel = true; stop.Set(); };
             var once = args.Contains("--once");
-            do
-            {
-                foreach (var file in Directory.GetFiles(inbox, "*.xml").OrderBy(f => f))
+            if (args.Contains("--check"))
+                foreach (var channel in router.Channels) channel.Check();
+            else
+                do
                 {
-                    var msg = MessageFile.Read(file, router.Store);
-                    File.Delete(file);
-                    log.LogInfo($"Принято сообщение {msg} из {Path.GetFileName(file)}");
-                    router.Send(msg.LINK);
-                }
-            } while (!once && !stop.WaitOne(1000));
+                    foreach (var file in Directory.GetFiles(inbox, "*.xml").OrderBy(f => f))
+                    {
+                        var msg = MessageFile.Read(file, router.Store);
+                        File.Delete(file);
+                        log.LogInfo($"Принято сообщение {msg} из {Path.GetFileName(file)}");
+                        router.Send(msg.LINK);
+                    }
+                } while (!once && !stop.WaitOne(1000));
 
             servers.ForEach(s => s.Stop());
             foreach (var channel in router.Channels) channel.Stop();
             return 0;
         }
 
-        static WebServer OpenChannel(XElement c, string baseDir, string work, Bus bus, IMessageService service, string database)
+        /// <summary>Puts the channel on the bus: its application root, domain and runtime, with its description's property values.</summary>
+        static ChannelDomain AddChannel(XElement c, string baseDir, string work, Bus bus, IMessageService service, string database)
         {
             var info = new ChannelInfo
             {
@@ -106,16 +115,28 @@ namespace Allabex.RemoteMessaging.Host
 
             var domain = (ChannelDomain)ApplicationHost.CreateApplicationHost(typeof(ChannelDomain), "/", webRoot);
             domain.UseDatabase(database);
-            var host = new ChannelHost(info, bus.Store, bus.Send, bus.Log);
-            var application = domain.Start(Path.Combine(bin, Path.GetFileName(addin)), info.Type, service, host);
+            var description = domain.Load(Path.Combine(bin, Path.GetFileName(addin)), info.Type);
+            var given = info.Properties.Select(p => p.Name).ToList();
+            // A backslash in a description's text stands for itself (server\instance, domain\user).
+            info.Properties = info.Properties.Concat(JArray.Parse((description ?? "[]").Replace(@"\", @"\\"))
+                .Select(p => new ChannelProperty { Name = (string)p["Name"], Value = (string)p["Value"] ?? (string)p["DefaultValue"] })
+                .Where(p => p.Value != null && !given.Contains(p.Name, StringComparer.OrdinalIgnoreCase))).ToArray();
+            domain.Create(service, new ChannelHost(info, bus.Store, bus.Send, bus.Log));
             bus.Add(info.VirtAddress, domain);
+            return domain;
+        }
+
+        static WebServer OpenChannel(XElement c, ChannelDomain domain, string work, Bus bus)
+        {
+            var webRoot = Path.Combine(work, (string)c.Attribute("virtAddress"));
+            var application = domain.Open();
             if (application != null)
                 File.WriteAllText(Path.Combine(webRoot, "Global.asax"),
                     $"<%@ Assembly Name=\"{typeof(Program).Assembly.GetName().Name}\" %>\n<%@ Application Inherits=\"{application}\" %>\n");
             var port = (int?)c.Attribute("webPort");
             if (port == null) return null;
             var server = new WebServer(domain, port.Value);
-            bus.Log.LogInfo($"Веб-приложение канала {info.VirtAddress} на http://127.0.0.1:{server.Port}/");
+            bus.Log.LogInfo($"Веб-приложение канала {(string)c.Attribute("virtAddress")} на http://127.0.0.1:{server.Port}/");
             return server;
         }
     }

@@ -48,21 +48,36 @@ namespace Allabex.RemoteMessaging.Host
 
         public IChannelRuntime Runtime => runtime;
 
-        /// <summary>Creates the runtime that the add-in's ChannelDescription of the given type names; gives the add-in's web application type, if any.</summary>
-        public string Start(string addinPath, string channelType, IMessageService service, ChannelHostBase host)
+        Type[] types;
+        Type runtimeType;
+        string channelType;
+
+        /// <summary>Loads the add-in; gives the Properties string of its ChannelDescription of the given type.</summary>
+        public string Load(string addinPath, string channelType)
         {
             var assembly = Assembly.LoadFrom(addinPath);
-            Type[] types;
             try { types = assembly.GetTypes(); }
             catch (ReflectionTypeLoadException ex) { types = ex.Types.Where(t => t != null).ToArray(); }
             var description = types.Select(t => t.GetCustomAttribute<ChannelDescriptionAttribute>())
                 .FirstOrDefault(d => d != null && d.Type == channelType)
                 ?? throw new InvalidOperationException($"В {addinPath} нет описания канала типа {channelType}");
-            var runtimeType = Type.GetType(description.ServiceTypeName, true);
+            runtimeType = Type.GetType(description.ServiceTypeName, true);
+            this.channelType = channelType;
+            return description.Properties;
+        }
+
+        /// <summary>Creates the runtime that the description names.</summary>
+        public void Create(IMessageService service, ChannelHostBase host)
+        {
             runtime = (WebappRutimeBase)Activator.CreateInstance(runtimeType, service, host);
             ServiceApplicationBase.Channel = runtime;
             if (database != null) runtime.MessageDataAdapter.QueryFactory = t => database.OpenQuery();
             token = runtime.GetReliableToken(CancelToken.CancelEvent.Closing);
+        }
+
+        /// <summary>Opens and runs the runtime; gives the add-in's web application type, if any.</summary>
+        public string Open()
+        {
             try
             {
                 runtime.Open();
@@ -77,6 +92,24 @@ namespace Allabex.RemoteMessaging.Host
             }
             runtime.LogInfo($"Канал {channelType} открыт ({runtimeType.FullName})");
             return types.FirstOrDefault(t => typeof(ServiceApplicationBase).IsAssignableFrom(t))?.FullName;
+        }
+
+        /// <summary>The bus's check of an opened channel: CheckState, Repair and Ping, each logged with its result, Online or the error's text.</summary>
+        public void Check()
+        {
+            if (!runtime.IsOpened) return; // its settings kept it closed; Open logged why
+            foreach (var call in new (string Name, Action Run)[] { ("CheckState", runtime.CheckState), ("Repair", runtime.Repair), ("Ping", runtime.Ping) })
+            {
+                try
+                {
+                    call.Run();
+                    runtime.LogInfo($"{call.Name}: Online");
+                }
+                catch (Exception ex)
+                {
+                    runtime.LogInfo($"{call.Name}: {ex.Message}");
+                }
+            }
         }
 
         /// <summary>Hands a stored message to the runtime's ReceiveMessage; a failure puts the message in ERROR.</summary>

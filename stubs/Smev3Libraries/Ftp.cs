@@ -1,10 +1,12 @@
 // Stand-in for the BytesRoad.Net.Ftp client library: the calls the SMEV3 producer add-in makes
 // (connect, login, make a folder, put, get and list files), handing on to the framework's
-// FtpWebRequest; a connection is the server address and login that each request uses.
+// FtpWebRequest; Connect checks that the server greets, and then a connection is the server address
+// and login that each request uses.
 using System;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Sockets;
 using System.Text;
 
 namespace BytesRoad.Net.Ftp
@@ -67,10 +69,32 @@ namespace BytesRoad.Net.Ftp
         public FtpProxyInfo ProxyInfo { get; set; }
         public event EventHandler<DataTransferedEventArgs> DataTransfered;
 
+        /// <summary>Connects to the server within the timeout and gives its greeting; a refused connection throws SocketException, a timeout FtpTimeoutException.</summary>
         public FtpResponse Connect(int timeout, string host, int port)
         {
-            server = new UriBuilder("ftp", host, port <= 0 ? 21 : port).Uri;
-            return new FtpResponse(220, $"220 {host}");
+            port = port <= 0 ? 21 : port;
+            using (var client = new TcpClient())
+            {
+                var connect = client.BeginConnect(host, port, null, null);
+                if (!connect.AsyncWaitHandle.WaitOne(timeout > 0 ? timeout : System.Threading.Timeout.Infinite))
+                    throw new FtpTimeoutException($"Нет ответа от {host}:{port} за {timeout} мс", null);
+                client.EndConnect(connect);
+                client.ReceiveTimeout = timeout;
+                string line;
+                try
+                {
+                    var reader = new StreamReader(client.GetStream(), Encoding.ASCII);
+                    // A greeting of several lines ends with the line "<code> <text>".
+                    do line = reader.ReadLine() ?? throw new FtpException($"{host}:{port} закрыл соединение");
+                    while (!(line.Length > 3 && line[3] == ' '));
+                }
+                catch (IOException ex)
+                {
+                    throw new FtpTimeoutException($"Нет приветствия от {host}:{port} за {timeout} мс", ex);
+                }
+                server = new UriBuilder("ftp", host, port).Uri;
+                return new FtpResponse(int.Parse(line.Substring(0, 3)), line);
+            }
         }
 
         public void Login(int timeout, string user, string password)

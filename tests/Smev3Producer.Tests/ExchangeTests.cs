@@ -53,6 +53,7 @@ namespace Smev3Producer.Tests
 
                 Assert.Equal(new[] { "false" }, Smev3Channel.Acks(id));
                 Assert.Empty(smev.Delivered);
+                Assert.Contains("Ошибка подключения к Ftp серверу ftp://127.0.0.1:1/", File.ReadAllText(smev.LogFile));
             }
         }
 

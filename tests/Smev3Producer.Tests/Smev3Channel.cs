@@ -27,6 +27,7 @@ namespace Smev3Producer.Tests
         static int serverPort;
 
         public readonly MessageStore Store;
+        public readonly string LogFile;
         public readonly ServiceChannel Channel;
         /// <summary>Links of the messages the channel handed on to the producer.</summary>
         public readonly List<int> Delivered = new List<int>();
@@ -37,9 +38,9 @@ namespace Smev3Producer.Tests
             var work = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "smev3-" + Guid.NewGuid().ToString("N"))).FullName;
             var database = new MessageDatabase(Path.Combine(work, "messages.db"), true);
             Store = new MessageStore { Database = database };
-            var log = new HostLog(Path.Combine(work, "bus.log"));
+            var log = new HostLog(LogFile = Path.Combine(work, "bus.log"));
             var producer = new FolderChannel(null, new ChannelHost(new ChannelInfo { VirtAddress = "PRODUCER" }, Store, link => null, log));
-            var service = new MessageService(log, new ChannelManager(address => address == "PRODUCER" ? producer : null),
+            var service = new MessageService(log, new ChannelManager(address => address == "PRODUCER" ? producer : address == "SMEV3" ? Channel : null),
                 new ServiceConfig { TempDir = work }, new ServiceInfo());
             var settings = new Dictionary<string, string>
             {

@@ -20,21 +20,36 @@ namespace Smev3Producer.Tests
         [Fact]
         public void PushNotificationAppendsEachQueuesSizeRegistersItAndChecksTheLimit()
         {
-            var notification = "<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body><PushNotification xmlns=\"urn://x-artefacts-smev-gov-ru/smev/1.0\">" +
-                $"<InformationTimestamp>{DateTime.Now:s}</InformationTimestamp>" +
-                "<QueueInformation><QueueName>passport</QueueName><Size>800</Size></QueueInformation>" +
-                "<QueueInformation><QueueName>snils</QueueName><Size>1200</Size></QueueInformation></PushNotification></soap:Body></soap:Envelope>";
+            var notification = Notification(DateTime.Now, ("passport", 800), ("snils", 1200));
 
             Assert.Equal(HttpStatusCode.OK, host.Post("smev3-push", notification));
             Assert.Equal(HttpStatusCode.OK, host.Post("smev3-push", notification));
 
             var channelDir = Path.Combine(host.Work, "SMEV3", "App_Data", "Channels", "SMEV3");
-            Assert.Equal(new[] { "passport", "snils" }, XElement.Load(Path.Combine(channelDir, "QueueList.xml")).Elements("Element").Select(e => (string)e.Element("Name")));
+            Assert.Equal(new[] { "passport", "snils" }, XElement.Load(Path.Combine(channelDir, "QueueList.xml")).Elements("Element").Select(e => (string)e.Element("Name")).OrderBy(n => n));
             Assert.Equal(new[] { "800", "800" }, XElement.Load(Path.Combine(channelDir, "Queues", "passport.xml")).Elements("Queue").Select(q => (string)q.Element("Size")));
             var log = File.ReadAllText(Path.Combine(host.Dir, "bus.log"));
             Assert.Contains("больше 70% от максимально допустимого значения: 1 000", log);
             Assert.Contains("превышает допустимое максимальное значение: 1 000 (см. настройку SMEV3PROD.SCAN.MAX_MESSAGES). Текущее количество входящих сообщений в очереди на", log);
         }
+
+        [Fact]
+        public void DiagramPageListsTheQueuesSamplesOfTheInterval()
+        {
+            foreach (var (hoursAgo, size) in new[] { (6, 900), (1, 500), (0, 700) })
+                Assert.Equal(HttpStatusCode.OK, host.Post("smev3-push", Notification(DateTime.Now.AddHours(-hoursAgo), ("snils", size))));
+
+            var page = host.Get("service.ashx/7/ViewDiagram?queueName=snils&interval=4");
+            Assert.Contains("<td>500</td>", page);
+            Assert.Contains("<td>700</td>", page);
+            Assert.DoesNotContain("<td>900</td>", page);
+        }
+
+        static string Notification(DateTime time, params (string Queue, int Size)[] queues) =>
+            "<soap:Envelope xmlns:soap=\"http://schemas.xmlsoap.org/soap/envelope/\"><soap:Body><PushNotification xmlns=\"urn://x-artefacts-smev-gov-ru/smev/1.0\">" +
+            $"<InformationTimestamp>{time:s}</InformationTimestamp>" +
+            string.Concat(queues.Select(q => $"<QueueInformation><QueueName>{q.Queue}</QueueName><Size>{q.Size}</Size></QueueInformation>")) +
+            "</PushNotification></soap:Body></soap:Envelope>";
 
         [Fact]
         public void PagesGiveTheWsdlWithTheServiceAddressTheQueueListAndTheChannelText()
@@ -61,7 +76,7 @@ namespace Smev3Producer.Tests
                     new XElement("channel", new XAttribute("sid", "7"), new XAttribute("type", "SMEV3PROD"), new XAttribute("addin", Path.Combine(bin, "Allabex.Smev3Producer.Addin.dll")),
                         new XAttribute("virtAddress", "SMEV3"), new XAttribute("realAddress", $"http://127.0.0.1:{Smev3Channel.ServerPort}/smev/v1.2/ws"),
                         new XAttribute("logLevel", "TRACE"), new XAttribute("webPort", 0), new XAttribute("content", Path.Combine(Smev3Channel.Repo, "007_Allabex", "www")),
-                        new[] { ("CHANNEL", "PRODUCER"), ("CERT_NUMBER", "5E3A0001"), ("SMEV.VERSION", "1.2"), ("SMEV.TEMPLATES", Smev3Channel.TemplatesDir),
+                        new[] { ("CHANNEL", "PRODUCER"), ("CERT_NUMBER", "5E3A0001"), ("SMEV.TEMPLATES", Smev3Channel.TemplatesDir),
                                 ("SCAN.INTERVAL", "01:00:00"), ("SMEV.QUEUE_STATUS.ENABLED", "Yes"), ("SCAN.MAX_MESSAGES", "1000") }
                             .Select(p => new XElement("property", new XAttribute("name", "SMEV3PROD." + p.Item1), new XAttribute("value", p.Item2)))))
                     .Save(Path.Combine(Dir, "bushost.xml"));

@@ -35,10 +35,10 @@ namespace Transit.Tests
                     properties.Select(p => new XElement("property", new XAttribute("name", p.Name), new XAttribute("value", p.Value))));
             new XElement("bus",
                 Channel("3", "TRANSIT.GIS", "bus", GisPort, ("CT.GIS_READY.ENABLED", "Yes"), ("CT.ACCESS.COUNT", "2"), ("CT.ACCESS.TIMEOUT", "60")),
-                Channel("1", "TRANSIT.IN", "bus", InPort, ("CT.NAME", "TransitRequest"), ("CT.SUBJECT", "CH_TS_REQUEST"),
+                Channel("1", "TRANSIT.IN", "bus", InPort, ("CT.NAME", "TransitRequest"),
                     ("CT.PROPERTY_NAME", "Source"), ("CT.PROPERTY_VALUE", "HTTP"), ("CT.ALL_ATTR", "Yes"), ("CT.SIGN_REMOVE.ENABLED", "Yes"),
-                    ("CT.SAVE_ORIGINAL.ENABLED", "Yes"), ("CT.WSDL.ENABLED", "Yes"), ("CT.WSDL.FILE", "webservice.wsdl"),
-                    ("CT.REPLACE_OUT_FILE.PATTERN", "[SERVICE_ADDRESS]"), ("CT.SHARE.ENABLED", "Yes"), ("CT.MESSAGE.MAX_SIZE", "2000")),
+                    ("CT.SAVE_ORIGINAL.ENABLED", "Yes"), ("CT.WSDL.ENABLED", "Yes"),
+                    ("CT.SHARE.ENABLED", "Yes"), ("CT.MESSAGE.MAX_SIZE", "2000")),
                 Channel("2", "TRANSIT.OUT", $"http://127.0.0.1:{ServicePort}/svc", OutPort, ("CT.SOAP_ACTION.ENABLED", "Yes"), ("CT.SOAP_ACTION.NAME", "urn:Test")),
                 new XElement("route", new XAttribute("subject", "CH_TS_REQUEST"), new XAttribute("to", "TRANSIT.OUT"))).Save(Path.Combine(Dir, "bushost.xml"));
 
