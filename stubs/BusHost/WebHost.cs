@@ -42,15 +42,14 @@ namespace Allabex.RemoteMessaging.Host
         WebappRutimeBase runtime;
         ReliableToken token;
         MessageDatabase database;
+        Type[] types;
+        Type runtimeType;
+        string channelType;
 
         /// <summary>Lets the runtime's message queries read the host's message database file.</summary>
         public void UseDatabase(string path) => database = new MessageDatabase(path);
 
         public IChannelRuntime Runtime => runtime;
-
-        Type[] types;
-        Type runtimeType;
-        string channelType;
 
         /// <summary>Loads the add-in; gives the Properties string of its ChannelDescription of the given type.</summary>
         public string Load(string addinPath, string channelType)
