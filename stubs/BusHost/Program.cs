@@ -1,7 +1,7 @@
 // Stand-in for the message bus host program: reads a settings file naming the channels to host,
-// opens each in its own application domain (with its web application on 127.0.0.1 when a web
-// port is set), then takes message files from the in folder and routes them; what leaves the bus
-// is written to the out folder, the host's log to the log file.
+// puts each on the bus in its own application domain, then opens them (with each web application
+// on 127.0.0.1 when a web port is set), then takes message files from the in folder and routes
+// them; what leaves the bus is written to the out folder, the host's log to the log file.
 //
 //   mono BusHost.exe <settings.xml> [--once | --check]
 //
@@ -14,7 +14,8 @@
 // </bus>
 // webPort="0" takes a free port; the log names each web application's address once it listens.
 // A channel's properties are its description's values (Value, else DefaultValue), the settings
-// overriding them. --check calls CheckState, Repair and Ping of each channel, logs each result and stops.
+// overriding them. --check calls CheckState, Repair and Ping of each opened channel, logs each result
+// and stops.
 // A channel's content="folder" attribute copies that folder's files, with its subfolders, into its web root.
 using System;
 using System.IO;

@@ -53,7 +53,8 @@ namespace Smev3Producer.Tests
 
                 Assert.Equal(new[] { "false" }, Smev3Channel.Acks(id));
                 Assert.Empty(smev.Delivered);
-                Assert.Contains("Ошибка подключения к Ftp серверу ftp://127.0.0.1:1/", File.ReadAllText(smev.LogFile));
+                // The channel logs the error after the acknowledgement.
+                Smev3Channel.WaitFor(() => File.Exists(smev.LogFile) && File.ReadAllText(smev.LogFile).Contains("Ошибка подключения к Ftp серверу ftp://127.0.0.1:1/"));
             }
         }
 
