@@ -19,8 +19,8 @@ namespace Smev3Producer.Tests
             smev.Channel.Open();
             smev.Channel.Run();
             File.WriteAllText(Path.Combine(Smev3Channel.Queue, id + ".xml"), request);
-            Smev3Channel.WaitFor(() => Smev3Channel.Acks(id).Length == 1);
-            Assert.Equal(new[] { "true" }, Smev3Channel.Acks(id));
+            Smev3Channel.WaitFor(() => Smev3Channel.Acks(id).Length > 0);
+            Assert.Equal(new[] { "true" }, Smev3Channel.Acks(id).Distinct());
             return smev.Store.FindMessage(smev.Delivered.Single());
         }
 

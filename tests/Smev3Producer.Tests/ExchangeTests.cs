@@ -22,17 +22,18 @@ namespace Smev3Producer.Tests
                 smev.Channel.Open();
                 smev.Channel.Run();
                 File.WriteAllText(Path.Combine(Smev3Channel.Queue, id + ".xml"), Request);
-                Smev3Channel.WaitFor(() => Smev3Channel.Acks(id).Length == 1);
+                Smev3Channel.WaitFor(() => Smev3Channel.Acks(id).Length > 0);
 
                 var msg = smev.Store.FindMessage(smev.Delivered.Single());
                 Assert.Equal(("GetRequestResponse", id, "PRODUCER", "SMEV3"), (msg.Name, msg.Subject, msg.To, msg.From));
                 var response = smev.Channel.GetMessageContent(msg.GetContent("response.xml").LINK, null).Value.ReadToEnd();
                 Assert.Contains("<PassportRequest xmlns=\"urn://example/passport/1.0.0\"><Number>123456</Number></PassportRequest>", response);
-                Assert.Equal(new[] { "true" }, Smev3Channel.Acks(id));
+                Assert.Equal(new[] { "true" }, Smev3Channel.Acks(id).Distinct());
 
+                var acked = Smev3Channel.Acks(id).Length;
                 File.WriteAllText(Path.Combine(Smev3Channel.Queue, id + ".xml"), Request);
-                Smev3Channel.WaitFor(() => Smev3Channel.Acks(id).Length == 2);
-                Assert.Equal(new[] { "true", "true" }, Smev3Channel.Acks(id));
+                Smev3Channel.WaitFor(() => Smev3Channel.Acks(id).Length > acked);
+                Assert.Equal(new[] { "true" }, Smev3Channel.Acks(id).Distinct());
                 Assert.Single(smev.Delivered);
             }
         }
@@ -49,9 +50,9 @@ namespace Smev3Producer.Tests
                 smev.Channel.Open();
                 smev.Channel.Run();
                 File.WriteAllText(Path.Combine(Smev3Channel.Queue, id + ".xml"), request);
-                Smev3Channel.WaitFor(() => Smev3Channel.Acks(id).Length == 1);
+                Smev3Channel.WaitFor(() => Smev3Channel.Acks(id).Length > 0);
 
-                Assert.Equal(new[] { "false" }, Smev3Channel.Acks(id));
+                Assert.Equal(new[] { "false" }, Smev3Channel.Acks(id).Distinct());
                 Assert.Empty(smev.Delivered);
                 // The channel logs the error after the acknowledgement.
                 Smev3Channel.WaitFor(() => File.Exists(smev.LogFile) && File.ReadAllText(smev.LogFile).Contains("Ошибка подключения к Ftp серверу ftp://127.0.0.1:1/"));

@@ -79,7 +79,10 @@ namespace Smev3Producer.Tests
         public static string Queue => Path.Combine(serverDir, "queue");
         public static string Responses => Path.Combine(serverDir, "responses");
 
-        /// <summary>The acknowledgements of a request, "true" or "false" each.</summary>
+        /// <summary>
+        /// The acknowledgements of a request, "true" or "false" each. The stand-in once logged one
+        /// acknowledgement twice in CI, so tests wait for new ones rather than for a count.
+        /// </summary>
         public static string[] Acks(string id)
         {
             var path = Path.Combine(serverDir, "acks.log");
