@@ -129,7 +129,8 @@ namespace Allabex.RemoteMessaging.Host
 
         static WebServer OpenChannel(XElement c, ChannelDomain domain, string work, Bus bus)
         {
-            var webRoot = Path.Combine(work, (string)c.Attribute("virtAddress"));
+            var address = (string)c.Attribute("virtAddress");
+            var webRoot = Path.Combine(work, address);
             var application = domain.Open();
             if (application != null)
                 File.WriteAllText(Path.Combine(webRoot, "Global.asax"),
@@ -137,7 +138,7 @@ namespace Allabex.RemoteMessaging.Host
             var port = (int?)c.Attribute("webPort");
             if (port == null) return null;
             var server = new WebServer(domain, port.Value);
-            bus.Log.LogInfo($"Веб-приложение канала {(string)c.Attribute("virtAddress")} на http://127.0.0.1:{server.Port}/");
+            bus.Log.LogInfo($"Веб-приложение канала {address} на http://127.0.0.1:{server.Port}/");
             return server;
         }
     }
