@@ -44,11 +44,13 @@ namespace Allabex.RemoteMessaging.Setup
         public virtual void CloseForm(DialogResult dialogResult, bool confirm)
         {
             // Passing confirm as false skips the quit prompt for this close. Set before
-            // DialogResult, since Mono raises the closing events as soon as it is set.
+            // DialogResult, since Mono raises the closing events as soon as it is set and, when
+            // that close is cancelled, resets it to None: the answer given then stands.
             closeEnabled = !confirm;
             DialogResult = dialogResult;
 
-            Close();
+            if (DialogResult != DialogResult.None)
+                Close();
         }
 
         protected virtual void InitializeView(ViewConfig viewConfig)
