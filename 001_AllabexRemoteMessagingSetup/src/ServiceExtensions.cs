@@ -30,19 +30,23 @@ namespace Allabex.RemoteMessaging.Setup
         {
             if (!controller.ServiceExists()) throw new InvalidOperationException(string.Format("Служба \"{0}\" не найдена или не существует.", controller.ServiceName));
             // ищем службу в системном реестре
-            string[] serviceKeys = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services").GetSubKeyNames();
+            string[] serviceKeys;
+            using (RegistryKey servicesKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services")) serviceKeys = servicesKey.GetSubKeyNames();
             foreach (string key in serviceKeys)
             {
                 if (key.Equals(controller.ServiceName, StringComparison.CurrentCultureIgnoreCase))
                 {
                     // служба найдена. От нее получаем исполняемый файл
-                    RegistryKey serviceKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\" + key);
+                    using (RegistryKey serviceKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\" + key))
                     foreach (string valueName in serviceKey.GetValueNames())
                     {
-                        // The value may be quoted, and quotes are removed only from both ends of
-                        // the string.
+                        // A quoted path is taken from between its quotes, without the arguments
+                        // that may follow it.
                         if (valueName.Equals("ImagePath", StringComparison.OrdinalIgnoreCase))
-                            return ((string)serviceKey.GetValue(valueName)).Trim(new char[] {'"'});
+                        {
+                            string imagePath = (string)serviceKey.GetValue(valueName);
+                            return imagePath.StartsWith("\"") ? imagePath.Split('"')[1] : imagePath;
+                        }
                     }
                 }
             }
@@ -64,13 +68,14 @@ namespace Allabex.RemoteMessaging.Setup
         public static string ServiceDescription(this ServiceController controller)
         {
             // ищем службу в системном реестре
-            string[] serviceKeys = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services").GetSubKeyNames();
+            string[] serviceKeys;
+            using (RegistryKey servicesKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services")) serviceKeys = servicesKey.GetSubKeyNames();
             foreach (string key in serviceKeys)
             {
                 if (key.Equals(controller.ServiceName, StringComparison.CurrentCultureIgnoreCase))
                 {
                     // служба найдена. От нее получаем описание
-                    RegistryKey serviceKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\" + key);
+                    using (RegistryKey serviceKey = Registry.LocalMachine.OpenSubKey("SYSTEM\\CurrentControlSet\\Services\\" + key))
                     foreach (string valueName in serviceKey.GetValueNames())
                     {
                         if (valueName.Equals("Description", StringComparison.OrdinalIgnoreCase))

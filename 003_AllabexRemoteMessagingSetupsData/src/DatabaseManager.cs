@@ -248,11 +248,11 @@ namespace Allabex.RemoteMessaging.Setups.DatabaseSetup
                 case "POSTGRESQL":
                     using (DbConnection cn = OpenConnection("postgres"))
                     {
-                        // Double quotes in the database name are doubled to keep it a single
-                        // quoted identifier; the owner is inserted as given, without quoting.
+                        // Double quotes in the database and owner names are doubled to keep
+                        // each a single quoted identifier.
                         string cmdText = string.Format(
-                            "CREATE DATABASE \"{0}\" WITH OWNER = {1}",
-                            (dbConfig.Database ?? string.Empty).Replace("\"", "\"\""), dbConfig.Login);
+                            "CREATE DATABASE \"{0}\" WITH OWNER = \"{1}\"",
+                            (dbConfig.Database ?? string.Empty).Replace("\"", "\"\""), (dbConfig.Login ?? string.Empty).Replace("\"", "\"\""));
                         using (DbCommand cmd = CreateCommand(cmdText, cn))
                         {
                             cmd.ExecuteNonQuery();

@@ -19,7 +19,7 @@ namespace Allabex.RemoteMessaging.Tools.GacInstall
 
             // Lower-casing lets the switch match "/I", "/Install" and so on; the path keeps its
             // case.
-            var option = args[0].ToLower();
+            var option = args[0].ToLowerInvariant();
             var assemblyPath = args[1];
 
             // The file is checked before any GAC call, so a bad path never reaches Publish and the

@@ -167,6 +167,13 @@ public class InstallTests : IDisposable
 
         var readAdmin = AdminConfig.Open(file);
         Assert.Equal("admin", readAdmin.UserName);
-        Assert.Equal(admin.GetPasswordHash("secret"), readAdmin.PasswordHash);
+        Assert.Equal(admin.PasswordHash, readAdmin.PasswordHash);
+
+        // The hash is salted (the same password hashes differently) and the salt it carries gives
+        // the key again from the password.
+        Assert.NotEqual(admin.GetPasswordHash("secret"), readAdmin.PasswordHash);
+        byte[] stored = Convert.FromBase64String(readAdmin.PasswordHash);
+        using (var pbkdf2 = new System.Security.Cryptography.Rfc2898DeriveBytes("secret", stored.Take(16).ToArray(), 10000))
+            Assert.Equal(stored.Skip(16), pbkdf2.GetBytes(32));
     }
 }

@@ -2,6 +2,8 @@ using System;
 using System.IO;
 using System.Configuration;
 using System.Data.Common;
+using System.Linq;
+using System.Security.Cryptography;
 
 namespace Allabex.RMS.Install
 {
@@ -40,7 +42,9 @@ namespace Allabex.RMS.Install
         public string GetPasswordHash(string password)
         {
             if (password == null) throw new ArgumentNullException("password");
-            return password.GetHashCode().ToString();
+            // PBKDF2 over a random 16-byte salt: the salt and the 32-byte key, in Base64.
+            using (var pbkdf2 = new Rfc2898DeriveBytes(password, 16, 10000))
+                return Convert.ToBase64String(pbkdf2.Salt.Concat(pbkdf2.GetBytes(32)).ToArray());
         }
 
         public void Save(string configFile)
