@@ -53,12 +53,13 @@ namespace Allabex.Smev4Podd.Addin
             // Settings are read only on the first Start after construction or Stop. A change to
             // ScanInterval or ScanPortion takes effect on the next Start.
             if (Started) return;
-            Started = true;
             this.virtAddress = _channelInfo.VirtAddress;
             _interval = _channelInfo.MessageSettings.ScanInterval;
             _portion = _channelInfo.MessageSettings.ScanPortion;
-            // Timer.Interval must be greater than zero, so a zero ScanInterval makes this throw.
+            // Timer.Interval must be greater than zero, so a zero ScanInterval makes this throw;
+            // Started is set only after it, so a later Start tries again.
             _queryTimer.Interval = _interval.TotalMilliseconds;
+            Started = true;
             _queryTimer.Start();
         }
 

@@ -205,7 +205,7 @@ namespace Allabex.Smev4Podd.Addin
                 }
 
                 responseHeaders = response.Headers;
-                _logger.LogTrace(string.Format($"[Send, Link, {msgLink}] Отправляемые заголовки: {Environment.NewLine} {ToString(inHeaders)}"));
+                _logger.LogTrace($"[Send, Link, {msgLink}] Отправляемые заголовки: {Environment.NewLine} {ToString(inHeaders)}");
                 _logger.LogTrace($"[Send,Link,{message.LINK}] Полученные заголовки:{Environment.NewLine}{ToString(responseHeaders)}");
                 _logger.LogTrace($"[Send,Link,{message.LINK}] Полученный ответ на запрос:{Environment.NewLine}{content}");
                 

@@ -10,20 +10,17 @@ namespace Allabex.Smev4Podd.Addin
     /// </summary>
     public class SmevHttpClient : IHttpClient
     {
-        public IWebProxy WebProxy { get; set; }
+        // The handler is kept, so a proxy set after construction reaches it.
+        public IWebProxy WebProxy { get => _handler.Proxy; set => _handler.Proxy = value; }
         public int Timeout { get; set; }
 
+        private HttpClientHandler _handler;
         private HttpClient _httpClient;
         public SmevHttpClient()
         {
-            // WebProxy is still null while the constructor runs, so a proxy set afterwards does
-            // not reach this handler.
-            var handler = new HttpClientHandler()
-            {
-                Proxy = WebProxy,
-            };
+            _handler = new HttpClientHandler();
 
-            _httpClient = new HttpClient(handler);
+            _httpClient = new HttpClient(_handler);
         }
 
         public virtual Task AddRequestHeader(string key, string value)

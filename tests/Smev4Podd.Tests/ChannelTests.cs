@@ -47,6 +47,22 @@ namespace Smev4Podd.Tests
         }
 
         [Fact]
+        public void HeaderValueWithBracesIsSentAndAnswered()
+        {
+            using (var agent = new Agent(ApiPort, "{\"a\":1}"))
+            {
+                var channel = OpenChannel(ApiPort);
+                var link = PutMessage(channel, "<Request><Id>1</Id></Request>", ("SMEV4.Paths", "api"), ("HttpHeader.X-Filter", "{id}"));
+
+                var reply = channel.Receive(channel.GetMessage(link), null);
+
+                Assert.Equal("{id}", agent.Headers["X-Filter"]);
+                Assert.Equal("COMPLETED", channel.GetMessage(link).Status.Value);
+                Assert.Equal("<a>1</a>", Content(channel, reply, "result.xml"));
+            }
+        }
+
+        [Fact]
         public void ReplyJsonBecomesXmlUnderOneRootOrRootOrStaysJson()
         {
             const string xml = "<Request><Id>1</Id></Request>";

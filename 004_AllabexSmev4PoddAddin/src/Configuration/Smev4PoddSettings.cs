@@ -13,12 +13,10 @@ namespace Allabex.Smev4Podd.Addin.Configuration
     {
         public const string TAG_PREFIX = "SMEV4PODD.";
         /// <summary>
-        /// Property names declared here differ from those read below (for example
-        /// SMEV4CONS.USE_WEBPROXY and SMEV3CONS.SCAN.INTERVAL against the SMEV4PODD keys), so
-        /// values edited under the declared names are not read by those getters.
+        /// Property names declared here are the ones read below.
         /// </summary>
         public const string DEFAULT_PROPERTIES =
-            "{ Name: 'SMEV4CONS.USE_WEBPROXY', Type: 'Bool', Value: 'No', DefaultValue: 'No', Format: 'Yes|No', Comment: 'Использовать Web-прокси сервер' }, { Name: 'SMEV4PODD.WEBPROXY.ADDRESS', Type: 'String', Value: '', DefaultValue: '', Format: '', Comment: 'Адрес прокси сервера.' }, { Name: 'SMEV4PODD.WEBPROXY.LOGIN', Type: 'String', Value: '', DefaultValue: '', Format: '', Comment: 'Логин для подключения к прокси серверу' }, { Name: 'SMEV4PODD.WEBPROXY.PASSWORD', Type: 'String', Value: '', DefaultValue: '', Format: '', Comment: 'Пароль для подключения к прокси серверу' }, { Name: 'SMEV4PODD.WEBPROXY.BYPASS_ON_LOCAL', Type: 'Bool', Value: 'No', DefaultValue: 'No', Format: 'Yes|No', Comment: 'Не использовать прокси сервер для локальных адресов' }, { Name: 'MESSAGE.CONVERT.CONTENT.ENABLED', Type: 'Bool', Value: 'Yes', DefaultValue: 'Yes', Format: 'Yes|No', Comment: 'Конвертировать контент сообщения в XML' }, { Name: 'SMEV3CONS.SCAN.INTERVAL', Type: 'Time', Value: '00:00:10', Format: '{д.чч:мм:сс}', Comment: 'Интервал опроса очереди входящих сообщений' }";
+            "{ Name: 'SMEV4PODD.USE_WEBPROXY', Type: 'Bool', Value: 'No', DefaultValue: 'No', Format: 'Yes|No', Comment: 'Использовать Web-прокси сервер' }, { Name: 'SMEV4PODD.WEBPROXY.ADDRESS', Type: 'String', Value: '', DefaultValue: '', Format: '', Comment: 'Адрес прокси сервера.' }, { Name: 'SMEV4PODD.WEBPROXY.LOGIN', Type: 'String', Value: '', DefaultValue: '', Format: '', Comment: 'Логин для подключения к прокси серверу' }, { Name: 'SMEV4PODD.WEBPROXY.PASSWORD', Type: 'String', Value: '', DefaultValue: '', Format: '', Comment: 'Пароль для подключения к прокси серверу' }, { Name: 'SMEV4PODD.WEBPROXY.BYPASS_ON_LOCAL', Type: 'Bool', Value: 'No', DefaultValue: 'No', Format: 'Yes|No', Comment: 'Не использовать прокси сервер для локальных адресов' }, { Name: 'MESSAGE.CONVERT.CONTENT.ENABLED', Type: 'Bool', Value: 'Yes', DefaultValue: 'Yes', Format: 'Yes|No', Comment: 'Конвертировать контент сообщения в XML' }, { Name: 'SMEV4PODD.SCAN.INTERVAL', Type: 'Time', Value: '00:00:10', Format: '{д.чч:мм:сс}', Comment: 'Интервал опроса очереди входящих сообщений' }";
 
         public Smev4PoddSettings(IEnumerable<ChannelProperty> properties) : base(TAG_PREFIX, properties)
         {

@@ -46,8 +46,8 @@ namespace Allabex.Smev4Podd.Addin.src.Hubs
             if (_connections.Count == 0) return;
 
             _logger.LogTrace("Hub.SendLogToBus(record)" + Environment.NewLine + record.ToLogString());
-            // Select is lazy and its result is never enumerated, so no ReceiveLog call runs here.
-            var tasks = _connections.Values.Select(conn => conn.Client.ReceiveLog(record));
+            // ToList runs the lazy Select, so ReceiveLog is called for each connection.
+            var tasks = _connections.Values.Select(conn => conn.Client.ReceiveLog(record)).ToList();
         }
 
         public void SendMessagesToBus(IEnumerable<TransportMessage> messages)
@@ -55,8 +55,8 @@ namespace Allabex.Smev4Podd.Addin.src.Hubs
             _logger.LogTrace($"Hub.SendMessageToBus(messages) Count:{messages.Count()}" + Environment.NewLine +
                 $"[{string.Join(",", messages.Select(m => m.LINK))}]");
 
-            // The same lazy pattern applies, so ReceiveMessages is not called for any connection.
-            var tasks = _connections.Values.Select(conn => conn.Client.ReceiveMessages(messages.ToList()));
+            // The same applies, so ReceiveMessages is called for each connection.
+            var tasks = _connections.Values.Select(conn => conn.Client.ReceiveMessages(messages.ToList())).ToList();
         }
 
         public void SendStatusToBus(IDictionary<string, object> status)
@@ -65,7 +65,7 @@ namespace Allabex.Smev4Podd.Addin.src.Hubs
             // dictionary.
             _logger.LogTrace("Hub.SendStatusToBus(status)" + Environment.NewLine + status.ToLogString(false));
 
-            var tasks = _connections.Values.Select(conn => conn.Client.ReceiveStatus(status));
+            var tasks = _connections.Values.Select(conn => conn.Client.ReceiveStatus(status)).ToList();
         }
     }
 }
