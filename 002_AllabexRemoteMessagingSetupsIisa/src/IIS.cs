@@ -50,8 +50,8 @@ namespace Allabex.RemoteMessaging.Setups.IisappSetup
             get
             {
                 var theKey = Registry.LocalMachine;
-                var rKey = theKey.OpenSubKey(@"SOFTWARE\Microsoft\InetStp");
-                return rKey != null;
+                using (var rKey = theKey.OpenSubKey(@"SOFTWARE\Microsoft\InetStp"))
+                    return rKey != null;
             }
         }
 
@@ -64,10 +64,12 @@ namespace Allabex.RemoteMessaging.Setups.IisappSetup
             get
             {
                 var theKey = Registry.LocalMachine;
-                var rKey = theKey.OpenSubKey(@"SOFTWARE\Microsoft\InetStp");
-                int majorVersion = (int)rKey.GetValue("MajorVersion");
-                int minorVersion = (int)rKey.GetValue("MinorVersion");
-                return new Version(majorVersion, minorVersion);
+                using (var rKey = theKey.OpenSubKey(@"SOFTWARE\Microsoft\InetStp"))
+                {
+                    int majorVersion = (int)rKey.GetValue("MajorVersion");
+                    int minorVersion = (int)rKey.GetValue("MinorVersion");
+                    return new Version(majorVersion, minorVersion);
+                }
             }
         }
 
@@ -205,21 +207,23 @@ namespace Allabex.RemoteMessaging.Setups.IisappSetup
             using (var IIsApplicationPools = new IIsApplicationPools("localhost"))
             {
                 //Create application pool
-                DirectoryEntry apppool = IIsApplicationPools.Children.Add(appPool.Name, "IIsApplicationPool");
-                apppool.Properties["AppPoolAutoStart"].Value = appPool.AutoStart;
-                //создаем для пула приложений параметры, изменяющие описанное поведение пула по-умолчанию
-                apppool.Properties["ManagedRuntimeVersion"].Value = appPool.DotNetVersion;
-                apppool.Properties["AppPoolIdentityType"].Value = appPool.IdentityType;
-                if(appPool.PipelineMode.HasValue)
-                    apppool.Properties["ManagedPipelineMode"].Value = appPool.PipelineMode;
-                if (appPool.Is32BitApp.HasValue)
-                    apppool.Properties["Enable32BitAppOnWin64"].Value = appPool.Is32BitApp;
-                // Zero disables the idle timeout, so the worker process is not unloaded when there
-                // are no requests.
-                apppool.Properties["IdleTimeout"].Value = 0; //по умолчанию отключаем даже отслеживание поддержки активности в качестве бездействия приложения, чтобы оно не выгружалось из памяти
-                // Zero disables the timed recycle of the pool.
-                apppool.Properties["PeriodicRestartTime"].Value = 0; //по умолчанию отключаем периодический перезапуск приложения
-                apppool.CommitChanges();
+                using (DirectoryEntry apppool = IIsApplicationPools.Children.Add(appPool.Name, "IIsApplicationPool"))
+                {
+                    apppool.Properties["AppPoolAutoStart"].Value = appPool.AutoStart;
+                    //создаем для пула приложений параметры, изменяющие описанное поведение пула по-умолчанию
+                    apppool.Properties["ManagedRuntimeVersion"].Value = appPool.DotNetVersion;
+                    apppool.Properties["AppPoolIdentityType"].Value = appPool.IdentityType;
+                    if(appPool.PipelineMode.HasValue)
+                        apppool.Properties["ManagedPipelineMode"].Value = appPool.PipelineMode;
+                    if (appPool.Is32BitApp.HasValue)
+                        apppool.Properties["Enable32BitAppOnWin64"].Value = appPool.Is32BitApp;
+                    // Zero disables the idle timeout, so the worker process is not unloaded when there
+                    // are no requests.
+                    apppool.Properties["IdleTimeout"].Value = 0; //по умолчанию отключаем даже отслеживание поддержки активности в качестве бездействия приложения, чтобы оно не выгружалось из памяти
+                    // Zero disables the timed recycle of the pool.
+                    apppool.Properties["PeriodicRestartTime"].Value = 0; //по умолчанию отключаем периодический перезапуск приложения
+                    apppool.CommitChanges();
+                }
             }
         }
 

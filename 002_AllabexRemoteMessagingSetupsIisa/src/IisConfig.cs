@@ -88,7 +88,7 @@ namespace Allabex.RemoteMessaging.Setups.IisappSetup
             p.UseShellExecute = false;
             // The process is started without waiting, so script maps may not be registered yet
             // when this returns, and the exit code is never checked.
-            Process.Start(p);
+            Process.Start(p).Dispose();
         }
 
         #endregion

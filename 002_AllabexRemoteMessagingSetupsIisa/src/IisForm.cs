@@ -222,9 +222,8 @@ namespace Allabex.RemoteMessaging.Setups.IisappSetup {
                         this.cmbHttpScheme.Enabled = true;
                         this.txtHttpPort.Enabled = true;
                         this.txtVirtPath.Enabled = true;
-                        // Enables the pool combo even where Init disabled it for IIS versions
-                        // below IIS.v60.
-                        this.cmbAppPool.Enabled = true;
+                        // The pool combo is enabled again only where Init enabled it, from IIS.v60 on.
+                        this.cmbAppPool.Enabled = this.iisConfig.IISVersion >= IIS.v60;
                         this.txtDefaultPage.Enabled = true;
                     }
                     break;

@@ -269,7 +269,7 @@ namespace Allabex.TransitService.Addin
 
     public static string ConvertEncoding(string text, Encoding fromEncoding, Encoding toEncoding)
     {
-      return fromEncoding.GetString(Encoding.Convert(fromEncoding, toEncoding, fromEncoding.GetBytes(text)));
+      return toEncoding.GetString(Encoding.Convert(fromEncoding, toEncoding, fromEncoding.GetBytes(text)));
     }
 
     private bool disposed = false;

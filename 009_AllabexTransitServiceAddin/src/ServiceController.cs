@@ -71,7 +71,7 @@ namespace Allabex.TransitService.Addin
             var fileExtensions = new[] {".wsdl", ".xsd" };
             var urlgetway = HttpContext.Request.Url;          
             var filename = Path.GetFileName(name);
-            if (!System.IO.File.Exists(HttpContext.Server.MapPath(name)))
+            if (!fileExtensions.Contains(Path.GetExtension(filename)) || !System.IO.File.Exists(HttpContext.Server.MapPath(name)))
             {
                 return new HttpStatusResult(System.Net.HttpStatusCode.NotFound, "Файл " + name + " не найден!");
             }  

@@ -202,4 +202,11 @@ public class IisTests
 
         Assert.NotNull(ScriptMaps("1/ROOT/Quoted"));
     }
+
+    [Fact]
+    public void ServerCommandsAreTheAdsiCodes()
+    {
+        // ADSI's ServerCommand: 1 start, 2 stop, 3 pause, 4 continue.
+        Assert.Equal(new[] { 1, 2, 3, 4 }, new[] { ServerCommand.StartSite, ServerCommand.StopSite, ServerCommand.PauseSite, ServerCommand.ContinueSite });
+    }
 }

@@ -150,6 +150,12 @@ namespace Transit.Tests
         }
 
         [Fact]
+        public void FileOfTheApplicationItselfIsNotServed()
+        {
+            Assert.Equal(404, HostFixture.Request("GET", HostFixture.InPort, "service.ashx/1/Files?name=bin/Allabex.TransitService.Addin.dll").Status);
+        }
+
+        [Fact]
         public void AddressIsRefusedAfterTheCountedAttempts()
         {
             Assert.Equal(200, HostFixture.Request("GET", HostFixture.GisPort, "service.ashx/3?wsdl").Status);

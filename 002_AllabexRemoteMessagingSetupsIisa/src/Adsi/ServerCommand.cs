@@ -4,11 +4,11 @@ namespace Allabex.RemoteMessaging.Setups.IisappSetup.Adsi
 	{
 		public const string ClassName = "ServerCommand";
 		/// <summary>
-		/// Values are distinct powers of two: 1, 2, 4 and 8.
+		/// Values are ADSI's ServerCommand codes: 1, 2, 3 and 4.
 		/// </summary>
 		public const int StartSite = 1;
 		public const int StopSite = 2;
-		public const int PauseSite = 4;
-		public const int ContinueSite = 8; 
+		public const int PauseSite = 3;
+		public const int ContinueSite = 4; 
 	}
 }
