@@ -53,6 +53,35 @@ namespace Smev3Producer.Tests
         }
 
         [Fact]
+        public void HashesAndMimesOfSeveralAttachmentsFillElementsOfTheSameNameInTurn()
+        {
+            using (var smev = new Smev3Channel())
+            {
+                smev.Channel.Open();
+                var sent = Send(smev, ("{IS_MTOM}", ""), ("{REF_ATTACHMENT_TEXT}_doc.txt", "document"), ("{REF_ATTACHMENT_TEXT}_scan.pdf", "scan"),
+                    ("{REF_ATTACHMENT_TEXT}_desc.xml", "<desc><File><Hash/><Mime/></File><File><Hash/><Mime/></File></desc>"),
+                    ("{PLACE_ATTACH_ATT_TO_XML}", "desc.xml\\doc.txt\\Hash\\\\\\Mime|desc.xml\\scan.pdf\\Hash\\\\\\Mime"));
+
+                var body = File.ReadAllText(Path.Combine(Smev3Channel.Responses, sent.Subject + ".xml"));
+                string Hash(string text) => Convert.ToBase64String(System.Security.Cryptography.SHA256.Create().ComputeHash(System.Text.Encoding.UTF8.GetBytes(text)));
+                Assert.Contains($"<desc><File><Hash>{Hash("document")}</Hash><Mime>text/plain</Mime></File><File><Hash>{Hash("scan")}</Hash><Mime>application/pdf</Mime></File></desc>", body);
+            }
+        }
+
+        [Fact]
+        public void TextAttachmentStartingWithANetworkPathGoesAsText()
+        {
+            using (var smev = new Smev3Channel(("SMEV3PROD.FTP.URL", FtpUrl), ("SMEV3PROD.FTP.LOGIN", "smev"), ("SMEV3PROD.FTP.PASSWORD", "smev")))
+            {
+                smev.Channel.Open();
+                var sent = Send(smev, ("{REF_ATTACHMENT_TEXT}_where.txt", @"\\archive\scans holds the originals"));
+
+                var uuid = Request(smev, sent).SelectSingleNode("//*[local-name()='RefAttachmentHeader']/*[local-name()='uuid']").InnerText;
+                Assert.Equal(@"\\archive\scans holds the originals", File.ReadAllText(Path.Combine(FtpRoot, uuid, "where.txt")));
+            }
+        }
+
+        [Fact]
         public void PackedAnswerGoesToFtpAsOneZipWithTheSignatureOfTheNamedFile()
         {
             using (var smev = new Smev3Channel(("SMEV3PROD.FTP.URL", FtpUrl), ("SMEV3PROD.FTP.LOGIN", "smev"), ("SMEV3PROD.FTP.PASSWORD", "smev")))

@@ -84,6 +84,28 @@ namespace Smev3Producer.Tests
             }
         }
         [Fact]
+        public void DatabaseContentsKeepTheFileSizeAndTheLengthOfTheirBase64()
+        {
+            var zip = new MemoryStream();
+            using (var file = new ZipFile())
+            {
+                file.AddEntry("a.txt", Encoding.UTF8.GetBytes("first"));
+                file.Save(zip);
+            }
+            using (var smev = new Smev3Channel(("SMEV3PROD.CONTENT.UNPACK.ENABLED", "Yes")))
+            {
+                var msg = Receive(smev, $"<request><content>{Content}</content>{Attachment("passport.txt", "text/plain", Encoding.UTF8.GetBytes("scan"))}" +
+                                        $"{Attachment("pack.zip", "application/zip", zip.ToArray())}</request>");
+
+                foreach (var (name, size) in new[] { ("passport.txt", 4), ("a.txt", 5) })
+                {
+                    var content = smev.Channel.GetMessageContent(msg.GetContent(name).LINK, null);
+                    Assert.Equal((size, content.Value.ReadToEnd().Length), (content.FileSize, content.Length));
+                }
+            }
+        }
+
+        [Fact]
         public void PartGoesToTheUploadServiceWithAShortcutToItsDownload()
         {
             var port = 18300 + new Random().Next(500);
@@ -101,6 +123,25 @@ namespace Smev3Producer.Tests
                     Assert.Equal("uploaded", client.DownloadString(url));
             }
         }
+
+        [Fact]
+        public void UploadServiceGetsThePasswordWithItsColons()
+        {
+            string password = null;
+            using (Smev3Channel.Listen(context =>
+            {
+                password = ((System.Net.HttpListenerBasicIdentity)context.User.Identity).Password;
+                var link = Encoding.UTF8.GetBytes("file-1");
+                context.Response.OutputStream.Write(link, 0, link.Length);
+            }, out var port, System.Net.AuthenticationSchemes.Basic))
+            using (var smev = new Smev3Channel(("SMEV3PROD.CONTENT.STORAGE_TYPE", "UploadService"), ("SMEV3PROD.CONTENT.STORAGE_URL", $"http://127.0.0.1:{port}/UploadService"),
+                ("SMEV3PROD.CONTENT.STORAGE_URL.CREDENTIALS", "rms:pass:word")))
+            {
+                Receive(smev, $"<request><content>{Content}</content>{Attachment("passport.txt", "text/plain", Encoding.UTF8.GetBytes("uploaded"))}</request>");
+
+                Assert.Equal("pass:word", password);
+            }
+        }
         [Fact]
         public void S3AttachmentIsDownloadedIntoTheDatabase()
         {
@@ -112,6 +153,21 @@ namespace Smev3Producer.Tests
                                         "<UserName>smev</UserName><Password>smev</Password><FileName>scan.txt</FileName></FSAttachment></FSAttachmentsList></request>");
 
                 Assert.Equal("from s3", Encoding.UTF8.GetString(Convert.FromBase64String(Text(smev, msg, "scan.txt"))));
+            }
+        }
+
+        [Fact]
+        public void S3AttachmentFoundOnlyInTheBucketListingIsDownloaded()
+        {
+            var name = Guid.NewGuid() + ".txt";
+            // Under another folder than the request names; "0" keeps it among the first keys listed.
+            AttachmentTests.S3Client().UploadFile($"0/{name}", new MemoryStream(Encoding.UTF8.GetBytes("listed")));
+            using (var smev = new Smev3Channel(("SMEV3PROD.HTTPS3.URL", AttachmentTests.S3Url), ("SMEV3PROD.HTTPS3.LOGIN", "smev"), ("SMEV3PROD.HTTPS3.PASSWORD", "smev")))
+            {
+                var msg = Receive(smev, $"<request><content>{Content}</content><FSAttachmentsList><FSAttachment><uuid>{Guid.NewGuid()}</uuid>" +
+                                        $"<UserName>smev</UserName><Password>smev</Password><FileName>{name}</FileName></FSAttachment></FSAttachmentsList></request>");
+
+                Assert.Equal("listed", Encoding.UTF8.GetString(Convert.FromBase64String(Text(smev, msg, name))));
             }
         }
     }

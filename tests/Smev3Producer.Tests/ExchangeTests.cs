@@ -1,9 +1,12 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text;
+using System.Threading.Tasks;
 using System.Xml;
 using Allabex.RemoteMessaging;
 using Allabex.RemoteMessaging.Services.Channels;
+using Allabex.Smev3Producer.Addin.Adapters;
 using Xunit;
 
 namespace Smev3Producer.Tests
@@ -56,6 +59,27 @@ namespace Smev3Producer.Tests
                 Assert.Empty(smev.Delivered);
                 // The channel logs the error after the acknowledgement.
                 Smev3Channel.WaitFor(() => File.Exists(smev.LogFile) && File.ReadAllText(smev.LogFile).Contains("Ошибка подключения к Ftp серверу ftp://127.0.0.1:1/"));
+            }
+        }
+
+        [Fact]
+        public void RequestInAnMtomAnswerWithoutPartsEndsInError()
+        {
+            // The exchange announces MTOM but sends the envelope without any part.
+            var envelope = Encoding.UTF8.GetBytes($"<ns2:GetRequestResponse><ns2:MessageId>{Guid.NewGuid()}</ns2:MessageId></ns2:GetRequestResponse>");
+            using (Smev3Channel.Listen(context =>
+            {
+                context.Response.ContentType = "multipart/related; type=\"application/xop+xml\"; boundary=\"part\"";
+                context.Response.OutputStream.Write(envelope, 0, envelope.Length);
+            }, out var port))
+            using (var smev = new Smev3Channel())
+            {
+                smev.Channel.Info.RealAddress = $"http://127.0.0.1:{port}/smev/v1.2/ws";
+                smev.Channel.Open();
+                smev.Channel.Run();
+
+                // The first message the channel saves is the one made for the request.
+                Smev3Channel.WaitFor(() => smev.Store.FindMessage(1)?.Status.Value == MessageConstants.STATUS_ERROR);
             }
         }
 
@@ -119,6 +143,16 @@ namespace Smev3Producer.Tests
                 Assert.ThrowsAny<Exception>(() => smev.Channel.Ping());
                 Assert.False(smev.Channel.Info.Online);
             }
+        }
+
+        [Fact]
+        public void CancelledWaitForTheExchangeEndsInCancellation()
+        {
+            var reliable = new ReliableToken();
+            // The wait is cancelled while its retry loop pauses between attempts.
+            Task.Delay(300).ContinueWith(_ => reliable.Cancel());
+
+            Assert.ThrowsAny<OperationCanceledException>(() => new Smev3Adapter().WaitConnection("http://127.0.0.1:1/smev/v1.2/ws?wsdl", reliable));
         }
     }
 }

@@ -108,6 +108,31 @@ namespace Smev3Producer.Tests
             catch (SocketException) { return false; }
         }, 10);
 
+        /// <summary>
+        /// A server on a free port of 127.0.0.1 that answers each request with the given action, on a
+        /// background thread, until it is disposed; it listens once this returns.
+        /// </summary>
+        public static HttpListener Listen(Action<HttpListenerContext> answer, out int port, AuthenticationSchemes schemes = AuthenticationSchemes.Anonymous)
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            var listener = new HttpListener { AuthenticationSchemes = schemes };
+            listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+            listener.Start();
+            new Thread(() =>
+            {
+                while (listener.IsListening)
+                {
+                    // A closed listener or a dropped connection ends only that request.
+                    try { var context = listener.GetContext(); answer(context); context.Response.Close(); }
+                    catch (Exception) { }
+                }
+            }) { IsBackground = true }.Start();
+            return listener;
+        }
+
         public static int ServerPort
         {
             get { StartServer(); return serverPort; }

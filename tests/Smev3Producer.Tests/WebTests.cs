@@ -34,6 +34,23 @@ namespace Smev3Producer.Tests
         }
 
         [Fact]
+        public void PushNotificationTrimsTheFileOfEachItsQueuesToTwoDays()
+        {
+            // Samples three days old; snils is not the last queue of the notification.
+            Assert.Equal(HttpStatusCode.OK, host.Post("smev3-push", Notification(DateTime.Now.AddDays(-3), ("snils", 1), ("passport", 2))));
+
+            var snils = Path.Combine(host.Work, "SMEV3", "App_Data", "Channels", "SMEV3", "Queues", "snils.xml");
+            Assert.DoesNotContain("1", XElement.Load(snils).Elements("Queue").Select(q => (string)q.Element("Size")));
+        }
+
+        [Fact]
+        public void PushNotificationIsAnsweredWithOkOrError()
+        {
+            Assert.Contains("<s:Description>OK</s:Description>", host.Answer("smev3-push", Notification(DateTime.Now, ("snils", 10))));
+            Assert.Contains("<s:Description>ERROR</s:Description>", host.Answer("smev3-push", "<PushNotification/>"));
+        }
+
+        [Fact]
         public void DiagramPageListsTheQueuesSamplesOfTheInterval()
         {
             foreach (var (hoursAgo, size) in new[] { (6, 900), (1, 500), (0, 700) })
@@ -58,6 +75,16 @@ namespace Smev3Producer.Tests
             Assert.Contains("<h1>Очереди СМЭВ канала SMEV3</h1>", host.Get("service.ashx/7/"));
             Assert.Contains("очередь snils за 4 ч", host.Get("service.ashx/7/ViewDiagram?queueName=snils&interval=4"));
             Assert.Equal("SMEV3", host.Get("service.ashx/7/ChannelInfo"));
+        }
+
+        [Fact]
+        public void FailedRequestIsAnsweredWithoutTheErrorsDetails()
+        {
+            var error = Assert.Throws<WebException>(() => host.Get("service.ashx/7/ViewDiagram?queueName=snils&interval=four"));
+
+            var response = (HttpWebResponse)error.Response;
+            Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
+            Assert.DoesNotContain("Exception", new StreamReader(response.GetResponseStream()).ReadToEnd());
         }
 
         public sealed class Host : IDisposable
@@ -94,6 +121,16 @@ namespace Smev3Producer.Tests
             {
                 using (var client = new WebClient { Encoding = Encoding.UTF8 })
                     return client.DownloadString($"http://127.0.0.1:{Port}/{path}");
+            }
+
+            /// <summary>The text the server answers an XML post with.</summary>
+            public string Answer(string path, string xml)
+            {
+                using (var client = new WebClient { Encoding = Encoding.UTF8 })
+                {
+                    client.Headers[HttpRequestHeader.ContentType] = "text/xml; charset=utf-8";
+                    return client.UploadString($"http://127.0.0.1:{Port}/{path}", xml);
+                }
             }
 
             public HttpStatusCode Post(string path, string xml)

@@ -238,6 +238,8 @@ namespace Smev3Producer.Addin
             string messageUuid;
             NameValueCollection responseHeaders;
             String responseText;
+            // Временные файлы вложений, удаляются после отправки (ошибка удаления не меняет результат).
+            List<string> tempFiles = new List<string>();
 
             try
             {
@@ -324,7 +326,7 @@ namespace Smev3Producer.Addin
 
                         // A UNC path uses the Share.Login and Share.Password properties. Without a
                         // pack only the path is passed on and the bytes are not loaded here.
-                        if (filePath.StartsWith(@"\\"))
+                        if (filePath.StartsWith(@"\\") && !p.Name.StartsWith("{REF_ATTACHMENT_TEXT}"))
                         {
                             // Share папка с SMEV прокси-сервиса
                             MessageProperty loginProperty = msg.FindProperty("Share.Login"); shareLogin = loginProperty == null ? "" : loginProperty.Value;
@@ -338,7 +340,7 @@ namespace Smev3Producer.Addin
                             if (p.Name.Length > 16)
                                 fileName = p.Name.Substring(17);
                         }
-                        else if (filePath.StartsWith("http"))
+                        else if (filePath.StartsWith("http") && !p.Name.StartsWith("{REF_ATTACHMENT_TEXT}"))
                         {
                             // Части вложения в ссылке находятся разделены символом '|'. Например,
                             //   http://192.168.56.1:8011/MessageFileService.aspx?filename=Макет_СМС_1564238.doc|TestUser|TestPassword
@@ -362,13 +364,17 @@ namespace Smev3Producer.Addin
 
                             // если не отправляем  в зип, то сохраняем данные под новым именем отдельно
                             if (zipFile == null )
+                            {
                                 File.WriteAllBytes(filePath = Path.Combine(service.Config.TempDir, Path.GetRandomFileName()), fileData);
+                                tempFiles.Add(filePath);
+                            }
                         }
                         else if (p.Name.StartsWith("{REF_ATTACHMENT_TEXT}"))
                         {
                             if (p.Name.Length > 21)
                                 fileName = p.Name.Substring(22);
                             string textFilePath = Path.Combine(service.Config.TempDir, Path.GetRandomFileName());
+                            tempFiles.Add(textFilePath);
                             // The property value is the attachment text itself and becomes UTF-8
                             // file content. filePath always becomes a temp path, so without a name
                             // in the property the attachment gets a random name.
@@ -389,6 +395,7 @@ namespace Smev3Producer.Addin
                         {
                             // временный файл на диске под подпись
                             string tmpSignFilePath = Path.Combine(service.Config.TempDir, Path.GetRandomFileName());
+                            tempFiles.Add(tmpSignFilePath);
                             if (fileData == null)
                                 fileData = File.ReadAllBytes(filePath);
                             File.WriteAllBytes(tmpSignFilePath, SignData(fileData));
@@ -453,12 +460,14 @@ namespace Smev3Producer.Addin
                             {
                                 // Without a pack each attachment is uploaded and gets its own
                                 // header. With a pack nothing is uploaded until the last item;
-                                // then the archive is saved to TempDir under the pack name and
-                                // uploaded once, giving a single header. fileData is cleared and
-                                // filePath set to the archive, and the credentials passed are
-                                // those of the last item.
+                                // then the archive is saved to TempDir under a random name and
+                                // uploaded once under the pack name, giving a single header.
+                                // fileData is cleared and filePath set to the archive, and the
+                                // credentials passed are those of the last item.
                                 fileData = null;
-                                zipFile.Save(filePath = Path.Combine(service.Config.TempDir, fileName = packName));
+                                zipFile.Save(filePath = Path.Combine(service.Config.TempDir, Path.GetRandomFileName()));
+                                tempFiles.Add(filePath);
+                                fileName = packName;
                             }
 
                             // грузим на ГОП 
@@ -640,6 +649,7 @@ namespace Smev3Producer.Addin
             }
             finally
             {
+                tempFiles.ForEach(f => { try { File.Delete(f); } catch { } });
                 Channel.SaveMessage(msg, reliable);
             }
 
@@ -1210,7 +1220,12 @@ namespace Smev3Producer.Addin
             {
                 // Проверка количества элементов MTOM.
                 if (((Multipart)mimeEntity).Count == 0)
-                    throw new InvalidOperationException("Пустое MTOM сообщение:" + Environment.NewLine + responseText);
+                {
+                    InvalidOperationException emptyEx = new InvalidOperationException("Пустое MTOM сообщение:" + Environment.NewLine + responseText);
+                    msg.SetStatus(MessageStatus.ERROR.ToString(), emptyEx.ToString());
+                    Channel.SaveMessage(msg, cancelToken);
+                    throw emptyEx;
+                }
             }
 
             // Сохранение контента для основного сообщения, который содержит SOAP-тело.
@@ -1307,7 +1322,8 @@ namespace Smev3Producer.Addin
 
                             string contentId = mimePart.ContentId;
                             string fileName = CombineInside(shareFolder, "RESPONSE", msg.Subject, contentId);
-                            FileAdapter.SaveFile(fileName, mimePart.ContentObject.Stream);
+                            using (var decoded = mimePart.ContentObject.Open())
+                                FileAdapter.SaveFile(fileName, decoded);
 
                             MessageProperty p = new MessageProperty(msg.LINK);
                             p.Name = "AttachmentFile." + contentId;
@@ -1399,7 +1415,10 @@ namespace Smev3Producer.Addin
                                 }
                                 catch (Exception ex)
                                 {
-                                    throw new InvalidOperationException(string.Format("Ошибка сохранения контента в файл \"{0}\".", fileName), ex);
+                                    InvalidOperationException saveEx = new InvalidOperationException(string.Format("Ошибка сохранения контента в файл \"{0}\".", fileName), ex);
+                                    msg.SetStatus(MessageStatus.ERROR.ToString(), saveEx.ToString());
+                                    Channel.SaveMessage(msg, cancelToken);
+                                    throw saveEx;
                                 }
                             }
                             finally
@@ -1596,8 +1615,8 @@ namespace Smev3Producer.Addin
 
                             string value = Convert.ToBase64String(contentData);
 
-                            content.FileSize = value.Length;
-                            content.Length = contentLength;
+                            content.FileSize = contentLength;
+                            content.Length = value.Length;
                             content.Value = new StringReader(value);
 
                             commentLink = "Файл";
@@ -1681,8 +1700,8 @@ namespace Smev3Producer.Addin
 
                                         string value = Convert.ToBase64String(dataStream.ToArray());
 
-                                        content.FileSize = value.Length;
-                                        content.Length = (int)entry.UncompressedSize;
+                                        content.FileSize = (int)entry.UncompressedSize;
+                                        content.Length = value.Length;
                                         content.Value = new StringReader(value);
 
                                         commentLink = "Файл";

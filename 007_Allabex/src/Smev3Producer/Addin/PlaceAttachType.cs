@@ -79,9 +79,9 @@ namespace Smev3Producer.Addin
                 XmlNodeList xmlNodeList = !string.IsNullOrEmpty(this.PlaceHashNs) ? xmlDocument.GetElementsByTagName(this.PlaceHashTag, this.PlaceHashNs) : xmlDocument.GetElementsByTagName(this.PlaceHashTag);
                 foreach (XmlNode xmlNode in xmlNodeList)
                 {
-                    if (string.IsNullOrEmpty(xmlNode.Value))
+                    if (string.IsNullOrEmpty(xmlNode.InnerText))
                     {
-                        xmlNode.Value = this.Hash;
+                        xmlNode.InnerText = this.Hash;
                         break;
                     }
                 }
@@ -101,9 +101,9 @@ namespace Smev3Producer.Addin
                 XmlNodeList xmlNodeList = !string.IsNullOrEmpty(this.PlaceMimeNs) ? xmlDocument.GetElementsByTagName(this.PlaceMimeTag, this.PlaceMimeNs) : xmlDocument.GetElementsByTagName(this.PlaceMimeTag);
                 foreach (XmlNode xmlNode in xmlNodeList)
                 {
-                    if (string.IsNullOrEmpty(xmlNode.Value))
+                    if (string.IsNullOrEmpty(xmlNode.InnerText))
                     {
-                        xmlNode.Value = this.Mime;
+                        xmlNode.InnerText = this.Mime;
                         break;
                     }
                 }

@@ -234,6 +234,8 @@ namespace Allabex.Smev3Producer.Addin
             NameValueCollection responseHeaders;
             string mtomBoundary = null;
             bool useS3 = false;
+            // Temp files of the attachments, deleted once the request is sent or has failed.
+            var tempFiles = new List<string>();
 
             try
             {
@@ -326,7 +328,7 @@ namespace Allabex.Smev3Producer.Addin
                         // UNC paths are read in place. When a login is given, the share connection
                         // is opened first so the read can authenticate. Bytes are read here only
                         // when packing, and otherwise lazily below.
-                        if (s.StartsWith(@"\\"))
+                        if (mp.Name.StartsWith("{REF_ATTACHMENT}") && s.StartsWith(@"\\"))
                         {
                             var sl = msg.FindProperty("Share.Login");
                             var login = sl == null ? "" : sl.Value;
@@ -345,7 +347,7 @@ namespace Allabex.Smev3Producer.Addin
                             if (mp.Name.Length > 16)
                                 attachmentName = mp.Name.Substring(17);
                         }
-                        else if (s.StartsWith("http"))
+                        else if (mp.Name.StartsWith("{REF_ATTACHMENT}") && s.StartsWith("http"))
                         {
                             // The value has the form "url|login|password|Basic". With a fourth
                             // field of "Basic", an Authorization header is sent, for example login
@@ -378,7 +380,10 @@ namespace Allabex.Smev3Producer.Addin
                             // When not packing, the download is written to a random temp file so
                             // the upload paths below have a file path in s.
                             if (zf == null)
+                            {
                                 File.WriteAllBytes(s = Path.Combine(service.Config.TempDir, Path.GetRandomFileName()), data);
+                                tempFiles.Add(s);
+                            }
                         }
                         else if (mp.Name.StartsWith("{REF_ATTACHMENT_TEXT}"))
                         {
@@ -387,6 +392,7 @@ namespace Allabex.Smev3Producer.Addin
                             if (mp.Name.Length > 21)
                                 attachmentName = mp.Name.Substring(22);
                             var f = Path.Combine(service.Config.TempDir, Path.GetRandomFileName());
+                            tempFiles.Add(f);
                             data = Encoding.UTF8.GetBytes(s);
                             if (zf == null) File.WriteAllBytes(f, data);
                             s = f;
@@ -398,6 +404,7 @@ namespace Allabex.Smev3Producer.Addin
                             if (mp.Name.Length > 23)
                                 attachmentName = mp.Name.Substring(24);
                             var f = Path.Combine(service.Config.TempDir, Path.GetRandomFileName());
+                            tempFiles.Add(f);
                             data = Convert.FromBase64String(s);
                             if (zf == null)
                                 File.WriteAllBytes(f, data);
@@ -449,6 +456,7 @@ namespace Allabex.Smev3Producer.Addin
                         if (signNames != null && signNames.Contains(attachmentName))
                         {
                             var sigf = Path.Combine(service.Config.TempDir, Path.GetRandomFileName());
+                            tempFiles.Add(sigf);
                             File.WriteAllBytes(sigf, SignData(data ?? (data = File.ReadAllBytes(s)), false));
                             // The signature file is appended to props. The loop re-reads
                             // props.Count, so it is processed later as a plain attachment. When
@@ -481,7 +489,9 @@ namespace Allabex.Smev3Producer.Addin
                                 // data is cleared so the uploaders and the MTOM branch read the
                                 // saved zip from disk. The attachment name becomes the pack name,
                                 // for example "docs.zip".
-                                zf.Save(s = Path.Combine(service.Config.TempDir, attachmentName = packName));
+                                zf.Save(s = Path.Combine(service.Config.TempDir, Path.GetRandomFileName()));
+                                tempFiles.Add(s);
+                                attachmentName = packName;
                             }
                             if (isMtom)
                             {
@@ -712,6 +722,7 @@ namespace Allabex.Smev3Producer.Addin
             }
             finally
             {
+                tempFiles.ForEach(f => { try { File.Delete(f); } catch { } });
                 // The status is saved on every path, including the ERROR status set just above
                 // before the exception is rethrown.
                 Channel.SaveMessage(msg, reliable);
@@ -1291,7 +1302,12 @@ namespace Allabex.Smev3Producer.Addin
             // Сохранение MTOM сообщения.
             MtomSoapEnvelop env = null;
             if (part is Multipart && ((Multipart)part).Count == 0)
-                throw new InvalidOperationException("Пустое MTOM сообщение:" + Environment.NewLine + responseText);
+            {
+                var emptyError = new InvalidOperationException("Пустое MTOM сообщение:" + Environment.NewLine + responseText);
+                msg.SetStatus(MessageStatus.ERROR.ToString(), emptyError.ToString());
+                Channel.SaveMessage(msg, cancelToken);
+                throw emptyError;
+            }
             using (MessageContent content = new MessageContent(msg.LINK))
             {
                 try
@@ -1480,7 +1496,7 @@ namespace Allabex.Smev3Producer.Addin
                 };
                 if (settings.ContentStorageUrlCreds.Length > 0)
                 {
-                    var creds = settings.ContentStorageUrlCreds.Split(':');
+                    var creds = settings.ContentStorageUrlCreds.Split(new[] { ':' }, 2);
                     // The credentials have the form "login:password". A missing password is sent
                     // as an empty string.
                     uploadClient.Login(creds[0], creds.Length > 1 ? creds[1] : "");
@@ -1529,10 +1545,10 @@ namespace Allabex.Smev3Producer.Addin
                             content.Name = fileName;
                             content.Type = "application/octet-stream; Content-Transfer-Encoding=base64";
                             string bodyValueBase64 = System.Convert.ToBase64String(contentData);
-                            // FileSize holds the base64 length and Length holds the raw byte
-                            // length. For example, 3 raw bytes give FileSize 4 and Length 3.
-                            content.FileSize = bodyValueBase64.Length;
-                            content.Length = contentLength;
+                            // FileSize holds the raw byte length and Length holds the base64
+                            // length. For example, 3 raw bytes give FileSize 3 and Length 4.
+                            content.FileSize = contentLength;
+                            content.Length = bodyValueBase64.Length;
                             content.Value = new StringReader(bodyValueBase64);
                             contentValue = "Файл";
                         }
@@ -1597,8 +1613,8 @@ namespace Allabex.Smev3Producer.Addin
                                     content.Name = zipEntry.FileName;
                                     content.Type = "application/octet-stream; Content-Transfer-Encoding=base64";
                                     string bodyValueBase64 = System.Convert.ToBase64String(fileContentData.ToArray());
-                                    content.FileSize = bodyValueBase64.Length;
-                                    content.Length = (int)zipEntry.UncompressedSize;
+                                    content.FileSize = (int)zipEntry.UncompressedSize;
+                                    content.Length = bodyValueBase64.Length;
                                     content.Value = new StringReader(bodyValueBase64);
                                     contentValue = "Файл";
                                 }
@@ -1770,7 +1786,7 @@ namespace Allabex.Smev3Producer.Addin
             }
             foreach (var pair in _threadSigners1)
             {
-                ThreadedObject<WinCryptoSigner, int>.FreeObjectIfNeed(pair.Key, 0);
+                ThreadedObject<WinCryptoSignerData, int>.FreeObjectIfNeed(pair.Key, 1);
             }
             foreach (var pair in _threadSigners2)
             {

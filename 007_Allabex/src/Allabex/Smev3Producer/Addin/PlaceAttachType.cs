@@ -82,7 +82,7 @@ namespace Allabex.Smev3Producer.Addin
 
                 foreach (XmlNode refSignedIdNode in refSignedIdNodes)
                 {
-                    if (string.IsNullOrEmpty(refSignedIdNode.Value) &&
+                    if (string.IsNullOrEmpty(refSignedIdNode.InnerText) &&
                         (_placeHashCondition.Equals(".") || refSignedIdNode.SelectSingleNode(_placeHashCondition) != null))
                     {
                         refSignedIdNode.InnerXml = Hash;
@@ -104,7 +104,7 @@ namespace Allabex.Smev3Producer.Addin
 
                 foreach (XmlNode refSignedIdNode in refSignedIdNodes)
                 {
-                    if (string.IsNullOrEmpty(refSignedIdNode.Value) &&
+                    if (string.IsNullOrEmpty(refSignedIdNode.InnerText) &&
                         (_placeMimeCondition.Equals(".") || refSignedIdNode.SelectSingleNode(_placeMimeCondition) != null))
                     {
                         refSignedIdNode.InnerXml = Mime;

@@ -48,7 +48,7 @@ namespace Allabex.Smev3Producer.Addin
 	            {
 	                try
 	                {
-				        var open_stream = new StreamReader(mapPath + "/PushNotificationService.wsdl");
+				        using var open_stream = new StreamReader(mapPath + "/PushNotificationService.wsdl");
 
 				        // The service address is the request URL with "smev3-push" replaced by the
 				        // service.ashx path carrying the channel SID. The "?wsdl" part is then
@@ -154,9 +154,8 @@ namespace Allabex.Smev3Producer.Addin
 	        // post renders the list page instead.
 	        if (Channel.Settings.QueueStatusEnabled && CheckRequestOnType())
 	        {
-	            // ProcessFile's SOAP response is discarded, so the sender always gets an empty
-	            // 200.
-	            ProcessFile();
+	            // ProcessFile's SOAP response, OK or ERROR, is the answer to the sender.
+	            return ProcessFile();
 
             }
             else
@@ -219,9 +218,6 @@ namespace Allabex.Smev3Producer.Addin
                 ViewBag.channelName = channelName;
                 return View("Index");
             }
-
-
-            return new HttpStatusCodeResult(200);
 	    }
 
         [AcceptVerbs(HttpVerbs.Get)]
@@ -346,8 +342,8 @@ namespace Allabex.Smev3Producer.Addin
 
                         doc1.Load(queueFile);
                     }
-                    // The sample is appended and saved right away, one file write per queue per
-                    // notification.
+                    // The sample is appended and saved right away; the file is then read back to be
+                    // trimmed.
                     XmlNode node = doc1.DocumentElement;
                     XmlElement queue = doc1.CreateElement("Queue");
                     node.AppendChild(queue);
@@ -359,51 +355,48 @@ namespace Allabex.Smev3Producer.Addin
                     queue.AppendChild(sizeQueue);
 
                     doc1.Save(queueFile);
-                }
 
-                // Only the queue named last in the notification is trimmed to two days. Other
-                // queues' files keep growing until they are the last one in some later
-                // notification.
-                string lastQueueFile = GetQueueFilePath(pathName, queueName);
+                    // Each queue of the notification has its file trimmed to two days.
 
-                //DataTable <-> XML
+                    //DataTable <-> XML
 
-                DataSet dsOutput = new DataSet();
-                DataSet ds = new DataSet();
-                //Schema считывается из файла в DataSet
-                dsOutput.ReadXmlSchema(mapPath + "/Scheme.xsd");
+                    DataSet dsOutput = new DataSet();
+                    DataSet ds = new DataSet();
+                    //Schema считывается из файла в DataSet
+                    dsOutput.ReadXmlSchema(mapPath + "/Scheme.xsd");
 
-                //из файла xml создается DataSet:
-                dsOutput.ReadXml(lastQueueFile);
+                    //из файла xml создается DataSet:
+                    dsOutput.ReadXml(queueFile);
 
-                DataTable table = dsOutput.Tables[0];
-                DataTable outputTable = new DataTable();
-                outputTable.TableName = "Queue";
+                    DataTable table = dsOutput.Tables[0];
+                    DataTable outputTable = new DataTable();
+                    outputTable.TableName = "Queue";
 
-                outputTable.Columns.Add("Time", typeof(string));
-                outputTable.Columns.Add("Size", typeof(int));
-                //выбираем данные по условию
-                var searchDate = DateTime.Now - TimeSpan.FromDays(2);
-                foreach (DataRow row in table.Rows)
-                {
-                    // NewRow does not attach the row, so a row that is skipped leaves nothing in
-                    // the table.
-                    DataRow outputRow = outputTable.NewRow();
-                    object[] items = row.ItemArray;
-                    if ((DateTime)items[0] > searchDate)
+                    outputTable.Columns.Add("Time", typeof(string));
+                    outputTable.Columns.Add("Size", typeof(int));
+                    //выбираем данные по условию
+                    var searchDate = DateTime.Now - TimeSpan.FromDays(2);
+                    foreach (DataRow row in table.Rows)
                     {
-                        outputRow["Time"] =  Convert.ToDateTime(items[0]).ToString("O");
-                        outputRow["Size"] = items[1];
-                        outputTable.Rows.Add(outputRow);
+                        // NewRow does not attach the row, so a row that is skipped leaves nothing in
+                        // the table.
+                        DataRow outputRow = outputTable.NewRow();
+                        object[] items = row.ItemArray;
+                        if ((DateTime)items[0] > searchDate)
+                        {
+                            outputRow["Time"] =  Convert.ToDateTime(items[0]).ToString("O");
+                            outputRow["Size"] = items[1];
+                            outputTable.Rows.Add(outputRow);
+                        }
                     }
-                }
-                ds.Tables.Add(outputTable);
-                // The DataSet is named Data so the rewritten file keeps the Data root that
-                // ProcessFile appends to.
-                ds.DataSetName = "Data";
+                    ds.Tables.Add(outputTable);
+                    // The DataSet is named Data so the rewritten file keeps the Data root that
+                    // ProcessFile appends to.
+                    ds.DataSetName = "Data";
 
-                //запись в файл:
-                ds.WriteXml(lastQueueFile);
+                    //запись в файл:
+                    ds.WriteXml(queueFile);
+                }
 
                 var response = "<s:PushNotificationResponse xmlns:s='urn://x-artefacts-smev-gov-ru/smev/1.0'>" +
                                "<DescriptionResponse>" +

@@ -49,8 +49,8 @@ namespace Allabex.Smev3Producer.Addin
         {
             if (httpContext == null) throw new ArgumentNullException("httpContext");
 
-            // Any failure in the controller is logged and answered with HTTP 500 carrying the full
-            // exception text, so no exception leaves the router.
+            // Any failure in the controller is logged in full and answered with HTTP 500 carrying
+            // only a general text, so no exception or its details leave the router.
             try
             {
                 // A fresh controller is created for each request, so no state is shared between
@@ -62,7 +62,7 @@ namespace Allabex.Smev3Producer.Addin
             {
                 LogError(ex);
 
-                string error = ex.ToString();
+                string error = "Внутренняя ошибка сервера.";
                 FinishRequest(httpContext, new HttpStatusResult(HttpStatusCode.InternalServerError, error));
             }
         }

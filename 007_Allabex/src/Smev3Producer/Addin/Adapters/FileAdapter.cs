@@ -30,7 +30,7 @@ namespace Smev3Producer.Addin.Adapters
             var dirPath = Path.GetDirectoryName(filePath);
             if (!Directory.Exists(dirPath))
                 Directory.CreateDirectory(dirPath);
-            using (var fileStreamTo = File.OpenWrite(filePath))
+            using (var fileStreamTo = File.Create(filePath))
                 fileStream.CopyTo(fileStreamTo);
         }
 

@@ -25,8 +25,9 @@ namespace Smev3Producer.Addin.Adapters
 			{
 				// Connection attempts run once a second until one succeeds or the token is
 				// cancelled. The last failure is returned, not thrown, so it can be rethrown on
-				// the caller's thread.
-				using( var task = Task.Factory.StartNew<Exception>( () =>
+				// the caller's thread. The task is disposed only once it has finished: after a
+				// timeout or cancellation it may still be running, and disposing it would throw.
+				var task = Task.Factory.StartNew<Exception>( () =>
 				{
 					Exception error = null;
 
@@ -34,7 +35,8 @@ namespace Smev3Producer.Addin.Adapters
 						Thread.Sleep( 1000 );
 
 					return error;
-				}, waiting.CancelToken ) )
+				}, waiting.CancelToken );
+				try
 				{
 					// If cancellation arrives while waiting, Wait throws
 					// OperationCanceledException instead of returning false.
@@ -47,6 +49,10 @@ namespace Smev3Producer.Addin.Adapters
 					// succeeded, so the last connection error is rethrown.
 					if( task.Result != null )
 						throw task.Result;
+				}
+				finally
+				{
+					if( task.IsCompleted ) task.Dispose();
 				}
 			}
 		}

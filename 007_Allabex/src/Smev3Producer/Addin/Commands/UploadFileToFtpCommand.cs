@@ -145,9 +145,15 @@ namespace Smev3Producer.Addin.Commands
 
             Channel.SaveMessage(message, reliable);
 
-            var message2 = ReceiveMessage(message, reliable);
-
-            message.Dispose();
+            Message message2;
+            try
+            {
+                message2 = ReceiveMessage(message, reliable);
+            }
+            finally
+            {
+                message.Dispose();
+            }
 
             if (message2 == null)
                 return null;

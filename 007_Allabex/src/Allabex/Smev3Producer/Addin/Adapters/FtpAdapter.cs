@@ -410,9 +410,10 @@ namespace Allabex.Smev3Producer.Addin.Adapters
 
         private FtpClient OpenFtpConnection(string login, string password, out BytesRoad.Net.Ftp.FtpResponse response)
         {
+            FtpClient ftp = null;
             try
             {
-                var ftp = new FtpClient
+                ftp = new FtpClient
                     {
                         PassiveMode = true,
                         UsedEncoding = Encoding.UTF8
@@ -442,6 +443,7 @@ namespace Allabex.Smev3Producer.Addin.Adapters
             }
             catch (Exception ex)
             {
+                ftp?.Dispose();
                 if (ex is FtpTimeoutException || ex is System.Net.Sockets.SocketException)
                     throw new ConnectionException(string.Format("Ошибка подключения к Ftp серверу {0}.", Url), ex);
 

@@ -318,7 +318,7 @@ namespace Allabex.Smev3Producer.Addin.Adapters
                 }
                 finally
                 {
-                    task.Dispose();
+                    if (task.IsCompleted) task.Dispose();
                 }
             }
         }

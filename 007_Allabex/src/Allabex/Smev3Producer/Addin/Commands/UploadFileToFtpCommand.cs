@@ -89,8 +89,9 @@ namespace Allabex.Smev3Producer.Addin.Commands
             Message msg = base.Channel.GetMessage(msgLink, reliable);
             msg.SetStatus("RECEIVING");
             base.Channel.SaveMessage(msg, reliable);
-            Message respMsg = ReceiveMessage(msg, reliable);
-            msg.Dispose();
+            Message respMsg;
+            try { respMsg = ReceiveMessage(msg, reliable); }
+            finally { msg.Dispose(); }
             return respMsg?.GetLinkAndDispose();
         }
 

@@ -89,12 +89,12 @@ namespace Allabex.Smev3Producer.Addin.Adapters.HttpS3
                     var uploadFileResponse = _httpS3Client.UploadFile(fileKey, stream);
                     response.HttpStatusCode = uploadFileResponse.HttpStatusCode;
 
-                    // Confirms the upload by listing; the match is on the file name only, so a
-                    // file of that name in another folder also passes.
+                    // Confirms the upload by listing; the match is on the uploaded key or the bare
+                    // file name, so a file of that name in another folder does not pass.
                     var listFilesResponse = _httpS3Client.ListFiles();
                     var s3fileObject = listFilesResponse.S3Objects.FirstOrDefault(s3o =>
                         s3o.Key.Equals(fileName, StringComparison.OrdinalIgnoreCase) ||
-                        s3o.Key.EndsWith("/" + fileName, StringComparison.OrdinalIgnoreCase));
+                        s3o.Key.Equals(fileKey, StringComparison.OrdinalIgnoreCase));
                     if (s3fileObject == null)
                     {
                         throw new FileNotFoundException($"Файл {fileName} не был загружен в S3.");
@@ -161,9 +161,8 @@ namespace Allabex.Smev3Producer.Addin.Adapters.HttpS3
                             throw new FileNotFoundException($"Файл {fileName} не найден в S3.");
                         }
                         
-                        // Even when the file is found in the listing, this attempt ends in an
-                        // error that wraps the original 404.
-                        throw new Exception("Ошибка при повторной попытке скачивания файла", ex);
+                        // The file found in the listing is downloaded by its listed key.
+                        return DownloadFileInternal(s3fileObject.Key, fileName);
                     }
                 }
             }
