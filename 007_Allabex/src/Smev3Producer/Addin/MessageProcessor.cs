@@ -1556,7 +1556,7 @@ namespace Smev3Producer.Addin
                 // Credentials have the form "login:password"; without ':' the password is empty.
                 if (settings.ContentStorageUrlCreds.Length > 0)
                 {
-                    string[] creds = settings.ContentStorageUrlCreds.Split(':');
+                    string[] creds = settings.ContentStorageUrlCreds.Split(new[] { ':' }, 2);
                     upClient.Login(creds[0], creds.Length > 1 ? creds[1] : "");
                 }
 

@@ -321,9 +321,10 @@ namespace Smev3Producer.Addin.Adapters
 
 		private FtpClient OpenFtpConnection(string login, string password, out FtpResponse response)
 		{
+			FtpClient ftp = null;
 			try
 			{
-				var ftp = new FtpClient();
+				ftp = new FtpClient();
 				// In passive mode the client opens the data connection, which also lets it go
 				// through the SOCKS proxy.
 				ftp.PassiveMode = true;
@@ -354,6 +355,7 @@ namespace Smev3Producer.Addin.Adapters
 			}
 			catch (Exception e)
 			{
+				ftp?.Dispose();
 				// Timeouts and socket errors become a ConnectionException that names the URL.
 				// Everything else propagates as is.
 				if (e is FtpTimeoutException || e is System.Net.Sockets.SocketException)
