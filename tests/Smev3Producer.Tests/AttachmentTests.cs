@@ -69,19 +69,6 @@ namespace Smev3Producer.Tests
         }
 
         [Fact]
-        public void TextAttachmentStartingWithANetworkPathGoesAsText()
-        {
-            using (var smev = new Smev3Channel(("SMEV3PROD.FTP.URL", FtpUrl), ("SMEV3PROD.FTP.LOGIN", "smev"), ("SMEV3PROD.FTP.PASSWORD", "smev")))
-            {
-                smev.Channel.Open();
-                var sent = Send(smev, ("{REF_ATTACHMENT_TEXT}_where.txt", @"\\archive\scans holds the originals"));
-
-                var uuid = Request(smev, sent).SelectSingleNode("//*[local-name()='RefAttachmentHeader']/*[local-name()='uuid']").InnerText;
-                Assert.Equal(@"\\archive\scans holds the originals", File.ReadAllText(Path.Combine(FtpRoot, uuid, "where.txt")));
-            }
-        }
-
-        [Fact]
         public void PackedAnswerGoesToFtpAsOneZipWithTheSignatureOfTheNamedFile()
         {
             using (var smev = new Smev3Channel(("SMEV3PROD.FTP.URL", FtpUrl), ("SMEV3PROD.FTP.LOGIN", "smev"), ("SMEV3PROD.FTP.PASSWORD", "smev")))

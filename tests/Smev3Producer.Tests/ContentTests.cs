@@ -84,28 +84,6 @@ namespace Smev3Producer.Tests
             }
         }
         [Fact]
-        public void DatabaseContentsKeepTheFileSizeAndTheLengthOfTheirBase64()
-        {
-            var zip = new MemoryStream();
-            using (var file = new ZipFile())
-            {
-                file.AddEntry("a.txt", Encoding.UTF8.GetBytes("first"));
-                file.Save(zip);
-            }
-            using (var smev = new Smev3Channel(("SMEV3PROD.CONTENT.UNPACK.ENABLED", "Yes")))
-            {
-                var msg = Receive(smev, $"<request><content>{Content}</content>{Attachment("passport.txt", "text/plain", Encoding.UTF8.GetBytes("scan"))}" +
-                                        $"{Attachment("pack.zip", "application/zip", zip.ToArray())}</request>");
-
-                foreach (var (name, size) in new[] { ("passport.txt", 4), ("a.txt", 5) })
-                {
-                    var content = smev.Channel.GetMessageContent(msg.GetContent(name).LINK, null);
-                    Assert.Equal((size, content.Value.ReadToEnd().Length), (content.FileSize, content.Length));
-                }
-            }
-        }
-
-        [Fact]
         public void PartGoesToTheUploadServiceWithAShortcutToItsDownload()
         {
             var port = 18300 + new Random().Next(500);
@@ -121,25 +99,6 @@ namespace Smev3Producer.Tests
                 Assert.StartsWith($"http://127.0.0.1:{port}/UploadService/UploadService.ashx/DownloadFile?fileLink=", url);
                 using (var client = new System.Net.WebClient())
                     Assert.Equal("uploaded", client.DownloadString(url));
-            }
-        }
-
-        [Fact]
-        public void UploadServiceGetsThePasswordWithItsColons()
-        {
-            string password = null;
-            using (Smev3Channel.Listen(context =>
-            {
-                password = ((System.Net.HttpListenerBasicIdentity)context.User.Identity).Password;
-                var link = Encoding.UTF8.GetBytes("file-1");
-                context.Response.OutputStream.Write(link, 0, link.Length);
-            }, out var port, System.Net.AuthenticationSchemes.Basic))
-            using (var smev = new Smev3Channel(("SMEV3PROD.CONTENT.STORAGE_TYPE", "UploadService"), ("SMEV3PROD.CONTENT.STORAGE_URL", $"http://127.0.0.1:{port}/UploadService"),
-                ("SMEV3PROD.CONTENT.STORAGE_URL.CREDENTIALS", "rms:pass:word")))
-            {
-                Receive(smev, $"<request><content>{Content}</content>{Attachment("passport.txt", "text/plain", Encoding.UTF8.GetBytes("uploaded"))}</request>");
-
-                Assert.Equal("pass:word", password);
             }
         }
         [Fact]

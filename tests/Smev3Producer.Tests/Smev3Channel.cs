@@ -112,13 +112,13 @@ namespace Smev3Producer.Tests
         /// A server on a free port of 127.0.0.1 that answers each request with the given action, on a
         /// background thread, until it is disposed; it listens once this returns.
         /// </summary>
-        public static HttpListener Listen(Action<HttpListenerContext> answer, out int port, AuthenticationSchemes schemes = AuthenticationSchemes.Anonymous)
+        public static HttpListener Listen(Action<HttpListenerContext> answer, out int port)
         {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            var listener = new HttpListener { AuthenticationSchemes = schemes };
+            var listener = new HttpListener();
             listener.Prefixes.Add($"http://127.0.0.1:{port}/");
             listener.Start();
             new Thread(() =>
