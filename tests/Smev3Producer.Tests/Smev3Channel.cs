@@ -114,10 +114,7 @@ namespace Smev3Producer.Tests
         /// </summary>
         public static HttpListener Listen(Action<HttpListenerContext> answer, out int port)
         {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            port = ((IPEndPoint)probe.LocalEndpoint).Port;
-            probe.Stop();
+            port = FreePort();
             var listener = new HttpListener();
             listener.Prefixes.Add($"http://127.0.0.1:{port}/");
             listener.Start();
@@ -133,6 +130,15 @@ namespace Smev3Producer.Tests
             return listener;
         }
 
+        static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            var port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
         public static int ServerPort
         {
             get { StartServer(); return serverPort; }
@@ -144,10 +150,7 @@ namespace Smev3Producer.Tests
             {
                 if (serverDir != null) return;
                 serverDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "smev3-server-" + Guid.NewGuid().ToString("N"))).FullName;
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                serverPort = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
+                serverPort = FreePort();
                 new Thread(() => Smev3Server.Program.Main(new[] { serverDir, serverPort.ToString() })) { IsBackground = true }.Start();
                 WaitForPort(serverPort);
             }

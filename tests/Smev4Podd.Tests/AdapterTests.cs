@@ -106,37 +106,21 @@ namespace Smev4Podd.Tests
         }
 
         [Fact]
-        public void HubSendsALogRecordToEachConnection()
-        {
-            var (hub, clients) = Hub();
-            var record = new Dictionary<string, object> { { "Text", "hello" } };
-            hub.SendLogToBus(record);
-            Assert.All(clients, c => Assert.Same(record, c.Log));
-        }
-
-        [Fact]
-        public void HubSendsMessagesToEachConnection()
-        {
-            var (hub, clients) = Hub();
-            hub.SendMessagesToBus(new[] { new TransportMessage { LINK = 7, From = "PODD", To = "CLIENT", Status = "COMPLETED" } });
-            Assert.All(clients, c => Assert.Equal(new[] { 7 }, c.Messages.Select(m => m.LINK)));
-        }
-
-        [Fact]
-        public void HubSendsStatusToEachConnection()
-        {
-            var (hub, clients) = Hub();
-            var status = new Dictionary<string, object> { { "PODD", "Online" } };
-            hub.SendStatusToBus(status);
-            Assert.All(clients, c => Assert.Same(status, c.Status));
-        }
-
-        static (HubConnectionManager, HubClient[]) Hub()
+        public void HubSendsLogRecordsMessagesAndStatusToEachConnection()
         {
             var hub = new HubConnectionManager(new HostLog(Path.GetTempFileName()));
             var clients = new[] { new HubClient("a"), new HubClient("b") };
             foreach (var client in clients) hub.AddConnection(client);
-            return (hub, clients);
+            var record = new Dictionary<string, object> { { "Text", "hello" } };
+            var status = new Dictionary<string, object> { { "PODD", "Online" } };
+
+            hub.SendLogToBus(record);
+            hub.SendMessagesToBus(new[] { new TransportMessage { LINK = 7, From = "PODD", To = "CLIENT", Status = "COMPLETED" } });
+            hub.SendStatusToBus(status);
+
+            Assert.All(clients, c => Assert.Same(record, c.Log));
+            Assert.All(clients, c => Assert.Equal(new[] { 7 }, c.Messages.Select(m => m.LINK)));
+            Assert.All(clients, c => Assert.Same(status, c.Status));
         }
 
         /// <summary>A hub connection whose client keeps what it is given.</summary>
