@@ -34,13 +34,12 @@ namespace Allabex.RemoteMessaging.Tools.Wakeup
             // Keys are looked up case-insensitively; a missing URL or PingInterval key throws, and
             // so does an interval that is not an integer. ServiceID is never set here, so it stays
             // null.
-            DbConnectionStringBuilder b = new DbConnectionStringBuilder() { ConnectionString = connString };
-            PingArgs args = new PingArgs
+            DbConnectionStringBuilder builder = new DbConnectionStringBuilder() { ConnectionString = connString };
+            return new PingArgs
             {
-                Url = new Uri((string)b["URL"]),
-                PingInterval = int.Parse((string)b["PingInterval"])
+                Url = new Uri((string)builder["URL"]),
+                PingInterval = int.Parse((string)builder["PingInterval"])
             };
-            return args;
         }
     }
 }

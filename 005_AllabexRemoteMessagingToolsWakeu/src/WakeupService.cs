@@ -151,8 +151,7 @@ namespace Allabex.RemoteMessaging.Tools.Wakeup
             {
                 // Only the message is logged, not the stack trace. This keeps a single line per
                 // failed ping.
-                string logString = $"{timer.Url?.ToString()} - {ex.Message}";
-                logger.Error(logString);
+                logger.Error($"{timer.Url} - {ex.Message}");
             }
             // This restart sits outside the try, so a failed ping still schedules the next one.
             timer.Start();
