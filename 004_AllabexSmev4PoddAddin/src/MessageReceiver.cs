@@ -441,12 +441,12 @@ namespace Allabex.Smev4Podd.Addin
         /// <summary>
         /// Серилизация токенов ответа в строку.
         /// </summary>
-        /// <param name="headres"></param>
+        /// <param name="headers"></param>
         /// <returns></returns>
-        private static string ToString(HttpResponseHeaders headres)
+        private static string ToString(HttpResponseHeaders headers)
         {
             var sb = new StringBuilder();
-            foreach (var header in headres)
+            foreach (var header in headers)
             {
                 if (sb.Length > 0) sb.AppendLine();
                 // Multi-valued headers are joined with ", " on one line.

@@ -17,7 +17,7 @@ namespace Allabex.Smev4Podd.Addin.Adapters
         /// <summary>
         /// Reads the query id out of a service response.
         /// </summary>
-        string GettingQueryId(string responseTextm, string guid);
+        string GettingQueryId(string responseText, string guid);
         string SetQueryName();
         string SetResponseName();
     }

@@ -14,8 +14,8 @@ namespace Allabex.Smev4Podd.Addin.src.Hubs
             var maxLength = dict.Keys.Max(key => key.Length);
             // Ordinal-culture sort by key unless orderByKey is false, in which case dictionary
             // order is kept.
-            var orderedKies = orderByKey ? dict.Keys.OrderBy(k => k).ToList() : dict.Keys.ToList();
-            foreach (var key in orderedKies)
+            var orderedKeys = orderByKey ? dict.Keys.OrderBy(k => k).ToList() : dict.Keys.ToList();
+            foreach (var key in orderedKeys)
             {
                 sb.AppendLine($"{key.PadRight(maxLength)} = {dict[key]}");
             }
@@ -30,8 +30,8 @@ namespace Allabex.Smev4Podd.Addin.src.Hubs
         {
             var sb = new StringBuilder();
             var maxLength = dict.Keys.Max(key => key.Length);
-            var orderedKies = orderByKey ? dict.Keys.OrderBy(k => k).ToList() : dict.Keys.ToList();
-            foreach (var key in orderedKies)
+            var orderedKeys = orderByKey ? dict.Keys.OrderBy(k => k).ToList() : dict.Keys.ToList();
+            foreach (var key in orderedKeys)
             {
                 sb.AppendLine(key.PadRight(maxLength) + " = " + dict[key]);
             }
