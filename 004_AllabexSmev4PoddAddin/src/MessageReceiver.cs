@@ -99,10 +99,10 @@ namespace Allabex.Smev4Podd.Addin
                 if (messageIdProperty != null)
                     requestId = messageIdProperty.Value;
 
-                var primaryContent = message.GetContent("{MESSAGE_PRIMARY_CONTENT}");
+                var contentInfo = message.GetContent("{MESSAGE_PRIMARY_CONTENT}");
                 // Primary content must exist; GetContent is used here, whereas the signature below
                 // is optional and looked up with FindContent.
-                using (var mesCont = Channel.GetMessageContent(primaryContent.LINK, reliable))
+                using (var mesCont = Channel.GetMessageContent(contentInfo.LINK, reliable))
                 {
                     content = mesCont.Value.ReadToEnd();
 
@@ -110,12 +110,12 @@ namespace Allabex.Smev4Podd.Addin
                         throw new MessageException($"Пустой контент '{mesCont}' сообщения '{message}'.");
                 }
 
-                primaryContent = message.FindContent("{PERSONAL_SIGNATURE}");
+                contentInfo = message.FindContent("{PERSONAL_SIGNATURE}");
                 string signatureContent = null;
 
-                if (primaryContent != null)
+                if (contentInfo != null)
                 {
-                    using (var mesCont = Channel.GetMessageContent(primaryContent.LINK, reliable))
+                    using (var mesCont = Channel.GetMessageContent(contentInfo.LINK, reliable))
                     {
                         signatureContent = mesCont.Value.ReadToEnd();
                     }
@@ -211,12 +211,12 @@ namespace Allabex.Smev4Podd.Addin
                 
                 // The original content and signature are removed only after a response arrives. A
                 // failed delete is logged and does not fail the request.
-                primaryContent = message.FindContent("{MESSAGE_PRIMARY_CONTENT}");
-                if (primaryContent != null)
+                contentInfo = message.FindContent("{MESSAGE_PRIMARY_CONTENT}");
+                if (contentInfo != null)
                 {
                     try
                     {
-                        Channel.DeleteMessageContent(primaryContent.LINK, reliable);
+                        Channel.DeleteMessageContent(contentInfo.LINK, reliable);
                         Channel.RereadMessage(message, reliable);
                     }
                     catch(Exception ex)
@@ -225,12 +225,12 @@ namespace Allabex.Smev4Podd.Addin
                     }
                 }
 
-                primaryContent = message.FindContent("{PERSONAL_SIGNATURE}");
-                if (primaryContent != null)
+                contentInfo = message.FindContent("{PERSONAL_SIGNATURE}");
+                if (contentInfo != null)
                 {
                     try
                     {
-                        Channel.DeleteMessageContent(primaryContent.LINK, reliable);
+                        Channel.DeleteMessageContent(contentInfo.LINK, reliable);
                         Channel.RereadMessage(message, reliable);
                     }
                     catch (Exception ex)
