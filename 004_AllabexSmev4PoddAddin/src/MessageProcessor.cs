@@ -106,8 +106,6 @@ namespace Allabex.Smev4Podd.Addin
                     bool isSend = SendMessages(transMsgs);
                     if (isSend)
                     {
-                        var commaSeparatedLinks = string.Join(",", messages.Select(msg => msg.LINK));
-                        var now = DateTime.Now.ToString("yyyy-MM-dd HH:mm:sss");
                         success = true;
                     }
                 }

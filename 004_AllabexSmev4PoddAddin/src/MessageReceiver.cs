@@ -412,7 +412,6 @@ namespace Allabex.Smev4Podd.Addin
 
         private string JsonToXml (string str)
         {
-            XDocument xml = new XDocument();
             // Convert once under a synthetic "root". If that gives a single child, the JSON
             // already had one top-level property, so it is converted again without the wrapper.
             // For example, {"a":1} yields <a>1</a>, while {"a":1,"b":2} yields
