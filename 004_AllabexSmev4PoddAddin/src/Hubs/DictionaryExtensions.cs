@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 
-namespace Allabex.Smev4Podd.Addin.src.Hubs
+namespace Allabex.Smev4Podd.Addin.Hubs
 {
     public static class DictionaryExtensions
     {

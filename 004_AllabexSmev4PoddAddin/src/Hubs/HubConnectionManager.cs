@@ -1,12 +1,11 @@
 using Allabex.RemoteMessaging.Services.Logging;
-using Allabex.Smev4Podd.Addin.Hubs;
 using Allabex.Smev4Podd.Addin.Messages;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 
-namespace Allabex.Smev4Podd.Addin.src.Hubs
+namespace Allabex.Smev4Podd.Addin.Hubs
 {
     /// <summary>
     /// Keeps hub connections keyed by ConnectionId and fans data out to all of them.
