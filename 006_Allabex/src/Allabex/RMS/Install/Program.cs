@@ -50,10 +50,10 @@ namespace Allabex.RMS.Install
             DialogResult result;
 
             //Net4.6.1 required
-            string NDPKey = @"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full\";
+            string ndpSubkey = @"SOFTWARE\Microsoft\NET Framework Setup\NDP\v4\Full\";
             // Read through the 32-bit registry view; when the key or its Release value is missing,
             // the .NET check is skipped.
-            using (var ndpKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32).OpenSubKey(NDPKey))
+            using (var ndpKey = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32).OpenSubKey(ndpSubkey))
             {
                 if (ndpKey != null && ndpKey.GetValue("Release") != null)
                 {
@@ -205,7 +205,7 @@ namespace Allabex.RMS.Install
                                     {
                                         // Set only after the IIS application and pool are created;
                                         // the wake-up step reads it.
-                                        bool pool = false;
+                                        bool poolCreated = false;
                                         string rmsFolder = Path.Combine(installConfig.InstallDir, RmsSetup.INSTALL_FOLDER);
                                         if (componentsConfig.RmsSetup.IsCurrentlyInstalled && componentsConfig.IisappSetup.IsCurrentlyInstalled)
                                         {
@@ -219,7 +219,7 @@ namespace Allabex.RMS.Install
                                                 if (result == DialogResult.OK)
                                                 {
                                                     IIS.Curent.CreateAppAndPool(iisConfig);
-                                                    pool = true;
+                                                    poolCreated = true;
                                                 }
                                             }
                                         }
@@ -234,7 +234,7 @@ namespace Allabex.RMS.Install
                                                 // it points at the same scheme, port and virtual
                                                 // path; it repeats every 180 (unit as defined by
                                                 // AddWakeup) and is not added twice.
-                                                if (pool)
+                                                if (poolCreated)
                                                 {
                                                     UriBuilder uri = new UriBuilder("http://localhost/");
                                                     uri.Scheme = iisConfig.HttpScheme;
