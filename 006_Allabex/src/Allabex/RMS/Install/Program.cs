@@ -62,7 +62,7 @@ namespace Allabex.RMS.Install
                     // folder and waits for it before the wizard goes on.
                     if (ndpVersion < new Version("4.6.1"))
                     {
-                        string ndpSetup = Path.Combine("Setups", "NDP461-KB3102436-x86-x64-AllOS-ENU.exe");
+                        string ndpSetup = Path.Combine(SETUPS_DIR, "NDP461-KB3102436-x86-x64-AllOS-ENU.exe");
                         using (var proc = System.Diagnostics.Process.Start(ndpSetup))
                         {
                             proc.WaitForExit();
