@@ -309,7 +309,7 @@ namespace Allabex.RMS.Install
                     {
                         var desktopFolder = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
                         string urlFile = Path.Combine(desktopFolder, string.Format("RMS Administrator {0}.url", Settings.PROJECT_VERSION));
-                        string content = "[InternetShortcut]" + Environment.NewLine + "URL=" + uri?.ToString();
+                        string content = "[InternetShortcut]" + Environment.NewLine + "URL=" + uri.ToString();
                         System.IO.File.WriteAllText(urlFile, content);
                     }
 
