@@ -227,8 +227,8 @@ namespace Allabex.RMS.Install
                                         {
                                             if (componentsConfig.WakeupSetup.IsCurrentlyInstalled)
                                             {
-                                                string wakeupConfigFile = Path.Combine(installConfig.InstallDir, WakeupSetup.INSTALL_FOLDER, "wakeup.exe");
-                                                wakeupConfig = WakeupConfig.Open(wakeupConfigFile);
+                                                string wakeupExeFile = Path.Combine(installConfig.InstallDir, WakeupSetup.INSTALL_FOLDER, "wakeup.exe");
+                                                wakeupConfig = WakeupConfig.Open(wakeupExeFile);
                                                 // The wake-up ping is added only when the IIS
                                                 // application and pool were created in this run, so
                                                 // it points at the same scheme, port and virtual
