@@ -232,8 +232,8 @@ namespace Allabex.RMS.Install
                                                 // The wake-up ping is added only when the IIS
                                                 // application and pool were created in this run, so
                                                 // it points at the same scheme, port and virtual
-                                                // path; it repeats every 180 (unit as defined by
-                                                // AddWakeup) and is not added twice.
+                                                // path; it repeats every 180 seconds and is not
+                                                // added twice.
                                                 if (poolCreated)
                                                 {
                                                     UriBuilder uri = new UriBuilder("http://localhost/");
