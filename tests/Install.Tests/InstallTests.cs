@@ -32,7 +32,7 @@ public class InstallTests : IDisposable
         Directory.Delete(dir, true);
     }
 
-    // A stand-in package: a zip of the package's root folder.
+    // A package as GenericSetup installs it: a zip of the package's root folder.
     void MakePackage(string msiName, string entry, string text)
     {
         using (var zip = ZipFile.Open(Path.Combine(dir, "Setups", msiName), ZipArchiveMode.Create))
