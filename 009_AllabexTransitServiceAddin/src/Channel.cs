@@ -53,7 +53,7 @@ namespace Allabex.TransitService.Addin
 
   public sealed class ServiceVersion : ISidServiceVersion
   {
-    private string BData;
+    private string BVersion;
 
     private ServiceVersion()
     {
@@ -64,8 +64,8 @@ namespace Allabex.TransitService.Addin
 
     public string Version
     {
-      get { return BData; }
-      private set { BData = value; }
+      get { return BVersion; }
+      private set { BVersion = value; }
     }
 
     public Version GetVersion()

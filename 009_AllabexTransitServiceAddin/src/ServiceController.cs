@@ -69,13 +69,13 @@ namespace Allabex.TransitService.Addin
         try
         {
             var fileExtensions = new[] {".wsdl", ".xsd" };
-            var urlgetway = HttpContext.Request.Url;          
+            var requestUrl = HttpContext.Request.Url;          
             var filename = Path.GetFileName(name);
             if (!fileExtensions.Contains(Path.GetExtension(filename)) || !System.IO.File.Exists(HttpContext.Server.MapPath(name)))
             {
                 return new HttpStatusResult(System.Net.HttpStatusCode.NotFound, "Файл " + name + " не найден!");
             }  
-            if (fileExtensions.Contains(Path.GetExtension(filename)) && !string.IsNullOrEmpty(Channel.Settings.ReplaceOutFilePattern) && urlgetway != null)
+            if (fileExtensions.Contains(Path.GetExtension(filename)) && !string.IsNullOrEmpty(Channel.Settings.ReplaceOutFilePattern) && requestUrl != null)
             {
                 string file;
                 Encoding encoding;
@@ -85,7 +85,7 @@ namespace Allabex.TransitService.Addin
                     file = sr.ReadToEnd();
                     sr.Close();
                 }                
-                file = file.Replace(Channel.Settings.ReplaceOutFilePattern, urlgetway.Authority);
+                file = file.Replace(Channel.Settings.ReplaceOutFilePattern, requestUrl.Authority);
                 return File(encoding.GetBytes(file), "application/xml", filename);
             }                           
             return File(HttpContext.Server.MapPath(name), "application/octet-stream", filename);
