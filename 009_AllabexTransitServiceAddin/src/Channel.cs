@@ -76,8 +76,7 @@ namespace Allabex.TransitService.Addin
       var ix = str.IndexOf(" (");
       if (ix > -1)
         str = str.Substring(0, ix);
-      var vers = new Version(str);
-      return vers;
+      return new Version(str);
     }
 
     public DateTime GetDate()
@@ -86,8 +85,7 @@ namespace Allabex.TransitService.Addin
       // Build counts days from the base date below. A Build of 0 gives the base itself, and 366
       // gives exactly one year later because the first year is a leap year.
       var days = TimeSpan.FromDays(vers.Build);
-      var date = new DateTime(2000, 1, 1) + days;
-      return date;
+      return new DateTime(2000, 1, 1) + days;
     }
 
     public static ServiceVersion Current
