@@ -21,7 +21,6 @@ using System.Security.Cryptography.X509Certificates;
 
 
 
-using System.Web;
 
 namespace Allabex.TransitService.Addin {
 	/// <summary>
