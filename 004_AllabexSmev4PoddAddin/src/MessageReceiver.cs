@@ -14,7 +14,6 @@ using System.Text;
 using System.Timers;
 using System.Xml.Linq;
 using Newtonsoft.Json;
-using Allabex.Smev4Podd.AddinAdapters;
 using System.IO;
 
 namespace Allabex.Smev4Podd.Addin

@@ -13,7 +13,6 @@ using Allabex.Smev4Podd.Addin.Adapters;
 using Allabex.Smev4Podd.Addin.Configuration;
 using Allabex.Smev4Podd.Addin.Hubs;
 using Allabex.Smev4Podd.Addin.Messages;
-using Allabex.Smev4Podd.AddinAdapters;
 using Newtonsoft.Json.Linq;
 using Xunit;
 

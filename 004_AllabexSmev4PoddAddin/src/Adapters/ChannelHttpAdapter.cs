@@ -4,12 +4,11 @@ using System.Net;
 using System.Net.Http;
 using Allabex.RemoteMessaging.Services.Channels;
 using Allabex.Smev4Podd.Addin;
-using Allabex.Smev4Podd.Addin.Adapters;
 using Allabex.Smev4Podd.Addin.Configuration;
 using System.Text;
 using System.Net.Http.Headers;
 
-namespace Allabex.Smev4Podd.AddinAdapters
+namespace Allabex.Smev4Podd.Addin.Adapters
 {
     /// <summary>
     /// Posts JSON requests to the exchange agent. Each send builds its own SmevHttpClient, so the
