@@ -21,8 +21,8 @@ namespace Allabex.RemoteMessaging.Setups.IisappSetup
                     Name = iisConfig.AppPool,
                     AutoStart = true,
                     DotNetVersion = "v4.0",
-                    IdentityType = (int)AppPoolIdentityType.LOCAL_SYSTEM,
-                    PipelineMode = (int)ManagedPipelineMode.Classic,
+                    IdentityType = AppPoolIdentityType.LOCAL_SYSTEM,
+                    PipelineMode = ManagedPipelineMode.Classic,
                     Is32BitApp = false,
                 };
                 IIS.Curent.CreatePool(appPool);
