@@ -310,7 +310,7 @@ namespace Allabex.RemoteMessaging.Setups.IisappSetup
             {
                 // Isolation mode 2 (pooled) is used from IIS 6.0 on; older versions get 1 (out of
                 // process).
-                int appIsolation = IIS.Curent.Version >= IIS.v60 ? 2 : 1;
+                int appIsolation = IIS.Curent.Version >= IIS.v60 ? AppIsolated.POOLED_PROCESS : AppIsolated.OUT_OF_PROCESS;
                 //create application
                 using (DirectoryEntry app = iSite.Children.Add(appName, "IIsWebVirtualDir"))
                 {
