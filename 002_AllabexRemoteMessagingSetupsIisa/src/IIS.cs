@@ -147,9 +147,9 @@ namespace Allabex.RemoteMessaging.Setups.IisappSetup
         public AppPoolInfo[] GetAppPoolInfos()
         {
             var appPools = new List<AppPoolInfo>();
-            using (var appPoolEntry = new IIsApplicationPools("localhost"))
+            using (var appPoolsEntry = new IIsApplicationPools("localhost"))
             {
-                foreach (DirectoryEntry entry in appPoolEntry.Children)
+                foreach (DirectoryEntry entry in appPoolsEntry.Children)
                 {
                     if (entry.SchemaClassName == "IIsApplicationPool")
                     {
@@ -186,9 +186,9 @@ namespace Allabex.RemoteMessaging.Setups.IisappSetup
         /// </summary>
         public bool AppPoolExists(string appPoolName)
         {
-            using (var IIsApplicationPools = new IIsApplicationPools("localhost"))
+            using (var appPoolsEntry = new IIsApplicationPools("localhost"))
             {
-                foreach (DirectoryEntry entry in IIsApplicationPools.Children)
+                foreach (DirectoryEntry entry in appPoolsEntry.Children)
                 {
                     if (entry.SchemaClassName == "IIsApplicationPool" &&
                         entry.Name.Equals(appPoolName, StringComparison.CurrentCultureIgnoreCase))
@@ -204,25 +204,25 @@ namespace Allabex.RemoteMessaging.Setups.IisappSetup
         /// </summary>
         public void CreatePool(AppPoolInfo appPool)
         {
-            using (var IIsApplicationPools = new IIsApplicationPools("localhost"))
+            using (var appPoolsEntry = new IIsApplicationPools("localhost"))
             {
                 //Create application pool
-                using (DirectoryEntry apppool = IIsApplicationPools.Children.Add(appPool.Name, "IIsApplicationPool"))
+                using (DirectoryEntry poolEntry = appPoolsEntry.Children.Add(appPool.Name, "IIsApplicationPool"))
                 {
-                    apppool.Properties["AppPoolAutoStart"].Value = appPool.AutoStart;
+                    poolEntry.Properties["AppPoolAutoStart"].Value = appPool.AutoStart;
                     //создаем для пула приложений параметры, изменяющие описанное поведение пула по-умолчанию
-                    apppool.Properties["ManagedRuntimeVersion"].Value = appPool.DotNetVersion;
-                    apppool.Properties["AppPoolIdentityType"].Value = appPool.IdentityType;
+                    poolEntry.Properties["ManagedRuntimeVersion"].Value = appPool.DotNetVersion;
+                    poolEntry.Properties["AppPoolIdentityType"].Value = appPool.IdentityType;
                     if(appPool.PipelineMode.HasValue)
-                        apppool.Properties["ManagedPipelineMode"].Value = appPool.PipelineMode;
+                        poolEntry.Properties["ManagedPipelineMode"].Value = appPool.PipelineMode;
                     if (appPool.Is32BitApp.HasValue)
-                        apppool.Properties["Enable32BitAppOnWin64"].Value = appPool.Is32BitApp;
+                        poolEntry.Properties["Enable32BitAppOnWin64"].Value = appPool.Is32BitApp;
                     // Zero disables the idle timeout, so the worker process is not unloaded when there
                     // are no requests.
-                    apppool.Properties["IdleTimeout"].Value = 0; //по умолчанию отключаем даже отслеживание поддержки активности в качестве бездействия приложения, чтобы оно не выгружалось из памяти
+                    poolEntry.Properties["IdleTimeout"].Value = 0; //по умолчанию отключаем даже отслеживание поддержки активности в качестве бездействия приложения, чтобы оно не выгружалось из памяти
                     // Zero disables the timed recycle of the pool.
-                    apppool.Properties["PeriodicRestartTime"].Value = 0; //по умолчанию отключаем периодический перезапуск приложения
-                    apppool.CommitChanges();
+                    poolEntry.Properties["PeriodicRestartTime"].Value = 0; //по умолчанию отключаем периодический перезапуск приложения
+                    poolEntry.CommitChanges();
                 }
             }
         }
@@ -233,14 +233,14 @@ namespace Allabex.RemoteMessaging.Setups.IisappSetup
         /// </summary>
         public void DeletePool(string appPoolName)
         {
-            using (var IIsApplicationPools = new IIsApplicationPools("localhost"))
+            using (var appPoolsEntry = new IIsApplicationPools("localhost"))
             {
-                foreach (DirectoryEntry entry in IIsApplicationPools.Children)
+                foreach (DirectoryEntry entry in appPoolsEntry.Children)
                 {
                     if (entry.SchemaClassName == "IIsApplicationPool" &&
                         entry.Name.Equals(appPoolName, StringComparison.CurrentCultureIgnoreCase))
                     {
-                        IIsApplicationPools.Children.Remove(entry);
+                        appPoolsEntry.Children.Remove(entry);
                         break;
                     }
                 }
@@ -330,10 +330,10 @@ namespace Allabex.RemoteMessaging.Setups.IisappSetup
             CreateApp(siteID, appName, physicalPath, appPoolName);
             // Reopens the directory just created, so the default document is written only after
             // the first commit.
-            using (var siteEntry = new IIsWebVirtualDir("localhost", siteID, appName))
+            using (var appEntry = new IIsWebVirtualDir("localhost", siteID, appName))
             {
-                siteEntry.Properties["DefaultDoc"].Value = defaultPage;
-                siteEntry.CommitChanges();
+                appEntry.Properties["DefaultDoc"].Value = defaultPage;
+                appEntry.CommitChanges();
             }
         }
 

@@ -77,18 +77,18 @@ namespace Allabex.RemoteMessaging.Setups.IisappSetup
             //установка для ASP.NET дополнительных отображений скриптов (для обработки файлов типов .asax, .compile, .cs, .csproj, .cshtm, .cshtml, .vb, .vbproj, .webinfo) для чего применяется утилита aspnet_regiis.exe
             string windir = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
             //Start a new process.
-            var p = new ProcessStartInfo();
+            var startInfo = new ProcessStartInfo();
             // Always the 64-bit Framework path, matching the fallback used in
             // EnableAspnetIsapiDlls.
-            p.FileName = Path.Combine(windir, @"Microsoft.NET\Framework64\v4.0.30319\aspnet_regiis.exe");
+            startInfo.FileName = Path.Combine(windir, @"Microsoft.NET\Framework64\v4.0.30319\aspnet_regiis.exe");
             // Example: siteID "1" and vdir "App\" give -s "1/ROOT/App"; quotes are stripped so
             // they cannot break the argument.
-            p.Arguments = string.Format("-s \"{0}/ROOT/{1}\"", StripQuotes(siteID), StripQuotes(vdir));
-            p.CreateNoWindow = true; //prevents a new command prompt from opening
-            p.UseShellExecute = false;
+            startInfo.Arguments = string.Format("-s \"{0}/ROOT/{1}\"", StripQuotes(siteID), StripQuotes(vdir));
+            startInfo.CreateNoWindow = true; //prevents a new command prompt from opening
+            startInfo.UseShellExecute = false;
             // The process is started without waiting, so script maps may not be registered yet
             // when this returns, and the exit code is never checked.
-            Process.Start(p).Dispose();
+            Process.Start(startInfo).Dispose();
         }
 
         #endregion
