@@ -49,8 +49,7 @@ namespace Allabex.RemoteMessaging.Setups.IisappSetup
         {
             get
             {
-                var theKey = Registry.LocalMachine;
-                using (var rKey = theKey.OpenSubKey(@"SOFTWARE\Microsoft\InetStp"))
+                using (var rKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\InetStp"))
                     return rKey != null;
             }
         }
@@ -63,8 +62,7 @@ namespace Allabex.RemoteMessaging.Setups.IisappSetup
         {
             get
             {
-                var theKey = Registry.LocalMachine;
-                using (var rKey = theKey.OpenSubKey(@"SOFTWARE\Microsoft\InetStp"))
+                using (var rKey = Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Microsoft\InetStp"))
                 {
                     int majorVersion = (int)rKey.GetValue("MajorVersion");
                     int minorVersion = (int)rKey.GetValue("MinorVersion");
