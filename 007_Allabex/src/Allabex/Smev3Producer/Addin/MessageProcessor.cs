@@ -266,24 +266,24 @@ namespace Allabex.Smev3Producer.Addin
                 {
                     // Параметры для формирования пакетов
                     var packName = "";
-                    var mp1 = msg.FindProperty("{PACK_NAME}");
-                    if (mp1 != null)
+                    var optionProperty = msg.FindProperty("{PACK_NAME}");
+                    if (optionProperty != null)
                     {
-                        packName = mp1.Value.Trim();
+                        packName = optionProperty.Value.Trim();
                         // The extension check ignores case, so "pack" becomes "pack.zip" and
                         // "pack.ZIP" stays as it is.
                         if (Path.GetExtension(packName).ToLower() != ".zip")
                             packName += ".zip";
                     }
                     string[] signNames = null;
-                    mp1 = msg.FindProperty("{SIGN_NAME}");
-                    if (mp1 != null)
-                        signNames = mp1.Value.Split('|');
+                    optionProperty = msg.FindProperty("{SIGN_NAME}");
+                    if (optionProperty != null)
+                        signNames = optionProperty.Value.Split('|');
                     var placeAttachs = new List<PlaceAttachType>();
-                    mp1 = msg.FindProperty("{PLACE_ATTACH_ATT_TO_XML}");
-                    if (mp1 != null)
+                    optionProperty = msg.FindProperty("{PLACE_ATTACH_ATT_TO_XML}");
+                    if (optionProperty != null)
                     {
-                        foreach (var place in mp1.Value.Split('|'))
+                        foreach (var place in optionProperty.Value.Split('|'))
                         {
                             var tag = place.Split('\\');
                             if (tag.Length > 2)
@@ -301,14 +301,14 @@ namespace Allabex.Smev3Producer.Addin
                             }
                         }
                     }
-                    ZipFile zf = null;
+                    ZipFile zipFile = null;
                     // Создание объекта ZIP файла, если нужно создать пакет
                     if (!String.IsNullOrEmpty(packName))
                     {
                         // Entry names use code page 866 as the provisional encoding, with UTF-8
                         // only as necessary, so non-ASCII names stay readable for both kinds of
                         // reader.
-                        zf = new Ionic.Zip.ZipFile
+                        zipFile = new Ionic.Zip.ZipFile
                         {
                             AlternateEncoding = Encoding.UTF8,
                             ProvisionalAlternateEncoding = Encoding.GetEncoding(866),
@@ -319,110 +319,110 @@ namespace Allabex.Smev3Producer.Addin
                     // Формирование вложений
                     for (int i = 0; i < props.Count; i++)
                     {
-                        var mp = props[i];
-                        NetworkCredential dnc = null;
-                        var s = mp.Value;
-                        var k = s;
+                        var attachmentProperty = props[i];
+                        NetworkCredential shareCredential = null;
+                        var source = attachmentProperty.Value;
+                        var url = source;
                         string attachmentName = null;
                         byte[] data = null;
                         // UNC paths are read in place. When a login is given, the share connection
                         // is opened first so the read can authenticate. Bytes are read here only
                         // when packing, and otherwise lazily below.
-                        if (mp.Name.StartsWith("{REF_ATTACHMENT}") && s.StartsWith(@"\\"))
+                        if (attachmentProperty.Name.StartsWith("{REF_ATTACHMENT}") && source.StartsWith(@"\\"))
                         {
-                            var sl = msg.FindProperty("Share.Login");
-                            var login = sl == null ? "" : sl.Value;
-                            var sp = msg.FindProperty("Share.Password");
-                            var pass = sp == null ? "" : sp.Value;
+                            var loginProperty = msg.FindProperty("Share.Login");
+                            var login = loginProperty == null ? "" : loginProperty.Value;
+                            var passwordProperty = msg.FindProperty("Share.Password");
+                            var pass = passwordProperty == null ? "" : passwordProperty.Value;
                             if (!string.IsNullOrWhiteSpace(login))
                             {
-                                dnc = new NetworkCredential(login, pass);
-                                FileAdapter.OpenShareConnection(Path.GetDirectoryName(s), dnc);
+                                shareCredential = new NetworkCredential(login, pass);
+                                FileAdapter.OpenShareConnection(Path.GetDirectoryName(source), shareCredential);
                             }
-                            if (zf != null) data = File.ReadAllBytes(s);
+                            if (zipFile != null) data = File.ReadAllBytes(source);
                             // "{REF_ATTACHMENT}" is 16 characters, and index 17 also skips the
                             // separator. For example, "{REF_ATTACHMENT}_a.pdf" gives "a.pdf". A
                             // name of exactly 17 characters gives an empty string, not null, so
                             // the file-name fallback below is not used.
-                            if (mp.Name.Length > 16)
-                                attachmentName = mp.Name.Substring(17);
+                            if (attachmentProperty.Name.Length > 16)
+                                attachmentName = attachmentProperty.Name.Substring(17);
                         }
-                        else if (mp.Name.StartsWith("{REF_ATTACHMENT}") && s.StartsWith("http"))
+                        else if (attachmentProperty.Name.StartsWith("{REF_ATTACHMENT}") && source.StartsWith("http"))
                         {
                             // The value has the form "url|login|password|Basic". With a fourth
                             // field of "Basic", an Authorization header is sent, for example login
                             // "u" and password "p" give "Basic " plus the base64 of "u:p".
                             // Otherwise the login and password go as NetworkCredential. A missing
                             // password becomes an empty string.
-                            var p = s.Split('|');
-                            k = p[0];
-                            if (mp.Name.Length > 16)
-                                attachmentName = mp.Name.Substring(17);
+                            var urlParts = source.Split('|');
+                            url = urlParts[0];
+                            if (attachmentProperty.Name.Length > 16)
+                                attachmentName = attachmentProperty.Name.Substring(17);
                             NetworkCredential authorization = null;
                             NameValueCollection headers = null;
-                            if (p.Length > 1)
+                            if (urlParts.Length > 1)
                             {
-                                if (p.Length > 3 && p[3] == "Basic")
+                                if (urlParts.Length > 3 && urlParts[3] == "Basic")
                                 {
                                     headers = new NameValueCollection
                                     {
                                         {
                                             "Authorization",
-                                            $"Basic {Convert.ToBase64String(Encoding.UTF8.GetBytes($"{p[1]}:{(p.Length > 2 ? p[2] : "")}"))}"
+                                            $"Basic {Convert.ToBase64String(Encoding.UTF8.GetBytes($"{urlParts[1]}:{(urlParts.Length > 2 ? urlParts[2] : "")}"))}"
                                         }
                                     };
                                 }
                                 else
-                                    authorization = new NetworkCredential(p[1], p.Length > 2 ? p[2] : "");
+                                    authorization = new NetworkCredential(urlParts[1], urlParts.Length > 2 ? urlParts[2] : "");
                             }
                             NameValueCollection downloadHeaders;
-                            data = Channel.GetWebAdapter().DownloadBin(k, null, headers, out downloadHeaders, authorization);
+                            data = Channel.GetWebAdapter().DownloadBin(url, null, headers, out downloadHeaders, authorization);
                             // When not packing, the download is written to a random temp file so
-                            // the upload paths below have a file path in s.
-                            if (zf == null)
+                            // the upload paths below have a file path in source.
+                            if (zipFile == null)
                             {
-                                File.WriteAllBytes(s = Path.Combine(service.Config.TempDir, Path.GetRandomFileName()), data);
-                                tempFiles.Add(s);
+                                File.WriteAllBytes(source = Path.Combine(service.Config.TempDir, Path.GetRandomFileName()), data);
+                                tempFiles.Add(source);
                             }
                         }
-                        else if (mp.Name.StartsWith("{REF_ATTACHMENT_TEXT}"))
+                        else if (attachmentProperty.Name.StartsWith("{REF_ATTACHMENT_TEXT}"))
                         {
                             // "{REF_ATTACHMENT_TEXT}" is 21 characters, and index 22 skips the
                             // separator after it.
-                            if (mp.Name.Length > 21)
-                                attachmentName = mp.Name.Substring(22);
-                            var f = Path.Combine(service.Config.TempDir, Path.GetRandomFileName());
-                            tempFiles.Add(f);
-                            data = Encoding.UTF8.GetBytes(s);
-                            if (zf == null) File.WriteAllBytes(f, data);
-                            s = f;
+                            if (attachmentProperty.Name.Length > 21)
+                                attachmentName = attachmentProperty.Name.Substring(22);
+                            var tempFile = Path.Combine(service.Config.TempDir, Path.GetRandomFileName());
+                            tempFiles.Add(tempFile);
+                            data = Encoding.UTF8.GetBytes(source);
+                            if (zipFile == null) File.WriteAllBytes(tempFile, data);
+                            source = tempFile;
                         }
-                        else if (mp.Name.StartsWith("{REF_ATTACHMENT_BASE64}"))
+                        else if (attachmentProperty.Name.StartsWith("{REF_ATTACHMENT_BASE64}"))
                         {
                             // "{REF_ATTACHMENT_BASE64}" is 23 characters, and index 24 skips the
                             // separator after it.
-                            if (mp.Name.Length > 23)
-                                attachmentName = mp.Name.Substring(24);
-                            var f = Path.Combine(service.Config.TempDir, Path.GetRandomFileName());
-                            tempFiles.Add(f);
-                            data = Convert.FromBase64String(s);
-                            if (zf == null)
-                                File.WriteAllBytes(f, data);
-                            s = f;
+                            if (attachmentProperty.Name.Length > 23)
+                                attachmentName = attachmentProperty.Name.Substring(24);
+                            var tempFile = Path.Combine(service.Config.TempDir, Path.GetRandomFileName());
+                            tempFiles.Add(tempFile);
+                            data = Convert.FromBase64String(source);
+                            if (zipFile == null)
+                                File.WriteAllBytes(tempFile, data);
+                            source = tempFile;
                         }
-                        else if (mp.Name.StartsWith("{REF_ATTACHMENT}") && mp.Name.Length > 16)
+                        else if (attachmentProperty.Name.StartsWith("{REF_ATTACHMENT}") && attachmentProperty.Name.Length > 16)
                         {
-                            attachmentName = mp.Name.Substring(17);
+                            attachmentName = attachmentProperty.Name.Substring(17);
                         }
 
                         // Информация о вложении
-                        attachmentName = attachmentName ?? Path.GetFileName(s);
+                        attachmentName = attachmentName ?? Path.GetFileName(source);
                         // Замена хэш тегов
                         var placeAttach = PlaceAttachType.FirstByAttachmentName(placeAttachs, attachmentName);
                         if (placeAttach != null)
                         {
                             if (!string.IsNullOrEmpty(placeAttach.PlaceHashTag))
-                                placeAttach.Hash = Encoding.UTF8.GetString(GetHash((data ?? (data = File.ReadAllBytes(s)))));
+                                placeAttach.Hash = Encoding.UTF8.GetString(GetHash((data ?? (data = File.ReadAllBytes(source)))));
                             if (!String.IsNullOrEmpty(placeAttach.PlaceMimeTag))
                             {
                                 placeAttach.Mime = Mime.Types.GetMimeType(attachmentName);
@@ -435,7 +435,7 @@ namespace Allabex.Smev3Producer.Addin
                         if (placeXmlAttachs.Count > 0)
                         {
                             var doc = new XmlDocument { PreserveWhitespace = true, XmlResolver = null };
-                            data = data ?? File.ReadAllBytes(s);
+                            data = data ?? File.ReadAllBytes(source);
                             using (var ms = new MemoryStream(data))
                             using (var output = new MemoryStream())
                             {
@@ -447,17 +447,17 @@ namespace Allabex.Smev3Producer.Addin
                                 }
                                 doc.Save(output);
                                 data = output.ToArray();
-                                if (zf == null)
-                                    File.WriteAllBytes(s, data);
+                                if (zipFile == null)
+                                    File.WriteAllBytes(source, data);
                             }
                         }
 
                         // Формирование ФЭП
                         if (signNames != null && signNames.Contains(attachmentName))
                         {
-                            var sigf = Path.Combine(service.Config.TempDir, Path.GetRandomFileName());
-                            tempFiles.Add(sigf);
-                            File.WriteAllBytes(sigf, SignData(data ?? (data = File.ReadAllBytes(s)), false));
+                            var signatureFile = Path.Combine(service.Config.TempDir, Path.GetRandomFileName());
+                            tempFiles.Add(signatureFile);
+                            File.WriteAllBytes(signatureFile, SignData(data ?? (data = File.ReadAllBytes(source)), false));
                             // The signature file is appended to props. The loop re-reads
                             // props.Count, so it is processed later as a plain attachment. When
                             // packing, it becomes the last entry, which moves the moment the zip
@@ -465,64 +465,64 @@ namespace Allabex.Smev3Producer.Addin
                             props.Add(new MessageProperty()
                             {
                                 Name = $"{{REF_ATTACHMENT}}_{attachmentName + ".sig"}",
-                                Value = sigf
+                                Value = signatureFile
                             });
                         }
                         if (data == null)
-                            data = File.ReadAllBytes(s);
+                            data = File.ReadAllBytes(source);
                         // An empty or missing file stops the whole send before anything is
                         // uploaded for it.
                         if (data == null || data.Length == 0)
                             throw new InvalidOperationException("Загружаемый файл " + attachmentName + " пустой или не найден.");
 
                         // Формирование пакета
-                        if (zf != null)
-                            zf.AddEntry(attachmentName, data ?? File.ReadAllBytes(s));
+                        if (zipFile != null)
+                            zipFile.AddEntry(attachmentName, data ?? File.ReadAllBytes(source));
 
                         // Пример: если пакет, то делаем вложение из одного файла после формирования пакета
-                        if (zf == null || i == props.Count - 1)
+                        if (zipFile == null || i == props.Count - 1)
                         {
-                            if (zf != null && i == props.Count - 1)
+                            if (zipFile != null && i == props.Count - 1)
                             {
                                 // Сохраняем ZIP временно, для загрузки на FTP или S3
                                 data = null;
                                 // data is cleared so the uploaders and the MTOM branch read the
                                 // saved zip from disk. The attachment name becomes the pack name,
                                 // for example "docs.zip".
-                                zf.Save(s = Path.Combine(service.Config.TempDir, Path.GetRandomFileName()));
-                                tempFiles.Add(s);
+                                zipFile.Save(source = Path.Combine(service.Config.TempDir, Path.GetRandomFileName()));
+                                tempFiles.Add(source);
                                 attachmentName = packName;
                             }
                             if (isMtom)
                             {
-                                var ah = new AttachmentHeader { FileName = attachmentName ?? Path.GetFileName(s) };
+                                var attachmentHeader = new AttachmentHeader { FileName = attachmentName ?? Path.GetFileName(source) };
                                 // Content ids are taken in order from the pipe-separated
                                 // {CONTENT_ID} list. When the list runs out, the file name is used
                                 // instead.
-                                ah.ContentId = ((contentIds != null && contentIds.Length > contentIdCounter) ? contentIds[contentIdCounter++] : null) ?? ah.FileName;
-                                using (var stream = data == null ? FileAdapter.ReadFile(s) : new MemoryStream(data))
+                                attachmentHeader.ContentId = ((contentIds != null && contentIds.Length > contentIdCounter) ? contentIds[contentIdCounter++] : null) ?? attachmentHeader.FileName;
+                                using (var stream = data == null ? FileAdapter.ReadFile(source) : new MemoryStream(data))
                                 using (var ms = new MemoryStream())
                                 {
                                     stream.CopyTo(ms);
                                     ms.Position = 0;
-                                    ah.ContentObject = ms.ToArray();
+                                    attachmentHeader.ContentObject = ms.ToArray();
 
                                     // Each inline attachment carries a detached PKCS#7 signature
                                     // made over a hash of its content.
-                                    ah.SignaturePkcs7 = Encoding.UTF8.GetString(SignData(ah.ContentObject, true));
+                                    attachmentHeader.SignaturePkcs7 = Encoding.UTF8.GetString(SignData(attachmentHeader.ContentObject, true));
                                 }
 
-                                ah.MimeType = Mime.Types.GetMimeType(ah.FileName);
+                                attachmentHeader.MimeType = Mime.Types.GetMimeType(attachmentHeader.FileName);
 
                                 lock (attachmentHeaders)
                                 {
-                                    attachmentHeaders.Add(ah);
+                                    attachmentHeaders.Add(attachmentHeader);
                                 }
                             }
                             else if (useS3)
                             {
-                                var fileInfo = uploadHttpS3Adapter.UploadFile(s, attachmentName, data, (contentIds != null && contentIds.Length > contentIdCounter) ? contentIds[contentIdCounter++] : null);
-                                var rah = new RefAttachmentHeader
+                                var fileInfo = uploadHttpS3Adapter.UploadFile(source, attachmentName, data, (contentIds != null && contentIds.Length > contentIdCounter) ? contentIds[contentIdCounter++] : null);
+                                var refAttachmentHeader = new RefAttachmentHeader
                                 {
                                     FileUuid = fileInfo.S3Dir,
                                     FileHash = Encoding.UTF8.GetString(fileInfo.FileHash),
@@ -531,13 +531,13 @@ namespace Allabex.Smev3Producer.Addin
                                 };
                                 lock (refAttachmentHeaders)
                                 {
-                                    refAttachmentHeaders.Add(rah);
+                                    refAttachmentHeaders.Add(refAttachmentHeader);
                                 }
                             }
                             else
                             {
-                                var fileInfo = uploadFtpAdapter.UploadFile(s, dnc, reliable, attachmentName, data, (contentIds != null && contentIds.Length > contentIdCounter) ? contentIds[contentIdCounter++] : null);
-                                var rah = new RefAttachmentHeader
+                                var fileInfo = uploadFtpAdapter.UploadFile(source, shareCredential, reliable, attachmentName, data, (contentIds != null && contentIds.Length > contentIdCounter) ? contentIds[contentIdCounter++] : null);
+                                var refAttachmentHeader = new RefAttachmentHeader
                                 {
                                     FileUuid = fileInfo.FtpDir,
                                     FileHash = Encoding.UTF8.GetString(fileInfo.FileHash),
@@ -546,7 +546,7 @@ namespace Allabex.Smev3Producer.Addin
                                 };
                                 lock (refAttachmentHeaders)
                                 {
-                                    refAttachmentHeaders.Add(rah);
+                                    refAttachmentHeaders.Add(refAttachmentHeader);
                                 }
                             }
                         }
@@ -570,8 +570,8 @@ namespace Allabex.Smev3Producer.Addin
                     // проверка на повтор uuid 
                     using (var dataQuery = Channel.MessageDataAdapter.OpenQuery(reliable))
                     {
-                        var q = DataQuery_SendResponseRequest_TakeLast1(dataQuery, messageId);
-                        if (q.RowCount() == 0)
+                        var query = DataQuery_SendResponseRequest_TakeLast1(dataQuery, messageId);
+                        if (query.RowCount() == 0)
                         {
                             break;
                         }
@@ -617,9 +617,9 @@ namespace Allabex.Smev3Producer.Addin
                 soap = SignSoapMessage(soap, standCertNumber);
                 if (channel.Settings.SaveNamespace)
                 {
-                    var t = XmlNamespaceHelper.ExtractNamespaceAndVersion(soap, channel);
-                    namespaceInfo = t.Namespaces;
-                    version = t.Version;
+                    var namespaceAndVersion = XmlNamespaceHelper.ExtractNamespaceAndVersion(soap, channel);
+                    namespaceInfo = namespaceAndVersion.Namespaces;
+                    version = namespaceAndVersion.Version;
                 }
 
                 // Сохранение контента с запросом в хранилище.
@@ -878,7 +878,7 @@ namespace Allabex.Smev3Producer.Addin
         private void requestTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             bool returnMessage = false;
-            string mid = null;
+            string messageId = null;
             bool isSmevAcked = false;
 
             var timer = (ValueTimer)sender;
@@ -908,8 +908,8 @@ namespace Allabex.Smev3Producer.Addin
 
                 if (string.IsNullOrWhiteSpace(responseText))
                     throw new InvalidOperationException("Полученный ответ на отправленный запрос пустой.");
-                mid = Templates.FindMessageId(responseText);
-                if (string.IsNullOrWhiteSpace(mid))
+                messageId = Templates.FindMessageId(responseText);
+                if (string.IsNullOrWhiteSpace(messageId))
                     return;
 
                 returnMessage = true;
@@ -919,19 +919,19 @@ namespace Allabex.Smev3Producer.Addin
                 {
                     try
                     {
-                        var q = DataQuery_GetRequestResponse_TakeLast1(dataQuery, mid);
+                        var query = DataQuery_GetRequestResponse_TakeLast1(dataQuery, messageId);
                         // Take(1) guarantees at most one row, so SingleOrDefault cannot throw for
                         // duplicates.
-                        msg = DomainObjectConverter.ToObj(q.SingleOrDefault());
+                        msg = DomainObjectConverter.ToObj(query.SingleOrDefault());
                         LogTrace($"[Get,Stamp,{now.Ticks}] Поиск ранее принятого сообщения завершен.");
                     }
                     catch (Exception ex)
                     {
-                        throw new InvalidOperationException("Ошибка поиска ранее принятого сообщения Name:\"GetRequestResponse\", Subject:\"" + mid + "\".", ex);
+                        throw new InvalidOperationException("Ошибка поиска ранее принятого сообщения Name:\"GetRequestResponse\", Subject:\"" + messageId + "\".", ex);
                     }
                 }
 
-                int? message = null;
+                int? messageLink = null;
                 // A new message, or one that failed earlier, is stored and acknowledged. One
                 // already completed, delivered or deleted is only acknowledged. Any other status
                 // is neither resent nor acknowledged, so the message stays in the exchange to be
@@ -940,29 +940,29 @@ namespace Allabex.Smev3Producer.Addin
                 {
                     // Сообщение пришло впервые, пытаемся обработать.
                     LogTrace($"[Get,Stamp,{now.Ticks}] Сообщение с таким ID не найдено. Отправка сообщения в канал.");
-                    message = SendMessageToChannel(mid, responseData, responseText, rh);
-                    SmevAck(true, mid);
+                    messageLink = SendMessageToChannel(messageId, responseData, responseText, rh);
+                    SmevAck(true, messageId);
                     isSmevAcked = true;
                 }
                 else if (msg.Status.IsError || msg.Status.Value == null)
                 {
                     // Обработка ранее прошла с ошибкой, переотправляем ответ.
                     LogTrace($"[Get,Stamp,{now.Ticks}] Сообщение ранее обработалось с ошибкой или со статусом null. Отправка сообщения в канал.");
-                    message = SendMessageToChannel(mid, responseData, responseText, rh);
-                    SmevAck(true, mid);
+                    messageLink = SendMessageToChannel(messageId, responseData, responseText, rh);
+                    SmevAck(true, messageId);
                     isSmevAcked = true;
                 }
                 else if (msg.Status.IsCompleted || msg.Status.IsDelivered || msg.Status.IsDeleted)
                 {
                     // Сообщение уже обработано, отправка подтверждения.
                     LogTrace($"[Get,Stamp,{now.Ticks}] Сообщение было обработано. Подтверждение получения сообщения.");
-                    SmevAck(true, mid);
+                    SmevAck(true, messageId);
                     isSmevAcked = true;
                 }
 
                 // A queued message id above zero means the channel produced a message. Its
                 // response is sent right away, on this timer thread.
-                if (message > 0 && Channel.FindMessage((int)message) is Message queueMsg)
+                if (messageLink > 0 && Channel.FindMessage((int)messageLink) is Message queueMsg)
                 {
                     SendMessageToSmev(queueMsg, cancelToken);
                     queueMsg.Dispose();
@@ -973,11 +973,11 @@ namespace Allabex.Smev3Producer.Addin
             {
                 // A negative ack is sent only when the message id is known, no positive ack was
                 // made, and the setting allows it.
-                if (!string.IsNullOrEmpty(mid) && !isSmevAcked && channel.Settings.SmevAckErrorEnabled)
-                    SmevAck(false, mid);
-                var eex = new InvalidOperationException("Возникла ошибка в цикле обработки очереди сообщений СМЭВ.", ex);
-                Channel.SetError(eex.Wrap());
-                if (Channel.IsTrace) LogTrace(eex.ToString());
+                if (!string.IsNullOrEmpty(messageId) && !isSmevAcked && channel.Settings.SmevAckErrorEnabled)
+                    SmevAck(false, messageId);
+                var loopError = new InvalidOperationException("Возникла ошибка в цикле обработки очереди сообщений СМЭВ.", ex);
+                Channel.SetError(loopError.Wrap());
+                if (Channel.IsTrace) LogTrace(loopError.ToString());
             }
             finally
             {
@@ -1262,9 +1262,9 @@ namespace Allabex.Smev3Producer.Addin
                 throw new MessageContentException(string.Format("Пустой контент сообщения."));
             if (Channel.Settings.SaveNamespace)
             {
-                var t = XmlNamespaceHelper.ExtractNamespaceAndVersion(responseText, channel);
-                ns = t.Namespaces;
-                ver = t.Version;
+                var namespaceAndVersion = XmlNamespaceHelper.ExtractNamespaceAndVersion(responseText, channel);
+                ns = namespaceAndVersion.Namespaces;
+                ver = namespaceAndVersion.Version;
             }
             // The message is saved first so it gets a LINK, which the properties and contents
             // below need.
@@ -1300,7 +1300,7 @@ namespace Allabex.Smev3Producer.Addin
             }
 
             // Сохранение MTOM сообщения.
-            MtomSoapEnvelop env = null;
+            MtomSoapEnvelop envelope = null;
             if (part is Multipart && ((Multipart)part).Count == 0)
             {
                 var emptyError = new InvalidOperationException("Пустое MTOM сообщение:" + Environment.NewLine + responseText);
@@ -1342,14 +1342,14 @@ namespace Allabex.Smev3Producer.Addin
 
                 try
                 {
-                    env = MtomSoapEnvelop.Parse(responseText, Channel.Settings.Smev3Version);
+                    envelope = MtomSoapEnvelop.Parse(responseText, Channel.Settings.Smev3Version);
                     if (Channel.IsTrace) LogTrace($"Найден SOAP контент {content} сообщения {msg}");
                 }
                 catch (Exception ex)
                 {
-                    var exw = new InvalidOperationException("Ошибка при разборе SOAP-заголовка MTOM сообщения.", ex);
-                    Channel.SetError(exw.Wrap());
-                    LogError(exw);
+                    var parseError = new InvalidOperationException("Ошибка при разборе SOAP-заголовка MTOM сообщения.", ex);
+                    Channel.SetError(parseError.Wrap());
+                    LogError(parseError);
                 }
                 Channel.SaveMessageContent(content, cancelToken);
                 if (Channel.IsTrace) LogTrace($"Сохранен контент {content} сообщения {msg}");
@@ -1357,29 +1357,29 @@ namespace Allabex.Smev3Producer.Addin
                 if (Channel.IsTrace) LogTrace($"Перечитали сообщение {msg}");
             }
 
-            if (Channel.IsTrace) LogTrace($"Количество вложений в MTOM {env?.Attachments.Count ?? 0}");
+            if (Channel.IsTrace) LogTrace($"Количество вложений в MTOM {envelope?.Attachments.Count ?? 0}");
             // Получение вложений MTOM.
-            if ((env != null) && (part is Multipart multipart))
+            if ((envelope != null) && (part is Multipart multipart))
             {
                 // Index 0 is the SOAP root, which was already stored as response.xml.
                 for (int i = 1; i < multipart.Count; i++)
                 {
-                    var part1 = (MimePart)multipart[i];
-                    if (Channel.IsTrace) LogTrace($"Сохранение MTOM контента {part1.ContentId}");
+                    var attachmentPart = (MimePart)multipart[i];
+                    if (Channel.IsTrace) LogTrace($"Сохранение MTOM контента {attachmentPart.ContentId}");
                     // A part matches either an attachment or its signature. Signature parts are
                     // saved as the attachment name plus ".sig". Unmatched parts keep their content
                     // id as the name.
-                    var attach = env.Attachments.SingleOrDefault(attach1 => (attach1.ContentId == part1.ContentId) || (attach1.SignContentId == part1.ContentId));
+                    var attach = envelope.Attachments.SingleOrDefault(candidate => (candidate.ContentId == attachmentPart.ContentId) || (candidate.SignContentId == attachmentPart.ContentId));
                     var attachmentName = attach != null
-                            ? attach.ContentId == part1.ContentId ? attach.Name : attach.Name + ".sig"
-                            : part1.ContentId;
+                            ? attach.ContentId == attachmentPart.ContentId ? attach.Name : attach.Name + ".sig"
+                            : attachmentPart.ContentId;
 
                     try
                     {
                         byte[] data;
                         using (MemoryStream contentStream = new MemoryStream())
                         {
-                            part1.Content.DecodeTo(contentStream);
+                            attachmentPart.Content.DecodeTo(contentStream);
                             contentStream.Position = 0;
                             data = contentStream.ToArray();
                         }
@@ -1395,11 +1395,11 @@ namespace Allabex.Smev3Producer.Addin
                 }
             }
 
-            if (Channel.IsTrace) LogTrace($"Количество вложений на ФХ {env?.FSAttachments.Count ?? 0}");
+            if (Channel.IsTrace) LogTrace($"Количество вложений на ФХ {envelope?.FSAttachments.Count ?? 0}");
             // Получение вложений ФХ.
-            if ((env != null) && (env.FSAttachments.Count > 0))
+            if ((envelope != null) && (envelope.FSAttachments.Count > 0))
             {
-                foreach (var fsAttachment in env.FSAttachments)
+                foreach (var fsAttachment in envelope.FSAttachments)
                 {
                     if (Channel.IsTrace) LogTrace($"Загрузка с ФХ файла {fsAttachment.FileName}");
                     try
@@ -1474,9 +1474,9 @@ namespace Allabex.Smev3Producer.Addin
             }
             catch (Exception ex)
             {
-                var exw = new InvalidOperationException($"Ошибка при отправке в СМЭВ Ack сообщения (accepted=\"{accepted}\").", ex);
-                Channel.SetError(exw.Wrap());
-                if (Channel.IsTrace) LogTrace(exw.ToString());
+                var ackError = new InvalidOperationException($"Ошибка при отправке в СМЭВ Ack сообщения (accepted=\"{accepted}\").", ex);
+                Channel.SetError(ackError.Wrap());
+                if (Channel.IsTrace) LogTrace(ackError.ToString());
             }
         }
 
@@ -1722,22 +1722,22 @@ namespace Allabex.Smev3Producer.Addin
                 sbody.Clear();
 
                 // Каждое присоединенное тела разделяется на три тела - заголовок типа application/octet-stream, binary-сериализованный файл и завершительное тело.
-                foreach (var ah in attachmentHeaders)
+                foreach (var attachmentHeader in attachmentHeaders)
                 {
 
                     sbody.Append(boundaryValue).Append(CRLF);
 
-                    sbody.Append("Content-Type: application/octet-stream; name=").Append(ah.FileName).Append(CRLF);
+                    sbody.Append("Content-Type: application/octet-stream; name=").Append(attachmentHeader.FileName).Append(CRLF);
                     sbody.Append("Content-Transfer-Encoding: binary").Append(CRLF);
-                    sbody.Append("Content-ID: <").Append(ah.ContentId).Append(">").Append(CRLF);
-                    sbody.Append("Content-Disposition: attachment; name=\"").Append(ah.FileName).Append("\"; filename=\"").Append(ah.FileName).Append("\"").Append(CRLF).Append(CRLF);
+                    sbody.Append("Content-ID: <").Append(attachmentHeader.ContentId).Append(">").Append(CRLF);
+                    sbody.Append("Content-Disposition: attachment; name=\"").Append(attachmentHeader.FileName).Append("\"; filename=\"").Append(attachmentHeader.FileName).Append("\"").Append(CRLF).Append(CRLF);
 
                     requestStream.Write(data = Encoding.UTF8.GetBytes(sbody.ToString()), 0, data.Length);
                     sbody.Clear();
 
 
                     // Запись данных файла во временный поток.
-                    requestStream.Write(ah.ContentObject, 0, ah.ContentObject.Length);
+                    requestStream.Write(attachmentHeader.ContentObject, 0, attachmentHeader.ContentObject.Length);
 
                     // Завершительное тело контента файла.
                     requestStream.Write(data = Encoding.UTF8.GetBytes(CRLF), 0, data.Length);
