@@ -646,28 +646,28 @@ namespace Allabex.Smev3Producer.Addin
                 Channel.SaveMessage(msg, reliable);
                 // The headers are copied so the shared addHeaders collection is never changed by
                 // the SOAPAction or MTOM headers.
-                var responseHeadersExt = new NameValueCollection(addHeaders);
-                responseHeadersExt.Add("SOAPAction", smev3Adapter.SendAction);
+                var requestHeaders = new NameValueCollection(addHeaders);
+                requestHeaders.Add("SOAPAction", smev3Adapter.SendAction);
                 byte[] requestData = null;
                 if (isMtom)
-                    PrepareMtom(attachmentHeaders, soap, ref requestData, ref responseHeadersExt);
+                    PrepareMtom(attachmentHeaders, soap, ref requestData, ref requestHeaders);
                 else
                     requestData = Encoding.UTF8.GetBytes(soap);
                 if (Channel.IsTrace)
                 {
-                    LogTrace($"[Send,Link,{msg.LINK}] Отправляемые заголовки (дополнительные):{Environment.NewLine}{ToString(responseHeadersExt)}");
+                    LogTrace($"[Send,Link,{msg.LINK}] Отправляемые заголовки (дополнительные):{Environment.NewLine}{ToString(requestHeaders)}");
                     LogTrace($"[Send,Link,{msg.LINK}] Отправляемый запрос:{Environment.NewLine}{soap}");
                 }
 
                 // Отправляем SOAP сообщение.
-                var responseData = smev3Adapter.SendBinMessage(requestData, Channel.Settings.Wsdl, ref responseHeadersExt, reliable, out responseHeaders);
+                var responseData = smev3Adapter.SendBinMessage(requestData, Channel.Settings.Wsdl, ref requestHeaders, reliable, out responseHeaders);
 
                 // Проверяем MTOM параметры.
                 soap = CheckIfMtomResponse(responseData, responseHeaders["Content-Type"], msg);
 
                 if (Channel.IsTrace)
                 {
-                    LogTrace($"[Send,Link,{msg.LINK}] Отправляемые заголовки:{Environment.NewLine}{ToString(responseHeadersExt)}");
+                    LogTrace($"[Send,Link,{msg.LINK}] Отправляемые заголовки:{Environment.NewLine}{ToString(requestHeaders)}");
                     LogTrace($"[Send,Link,{msg.LINK}] Полученные заголовки:{Environment.NewLine}{ToString(responseHeaders)}");
                     LogTrace($"[Send,Link,{msg.LINK}] Полученный ответ на запрос:{Environment.NewLine}{soap}");
                 }
@@ -889,20 +889,20 @@ namespace Allabex.Smev3Producer.Addin
                 request = SignSoapMessage(request);
 
                 var requestData = Encoding.UTF8.GetBytes(request);
-                var responseHeaders = new NameValueCollection(addHeaders);
-                responseHeaders.Add("SOAPAction", smev3Adapter.GetAction);
+                var requestHeaders = new NameValueCollection(addHeaders);
+                requestHeaders.Add("SOAPAction", smev3Adapter.GetAction);
                 if (Channel.IsTrace)
                 {
-                    LogTrace($"[Get,Stamp,{now.Ticks}] Отправляемые заголовки (дополнительные):{Environment.NewLine}{ToString(responseHeaders)}");
+                    LogTrace($"[Get,Stamp,{now.Ticks}] Отправляемые заголовки (дополнительные):{Environment.NewLine}{ToString(requestHeaders)}");
                     LogTrace($"[Get,Stamp,{now.Ticks}] Отправляемый запрос:{Environment.NewLine}{request}");
                 }
-                NameValueCollection rh;
-                var responseData = smev3Adapter.SendBinMessage(requestData, Channel.Settings.Wsdl, ref responseHeaders, cancelToken, out rh);
+                NameValueCollection responseHeaders;
+                var responseData = smev3Adapter.SendBinMessage(requestData, Channel.Settings.Wsdl, ref requestHeaders, cancelToken, out responseHeaders);
                 var responseText = Encoding.UTF8.GetString(responseData);
                 if (Channel.IsTrace)
                 {
-                    LogTrace($"[Get,Stamp,{now.Ticks}] Отправляемые заголовки:{Environment.NewLine}{ToString(responseHeaders)}");
-                    LogTrace($"[Get,Stamp,{now.Ticks}] Полученные заголовки:{Environment.NewLine}{ToString(rh)}");
+                    LogTrace($"[Get,Stamp,{now.Ticks}] Отправляемые заголовки:{Environment.NewLine}{ToString(requestHeaders)}");
+                    LogTrace($"[Get,Stamp,{now.Ticks}] Полученные заголовки:{Environment.NewLine}{ToString(responseHeaders)}");
                     LogTrace($"[Get,Stamp,{now.Ticks}] Полученный ответ на запрос:{Environment.NewLine}{responseText}");
                 }
 
@@ -940,7 +940,7 @@ namespace Allabex.Smev3Producer.Addin
                 {
                     // Сообщение пришло впервые, пытаемся обработать.
                     LogTrace($"[Get,Stamp,{now.Ticks}] Сообщение с таким ID не найдено. Отправка сообщения в канал.");
-                    messageLink = SendMessageToChannel(messageId, responseData, responseText, rh);
+                    messageLink = SendMessageToChannel(messageId, responseData, responseText, responseHeaders);
                     SmevAck(true, messageId);
                     isSmevAcked = true;
                 }
@@ -948,7 +948,7 @@ namespace Allabex.Smev3Producer.Addin
                 {
                     // Обработка ранее прошла с ошибкой, переотправляем ответ.
                     LogTrace($"[Get,Stamp,{now.Ticks}] Сообщение ранее обработалось с ошибкой или со статусом null. Отправка сообщения в канал.");
-                    messageLink = SendMessageToChannel(messageId, responseData, responseText, rh);
+                    messageLink = SendMessageToChannel(messageId, responseData, responseText, responseHeaders);
                     SmevAck(true, messageId);
                     isSmevAcked = true;
                 }
@@ -1455,20 +1455,20 @@ namespace Allabex.Smev3Producer.Addin
 
                 request = SignSoapMessage(request);
 
-                var responseHeaders = new NameValueCollection(addHeaders);
-                responseHeaders.Add("SOAPAction", smev3Adapter.AckAction);
+                var requestHeaders = new NameValueCollection(addHeaders);
+                requestHeaders.Add("SOAPAction", smev3Adapter.AckAction);
                 if (Channel.IsTrace)
                 {
-                    LogTrace($"[Ack,Stamp,{now.Ticks}] Отправляемые заголовки (дополнительные):{Environment.NewLine}{ToString(responseHeaders)}");
+                    LogTrace($"[Ack,Stamp,{now.Ticks}] Отправляемые заголовки (дополнительные):{Environment.NewLine}{ToString(requestHeaders)}");
                     LogTrace($"[Ack,Stamp,{now.Ticks}] Отправляемый запрос:{Environment.NewLine}{request}");
                 }
 
-                NameValueCollection responseHeadersReceived;
-                var response = smev3Adapter.SendMessage(request, Channel.Settings.Wsdl, ref responseHeaders, cancelToken, out responseHeadersReceived);
+                NameValueCollection responseHeaders;
+                var response = smev3Adapter.SendMessage(request, Channel.Settings.Wsdl, ref requestHeaders, cancelToken, out responseHeaders);
                 if (Channel.IsTrace)
                 {
-                    LogTrace($"[Ack,Stamp,{now.Ticks}] Отправляемые заголовки:{Environment.NewLine}{ToString(responseHeaders)}");
-                    LogTrace($"[Ack,Stamp,{now.Ticks}] Полученные заголовки:{Environment.NewLine}{ToString(responseHeadersReceived)}");
+                    LogTrace($"[Ack,Stamp,{now.Ticks}] Отправляемые заголовки:{Environment.NewLine}{ToString(requestHeaders)}");
+                    LogTrace($"[Ack,Stamp,{now.Ticks}] Полученные заголовки:{Environment.NewLine}{ToString(responseHeaders)}");
                     LogTrace($"[Ack,Stamp,{now.Ticks}] Полученный ответ на запрос:{Environment.NewLine}{response}");
                 }
             }
