@@ -48,14 +48,14 @@ namespace Allabex.Smev3Producer.Addin
 	            {
 	                try
 	                {
-				        using var open_stream = new StreamReader(mapPath + "/PushNotificationService.wsdl");
+				        using var reader = new StreamReader(mapPath + "/PushNotificationService.wsdl");
 
 				        // The service address is the request URL with "smev3-push" replaced by the
 				        // service.ashx path carrying the channel SID. The "?wsdl" part is then
 				        // stripped, so the description advertises the live endpoint.
-				        var dd= string.Format("{0}", Request.Url).Replace("smev3-push", 
+				        var serviceAddress= string.Format("{0}", Request.Url).Replace("smev3-push", 
                             "service.ashx/SID{#}".Replace("SID{#}", Channel.GetInfo().SID));
-				        var data = open_stream.ReadToEnd().Replace("[ServiceAddress]", dd.Replace("?wsdl",""));
+				        var data = reader.ReadToEnd().Replace("[ServiceAddress]", serviceAddress.Replace("?wsdl",""));
 				        var bytes = Encoding.UTF8.GetBytes(data);
 				        return new FileContentResult( bytes, "text/xml" );
 	                }
@@ -74,12 +74,12 @@ namespace Allabex.Smev3Producer.Addin
                         "service.ashx/SID{#}".Replace("SID{#}", Channel.GetInfo().SID));
 
                     List<string> diagramList = new List<string>();
-                    XmlDocument doc1 = new XmlDocument();
-                    // A missing channel folder creates the folders and an empty list. doc1 stays
+                    XmlDocument queueList = new XmlDocument();
+                    // A missing channel folder creates the folders and an empty list. queueList stays
                     // unloaded in that case, so the page shows no queues.
                     try
                     {
-                        doc1.Load(pathName + "/QueueList.xml");
+                        queueList.Load(pathName + "/QueueList.xml");
                     }
                     catch (DirectoryNotFoundException)
                     {
@@ -96,7 +96,7 @@ namespace Allabex.Smev3Producer.Addin
                         doc.Save(pathName + "/QueueList.xml");
                     }
 
-                    foreach (XmlNode node in doc1.GetElementsByTagName("Element"))
+                    foreach (XmlNode node in queueList.GetElementsByTagName("Element"))
                     {
                         if (String.IsNullOrEmpty(node["FullName"].InnerText))
                         {
@@ -110,9 +110,9 @@ namespace Allabex.Smev3Producer.Addin
 
                     // The queue from the query string is overridden by the first listed queue
                     // whenever the list has any entry.
-                    if (doc1.GetElementsByTagName("Name").Count > 0)
+                    if (queueList.GetElementsByTagName("Name").Count > 0)
                     {
-                        queueName = doc1.GetElementsByTagName("Name")[0].FirstChild.Value;
+                        queueName = queueList.GetElementsByTagName("Name")[0].FirstChild.Value;
                     }
 
                     ViewBag.diagramList = diagramList;
@@ -181,10 +181,10 @@ namespace Allabex.Smev3Producer.Addin
 
                 //просмотр списка очередей с размером и датой
                 List<string> diagramList = new List<string>();
-                XmlDocument doc1 = new XmlDocument();
+                XmlDocument queueList = new XmlDocument();
                 try
                 {
-                    doc1.Load(mapPath + "/Channels/" + channelName + "/QueueList.xml");
+                    queueList.Load(mapPath + "/Channels/" + channelName + "/QueueList.xml");
                 }
                 catch (DirectoryNotFoundException)
                 {
@@ -201,7 +201,7 @@ namespace Allabex.Smev3Producer.Addin
                     doc.Save(mapPath + "/Channels/" + channelName + "/QueueList.xml");
                 }
 
-                foreach (XmlNode node in doc1.GetElementsByTagName("Element"))
+                foreach (XmlNode node in queueList.GetElementsByTagName("Element"))
                 {
                     if (String.IsNullOrEmpty(node["FullName"].InnerText))
                     {
@@ -242,7 +242,7 @@ namespace Allabex.Smev3Producer.Addin
             // With no resolver, external entities and DTD references in the pushed XML are not
             // fetched while parsing.
             xmlDoc.XmlResolver = null;
-            XmlDocument doc1 = new XmlDocument();
+            XmlDocument queueDoc = new XmlDocument();
             try
             {
                 xmlDoc.LoadXml(inputContent);
@@ -254,16 +254,16 @@ namespace Allabex.Smev3Producer.Addin
                 // finds no QueueInformation elements, or throws on a null child.
                 for (int i = 0; i < xmlDoc.GetElementsByTagName("QueueInformation", xmlDoc.FirstChild.FirstChild.FirstChild.NamespaceURI).Count; i++)
                 {
-                    XmlNode inform = xmlDoc.GetElementsByTagName("QueueInformation", xmlDoc.FirstChild.FirstChild.FirstChild.NamespaceURI)[i];
+                    XmlNode queueInformation = xmlDoc.GetElementsByTagName("QueueInformation", xmlDoc.FirstChild.FirstChild.FirstChild.NamespaceURI)[i];
                     // Only the first InformationTimestamp is read, so every queue in one
                     // notification gets the same time. Convert.ToDateTime parses with the server's
                     // current culture.
                     DateTime informationTimestamp = Convert.ToDateTime(informTimestamp.ChildNodes[0].InnerText);
                     // Children are read by position: child 0 is the queue name and child 1 the
                     // size. Reordered elements break this.
-                    queueName = inform.ChildNodes[0].InnerText;
+                    queueName = queueInformation.ChildNodes[0].InnerText;
                     string queueFile = GetQueueFilePath(pathName, queueName);
-                    int size = Convert.ToInt32(inform.ChildNodes[1].InnerText);
+                    int size = Convert.ToInt32(queueInformation.ChildNodes[1].InnerText);
                     // A MaxMessages of zero turns off the limit warnings.
                     if (Channel.Settings.MaxMessages != 0)
                     {
@@ -275,35 +275,35 @@ namespace Allabex.Smev3Producer.Addin
                     // overwritten and its history lost.
                     try
                     {
-                        doc1.Load(queueFile);
+                        queueDoc.Load(queueFile);
                     }
                     catch (Exception)
                     {
                         if (Channel.IsTrace) LogTrace("Файл не найден. Создан новый файл по : " + pathName);
-                        XmlDocument doc1Console = new XmlDocument();
+                        XmlDocument queueList = new XmlDocument();
                         try
                         {
-                            doc1Console.Load(pathName + "/QueueList.xml");
+                            queueList.Load(pathName + "/QueueList.xml");
                         }
                         catch (DirectoryNotFoundException)
                         {
                             Directory.CreateDirectory(pathName);
                             Directory.CreateDirectory(pathName + "/Queues");
 
-                            XmlDocument doc0 = new XmlDocument();
-                            XmlDeclaration declXml = doc0.CreateXmlDeclaration("1.0", "utf-8", null);
-                            doc0.AppendChild(declXml);
+                            XmlDocument newQueueList = new XmlDocument();
+                            XmlDeclaration declXml = newQueueList.CreateXmlDeclaration("1.0", "utf-8", null);
+                            newQueueList.AppendChild(declXml);
 
-                            XmlElement root = doc0.CreateElement("Data");
-                            doc0.AppendChild(root);
+                            XmlElement root = newQueueList.CreateElement("Data");
+                            newQueueList.AppendChild(root);
 
-                            doc0.Save(pathName + "/QueueList.xml");
-                            doc1Console.Load(pathName + "/QueueList.xml");
+                            newQueueList.Save(pathName + "/QueueList.xml");
+                            queueList.Load(pathName + "/QueueList.xml");
                         }
                         // This check keeps QueueList.xml free of duplicate names when a queue file
                         // is recreated.
                         bool isInDoc = false;
-                        var list = doc1Console.GetElementsByTagName("Name");
+                        var list = queueList.GetElementsByTagName("Name");
                         foreach (XmlNode qName in list)
                         {
                             if (queueName == qName.InnerText)
@@ -314,21 +314,21 @@ namespace Allabex.Smev3Producer.Addin
                         }
                         if (isInDoc == false)
                         {
-                            XmlNode nodeConsole = doc1Console.DocumentElement;
-                            XmlElement element = doc1Console.CreateElement("Element");
-                            nodeConsole.AppendChild(element);
-                            XmlElement name = doc1Console.CreateElement("Name");
+                            XmlNode queueListRoot = queueList.DocumentElement;
+                            XmlElement element = queueList.CreateElement("Element");
+                            queueListRoot.AppendChild(element);
+                            XmlElement name = queueList.CreateElement("Name");
                             name.InnerText = queueName;
-                            XmlElement fullName = doc1Console.CreateElement("FullName");
+                            XmlElement fullName = queueList.CreateElement("FullName");
                             // FullName gets a single space so the element is never empty. An empty
                             // FullName would make the list pages throw on node["FullName"].
                             // Because the space isn't empty, the list shows it instead of Name
                             // until someone edits it.
-                            XmlText fullNameText = doc1Console.CreateTextNode(" ");
+                            XmlText fullNameText = queueList.CreateTextNode(" ");
                             element.AppendChild(name);
                             fullName.AppendChild(fullNameText);
                             element.AppendChild(fullName);
-                            doc1Console.Save(pathName + "/QueueList.xml");
+                            queueList.Save(pathName + "/QueueList.xml");
                         }
 
                         XmlDocument doc = new XmlDocument();
@@ -340,21 +340,21 @@ namespace Allabex.Smev3Producer.Addin
 
                         doc.Save(queueFile);
 
-                        doc1.Load(queueFile);
+                        queueDoc.Load(queueFile);
                     }
                     // The sample is appended and saved right away; the file is then read back to be
                     // trimmed.
-                    XmlNode node = doc1.DocumentElement;
-                    XmlElement queue = doc1.CreateElement("Queue");
+                    XmlNode node = queueDoc.DocumentElement;
+                    XmlElement queue = queueDoc.CreateElement("Queue");
                     node.AppendChild(queue);
-                    XmlElement time = doc1.CreateElement("Time");
+                    XmlElement time = queueDoc.CreateElement("Time");
                     time.InnerText = informationTimestamp.ToString("O");
                     queue.AppendChild(time);
-                    XmlElement sizeQueue = doc1.CreateElement("Size");
+                    XmlElement sizeQueue = queueDoc.CreateElement("Size");
                     sizeQueue.InnerText = Convert.ToString(size);
                     queue.AppendChild(sizeQueue);
 
-                    doc1.Save(queueFile);
+                    queueDoc.Save(queueFile);
 
                     // Each queue of the notification has its file trimmed to two days.
 
