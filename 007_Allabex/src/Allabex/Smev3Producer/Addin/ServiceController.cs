@@ -68,7 +68,7 @@ namespace Allabex.Smev3Producer.Addin
 	            else
 	            {
 	                //просмотр списка очередей с размером и датой
-                    string channelName = ((object)Channel).ToString();
+                    string channelName = Channel.ToString();
                     string pathName = mapPath + "/Channels/" + channelName;
                     string serviceUrl = Request.Url.AbsolutePath.Replace("smev3-push",
                         "service.ashx/SID{#}".Replace("SID{#}", Channel.GetInfo().SID));
@@ -130,7 +130,7 @@ namespace Allabex.Smev3Producer.Addin
             }
             else
 	        {
-               return Content(((object)Channel).ToString());
+               return Content(Channel.ToString());
 
             }
         }
@@ -141,7 +141,7 @@ namespace Allabex.Smev3Producer.Addin
         /// <returns></returns>
         public MvcHtmlString ChannelInfo()
         {
-            MvcHtmlString chInfo = new MvcHtmlString(((object)Channel).ToString());
+            MvcHtmlString chInfo = new MvcHtmlString(Channel.ToString());
             return chInfo;
         }
 
@@ -160,7 +160,7 @@ namespace Allabex.Smev3Producer.Addin
             }
             else
             {
-                string channelName = ((object)Channel).ToString();
+                string channelName = Channel.ToString();
 
             ViewBag.diagramPath = Request.Url.AbsolutePath.Replace("smev3-push",
                 "service.ashx/SID{#}".Replace("SID{#}", Channel.GetInfo().SID)); 
@@ -225,7 +225,7 @@ namespace Allabex.Smev3Producer.Addin
         {
             ViewBag.queueName = queueName;
             ViewBag.interval = interval;
-            ViewBag.channelName = ((object)Channel).ToString();
+            ViewBag.channelName = Channel.ToString();
             return View("ViewDiagram");
         }
 
@@ -234,7 +234,7 @@ namespace Allabex.Smev3Producer.Addin
 
         public ActionResult ProcessFile()
         {
-            string pathName = mapPath + "/Channels/" + ((object)Channel)?.ToString();
+            string pathName = mapPath + "/Channels/" + Channel?.ToString();
             string queueName = "";
 
             var inputContent = new StreamReader(Request.InputStream).ReadToEnd();

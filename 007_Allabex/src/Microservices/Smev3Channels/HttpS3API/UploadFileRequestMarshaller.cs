@@ -66,7 +66,7 @@ namespace Microservices.Smev3Channels.HttpS3API
             if (!string.IsNullOrEmpty(uploadFileRequest.MD5Digest))
                 request.Headers["Content-MD5"] = uploadFileRequest.MD5Digest;
 
-            HeaderACLRequestMarshaller.Marshall(request, (PutWithACLRequest)uploadFileRequest);
+            HeaderACLRequestMarshaller.Marshall(request, uploadFileRequest);
 
             if (uploadFileRequest.ServerSideEncryptionMethod != null && uploadFileRequest.ServerSideEncryptionMethod != ServerSideEncryptionMethod.None)
                 request.Headers.Add("x-amz-server-side-encryption", uploadFileRequest.ServerSideEncryptionMethod);

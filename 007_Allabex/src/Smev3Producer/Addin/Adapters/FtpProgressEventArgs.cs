@@ -29,7 +29,7 @@ namespace Smev3Producer.Addin.Adapters
                 // Float division followed by truncation: 512 of 2048 gives 25. When FileSize is 0
                 // the division gives NaN or infinity instead of throwing, and the int cast then
                 // returns an undefined value.
-                return (int)(((float)TransferedSize / (float)FileSize) * 100);
+                return (int)(((float)TransferedSize / FileSize) * 100);
             }
         }
     }

@@ -502,7 +502,7 @@ namespace Allabex.Smev3Producer.Addin.Adapters
 
         public int Percent
         {
-            get { return (int)(((float)TransferedSize / (float)FileSize) * 100); }
+            get { return (int)(((float)TransferedSize / FileSize) * 100); }
         }
     }
 
