@@ -73,13 +73,13 @@ namespace Allabex.Smev3Producer.Addin
                         if (hrefAttr.Value.StartsWith("cid:"))
                         {
                             int start = "cid:".Length;
-                            string str = hrefAttr.Value.Substring(start);
-                            int index = str.IndexOf("@urn");
+                            string contentId = hrefAttr.Value.Substring(start);
+                            int index = contentId.IndexOf("@urn");
                             // Cut only after a non-empty part: "cid:@urn:x" keeps "@urn:x".
                             if (index > 0)
-                                res = str.Substring(0, str.IndexOf("@urn"));
+                                res = contentId.Substring(0, contentId.IndexOf("@urn"));
                             else
-                                res = str;
+                                res = contentId;
                         }
                     }
                 }

@@ -25,10 +25,10 @@ namespace Allabex.Smev3Producer.Addin
             // Builds a fresh instance through Current rather than reading this instance's Version.
             string version = Current.Version;
 
-            int op = version.IndexOf(" (");
+            int suffixStart = version.IndexOf(" (");
 
             // Cuts off any " (" suffix so that new Version can parse the remaining string.
-            if (op > -1) version = version.Substring(0, op);
+            if (suffixStart > -1) version = version.Substring(0, suffixStart);
 
             return new Version(version);
         }

@@ -60,24 +60,24 @@ namespace Allabex.Smev3Producer.Addin
         /// <returns></returns>
         public string GetRequestRequest(string timestamp, string[] selector, string nodeId = null)
         {
-            var x = new StringBuilder(ReadText("GetRequestRequest.xml"));
-            x.Replace("{SOAP_VER}", _soapNamespace)
+            var xml = new StringBuilder(ReadText("GetRequestRequest.xml"));
+            xml.Replace("{SOAP_VER}", _soapNamespace)
                 .Replace("{SMEV3_VER}", _smevVersion)
                 .Replace("{TIMESTAMP}", timestamp);
 
             if (selector.Length == 2)
             {
-                x.Replace("{NamespaceURI}", string.Format("<stb:NamespaceURI>{0}</stb:NamespaceURI>", selector[0]));
-                x.Replace("{RootElementLocalName}", string.Format("<stb:RootElementLocalName>{0}</stb:RootElementLocalName>", selector[1]));
+                xml.Replace("{NamespaceURI}", string.Format("<stb:NamespaceURI>{0}</stb:NamespaceURI>", selector[0]));
+                xml.Replace("{RootElementLocalName}", string.Format("<stb:RootElementLocalName>{0}</stb:RootElementLocalName>", selector[1]));
             }
             else
             {
-                x.Replace("{NamespaceURI}", "").Replace("{RootElementLocalName}", "");
+                xml.Replace("{NamespaceURI}", "").Replace("{RootElementLocalName}", "");
             }
 
-            x.Replace("{NodeID}", !string.IsNullOrEmpty(nodeId) ? string.Format("<stb:NodeID>{0}</stb:NodeID>", nodeId) : "");
+            xml.Replace("{NodeID}", !string.IsNullOrEmpty(nodeId) ? string.Format("<stb:NodeID>{0}</stb:NodeID>", nodeId) : "");
 
-            return x.ToString();
+            return xml.ToString();
         }
 
         /// <summary>
@@ -93,7 +93,7 @@ namespace Allabex.Smev3Producer.Addin
         public string SendResponseRequest(string messageId, string replyTo, string contentXml, string personalSignature,
             List<RefAttachmentHeader> refAttachments, List<AttachmentHeader> attachments)
         {
-            var x = new StringBuilder(ReadText("SendResponseRequest.xml"))
+            var xml = new StringBuilder(ReadText("SendResponseRequest.xml"))
                 .Replace("{SOAP_VER}", _soapNamespace)
                 .Replace("{SMEV3_VER}", _smevVersion)
                 .Replace("{MESSAGE_ID}", messageId)
@@ -112,7 +112,7 @@ namespace Allabex.Smev3Producer.Addin
                     .Replace("{FILE_SIGN}", item.FileSign);
                 refAttachmentHeaderListSb.Append(refAttachmentHeaderSb);
             }
-            x.Replace("{REF_ATTACHMENT_HEADER_LIST}",
+            xml.Replace("{REF_ATTACHMENT_HEADER_LIST}",
                 refAttachmentHeaderListSb.Length > 0
                     ? ReadText("REF_ATTACHMENT_HEADER_LIST.xml").Replace("{REF_ATTACHMENT_HEADER_LIST}",
                         refAttachmentHeaderListSb.ToString())
@@ -131,7 +131,7 @@ namespace Allabex.Smev3Producer.Addin
                 attachmentContentListSb.Append(ReadText("ATTACHMENT_CONTENT.xml")
                     .Replace("{CONTENT_ID}", item.ContentId));
             }
-            x.Replace("{ATTACHMENT_HEADER_LIST}",
+            xml.Replace("{ATTACHMENT_HEADER_LIST}",
                 attachmentHeaderListSb.Length > 0
                     ? ReadText("ATTACHMENT_HEADER_LIST.xml").Replace("{ATTACHMENT_HEADER_LIST}",
                         attachmentHeaderListSb.ToString())
@@ -142,7 +142,7 @@ namespace Allabex.Smev3Producer.Addin
                             attachmentContentListSb.ToString())
                         : "");
 
-            return x.ToString();
+            return xml.ToString();
         }
 
         /// <summary>
@@ -153,13 +153,13 @@ namespace Allabex.Smev3Producer.Addin
         /// <returns></returns>
         public string AckRequest(bool accepted, string messageId)
         {
-            var x = new StringBuilder(ReadText("AckRequest.xml"))
+            var xml = new StringBuilder(ReadText("AckRequest.xml"))
                 .Replace("{SOAP_VER}", _soapNamespace)
                 .Replace("{SMEV3_VER}", _smevVersion)
                 .Replace("{ACCEPTED}", accepted ? "true" : "false")
                 .Replace("{MESSAGE_ID}", messageId);
 
-            return x.ToString();
+            return xml.ToString();
         }
 
         public static string FindMessageId(string xml)

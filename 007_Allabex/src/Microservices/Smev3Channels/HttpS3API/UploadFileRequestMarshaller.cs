@@ -57,9 +57,9 @@ namespace Microservices.Smev3Channels.HttpS3API
 
             // Caller headers are copied first with the indexer. Later Add calls for the same name
             // throw, so a header must not be set both here and through its property.
-            foreach (string str in uploadFileRequest.Headers.Keys)
+            foreach (string headerName in uploadFileRequest.Headers.Keys)
             {
-                request.Headers[str] = uploadFileRequest.Headers[str];
+                request.Headers[headerName] = uploadFileRequest.Headers[headerName];
             }
 
             // Uses the indexer, so a Content-MD5 copied above is replaced by MD5Digest.

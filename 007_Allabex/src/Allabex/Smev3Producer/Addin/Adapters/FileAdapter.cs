@@ -21,9 +21,9 @@ namespace Allabex.Smev3Producer.Addin.Adapters
             string dir = Path.GetDirectoryName(filePath);
             if (!Directory.Exists(dir)) Directory.CreateDirectory(dir);
 
-            using (FileStream reply = File.Create(filePath))
+            using (FileStream file = File.Create(filePath))
             {
-                fileStream.CopyTo(reply);
+                fileStream.CopyTo(file);
             }
         }
 
@@ -45,8 +45,8 @@ namespace Allabex.Smev3Producer.Addin.Adapters
                 List<NetworkConnection> connections = networkConnections.Where(conn => conn.NetworkPath.Equals(path, StringComparison.InvariantCultureIgnoreCase)).ToList();
                 if (connections.Count > 0)
                 {
-                    NetworkConnection c = connections.Last();
-                    if (c.Created < DateTime.Now - TimeSpan.FromHours(1))
+                    NetworkConnection lastConnection = connections.Last();
+                    if (lastConnection.Created < DateTime.Now - TimeSpan.FromHours(1))
                     {
                         result = NetworkConnection.Open(path, credentials);
                         networkConnections.Add(result);

@@ -307,15 +307,15 @@ namespace Allabex.Smev3Producer.Addin.Adapters
                         fileName = fileName.Trim(new[] { '\\', '/' });
 
                         // попытка найти файл
-                        var finded = ftp.GetDirectoryList(Timeout).FirstOrDefault(fi => fi.Name.Equals(fileName) || fi.Name.Equals(ftpPath));
-                        if(finded == null)
+                        var found = ftp.GetDirectoryList(Timeout).FirstOrDefault(fi => fi.Name.Equals(fileName) || fi.Name.Equals(ftpPath));
+                        if(found == null)
                             throw new FtpException(string.Format("Не удалось найти содержимое Ftp (по директории {0} и по имени файла {1})", ftpPath, fileName));
 
                         FtpItem fileItem = null;
                         String ftpFile = null;
-                        if(finded.Name.Equals(fileName))
+                        if(found.Name.Equals(fileName))
                         {
-                            fileItem = finded;
+                            fileItem = found;
                             ftpFile = fileName.Replace('\\', '/');
                         }
                         else

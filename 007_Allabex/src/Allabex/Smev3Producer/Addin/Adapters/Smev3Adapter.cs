@@ -309,8 +309,8 @@ namespace Allabex.Smev3Producer.Addin.Adapters
 
                 try
                 {
-                    var timeout = task.Wait((int)waiting.Timeout.TotalMilliseconds, waiting.CancelToken);
-                    if (!timeout)
+                    var completed = task.Wait((int)waiting.Timeout.TotalMilliseconds, waiting.CancelToken);
+                    if (!completed)
                         throw new TimeoutException(string.Format("Не удалось установить подключение за требуемое время {0}.", waiting.Timeout));
 
                     if (task.Result != null)
@@ -358,9 +358,9 @@ namespace Allabex.Smev3Producer.Addin.Adapters
                 // произошла ошибка отправки сообщения - проверка включенности повторной отправки
                 if (reliable.Enabled && !reliable.IsCancellationRequested)
                 {
-                    var connationError = e.Find<ConnectionException>();
+                    var connectionError = e.Find<ConnectionException>();
 
-                    if(connationError!=null)
+                    if(connectionError!=null)
                     {
                         // ожидание восстановления соединения с сервисом СМЭВ
                         adapter.WaitConnection(wsdl, reliable);
@@ -392,9 +392,9 @@ namespace Allabex.Smev3Producer.Addin.Adapters
                 // произошла ошибка отправки сообщения - проверка включенности повторной отправки
                 if (reliable.Enabled && !reliable.IsCancellationRequested)
                 {
-                    var connationError = e.Find<ConnectionException>();
+                    var connectionError = e.Find<ConnectionException>();
 
-                    if (connationError != null)
+                    if (connectionError != null)
                     {
                         // ожидание восстановления соединения с сервисом СМЭВ
                         adapter.WaitConnection(wsdl, reliable);
