@@ -1437,8 +1437,7 @@ namespace Allabex.Smev3Producer.Addin
             }
 
             // Помещаем сообщение в БД, готовое к отправке.
-            var message = Channel.SendMessage(msg.LINK, cancelToken);
-            return message;
+            return Channel.SendMessage(msg.LINK, cancelToken);
         }
 
         /// <summary>

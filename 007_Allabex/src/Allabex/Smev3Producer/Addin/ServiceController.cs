@@ -61,8 +61,7 @@ namespace Allabex.Smev3Producer.Addin
 	                }
 	                catch (Exception ex)
 	                {
-				        var status_text = ex.ToString();
-				        return new HttpStatusResult(HttpStatusCode.InternalServerError, status_text );
+				        return new HttpStatusResult(HttpStatusCode.InternalServerError, ex.ToString() );
 	                }
                 }
 	            else
@@ -141,8 +140,7 @@ namespace Allabex.Smev3Producer.Addin
         /// <returns></returns>
         public MvcHtmlString ChannelInfo()
         {
-            MvcHtmlString chInfo = new MvcHtmlString(Channel.ToString());
-            return chInfo;
+            return new MvcHtmlString(Channel.ToString());
         }
 
 	    [AcceptVerbs(HttpVerbs.Post)]

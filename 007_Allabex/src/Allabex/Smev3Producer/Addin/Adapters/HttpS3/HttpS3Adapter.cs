@@ -212,8 +212,7 @@ namespace Allabex.Smev3Producer.Addin.Adapters.HttpS3
         {
             try
             {
-                var response = _httpS3Client.ListFiles();
-                return response;
+                return _httpS3Client.ListFiles();
             }
             catch (Amazon.S3.AmazonS3Exception ex)
             {
@@ -229,8 +228,7 @@ namespace Allabex.Smev3Producer.Addin.Adapters.HttpS3
         {
             try
             {
-                var response = _httpS3Client.DeleteFiles(fileKeys);
-                return response;
+                return _httpS3Client.DeleteFiles(fileKeys);
             }
             catch (Amazon.S3.AmazonS3Exception ex)
             {
