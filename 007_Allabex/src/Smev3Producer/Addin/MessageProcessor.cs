@@ -140,9 +140,9 @@ namespace Smev3Producer.Addin
         private NameValueCollection ParseHeaders()
         {
             NameValueCollection headers = new NameValueCollection();
-            string[] s1 = Channel.Settings.Headers.Split('\\');
-            string[] ss = s1;
-            if (s1.Length > 1)
+            string[] split = Channel.Settings.Headers.Split('\\');
+            string[] ss = split;
+            if (split.Length > 1)
             {
                 string key = "";
                 for (int i = 0; i < ss.Length; i++)
@@ -177,27 +177,27 @@ namespace Smev3Producer.Addin
             // to be written out. A thread count of zero or less creates no timers.
             requestTimers = new List<ValueTimer>();
 
-            String[] list1 = scanThreadsSelector.Split(';');
-            List<String[]> list2 = new List<string[]>(list1.Select(v => v.Split('|')));
+            String[] groupTexts = scanThreadsSelector.Split(';');
+            List<String[]> groups = new List<string[]>(groupTexts.Select(v => v.Split('|')));
 
             // Проверяем, есть ли проблема в конфигурации селекторов, с пустой группой селекторов.
-            if (list2.Any(s => (s.Length == 0) ||
+            if (groups.Any(s => (s.Length == 0) ||
                     (s.Length == 1 && !s[0].Equals("ALL")) ||
                     (s.Length == 2 && (string.IsNullOrEmpty(s[0]) || string.IsNullOrEmpty(s[1])))
                     ))
                 throw new SettingsException("Неправильно указана настройка", "SMEV3CONS.SCAN.THREADS.SELECTOR");
 
-            if (list2.Count == 0)
-                list2.Add(new string[] { "ALL" });
+            if (groups.Count == 0)
+                groups.Add(new string[] { "ALL" });
 
-            foreach (string[] s in list2)
+            foreach (string[] selector in groups)
             {
                 for (int i = 0; i < threadCount; i++)
                 {
                     ValueTimer timer = new ValueTimer
                         {
                             AutoReset = false,
-                            Selector = s
+                            Selector = selector
                         };
                     timer.Elapsed += new System.Timers.ElapsedEventHandler(requestTimer_Elapsed);
                     requestTimers.Add(timer);
@@ -259,9 +259,9 @@ namespace Smev3Producer.Addin
                 if (attachmentList.Count > 0)
                 {
                     string packName = "";
-                    MessageProperty p1 = msg.FindProperty("{PACK_NAME}");
-                    if (p1 != null)
-                        packName = p1.Value;
+                    MessageProperty optionProperty = msg.FindProperty("{PACK_NAME}");
+                    if (optionProperty != null)
+                        packName = optionProperty.Value;
 
                     // разбираем свойство для подписи вложений
                     string[] signFileNames = null;
@@ -269,9 +269,9 @@ namespace Smev3Producer.Addin
                     // "<name>.sig" is appended to attachmentList. The loop re-reads Count, so the
                     // .sig files are handled later in the same loop as local files, and with a
                     // pack they become the last entries of the archive.
-                    p1 = msg.FindProperty("{SIGN_NAME}");
-                    if (p1 != null)
-                        signFileNames = p1.Value.Split('|');
+                    optionProperty = msg.FindProperty("{SIGN_NAME}");
+                    if (optionProperty != null)
+                        signFileNames = optionProperty.Value.Split('|');
 
                     /* разбираем свойство для расстановки хэша и MIME */
                     List<PlaceAttachType> placeAttachType = new List<PlaceAttachType>();
@@ -282,13 +282,13 @@ namespace Smev3Producer.Addin
                     // both mapped to the entry's index, followed by up to four more values.
                     // Entries with fewer parts are skipped. A file name or content id given twice
                     // makes Dictionary.Add throw, and the request ends in error status.
-                    p1 = msg.FindProperty("{PLACE_ATTACH_ATT_TO_XML}");
-                    if (p1 != null)
+                    optionProperty = msg.FindProperty("{PLACE_ATTACH_ATT_TO_XML}");
+                    if (optionProperty != null)
                     {
-                        string[] p2 = p1.Value.Split('|');
-                        foreach (string s in p2)
+                        string[] places = optionProperty.Value.Split('|');
+                        foreach (string place in places)
                         {
-                            string[] items = s.Split('\\');
+                            string[] items = place.Split('\\');
                             if (items.Length > 2)
                             {
                                 // если указано имя файла
@@ -318,15 +318,15 @@ namespace Smev3Producer.Addin
                     for (int i = 0; i < attachmentList.Count; i++)
                     {
                         string shareLogin, sharePassword;
-                        MessageProperty p = attachmentList[i];
+                        MessageProperty attachmentProperty = attachmentList[i];
                         System.Net.NetworkCredential credentials = null;
-                        string filePath = p.Value;
+                        string filePath = attachmentProperty.Value;
                         string fileName = null;
                         byte[] fileData = null;
 
                         // A UNC path uses the Share.Login and Share.Password properties. Without a
                         // pack only the path is passed on and the bytes are not loaded here.
-                        if (filePath.StartsWith(@"\\") && !p.Name.StartsWith("{REF_ATTACHMENT_TEXT}"))
+                        if (filePath.StartsWith(@"\\") && !attachmentProperty.Name.StartsWith("{REF_ATTACHMENT_TEXT}"))
                         {
                             // Share папка с SMEV прокси-сервиса
                             MessageProperty loginProperty = msg.FindProperty("Share.Login"); shareLogin = loginProperty == null ? "" : loginProperty.Value;
@@ -337,30 +337,30 @@ namespace Smev3Producer.Addin
                             // грузим на фтп только если есть зип
                             if (zipFile != null)
                                 fileData = File.ReadAllBytes(filePath);
-                            if (p.Name.Length > 16)
-                                fileName = p.Name.Substring(17);
+                            if (attachmentProperty.Name.Length > 16)
+                                fileName = attachmentProperty.Name.Substring(17);
                         }
-                        else if (filePath.StartsWith("http") && !p.Name.StartsWith("{REF_ATTACHMENT_TEXT}"))
+                        else if (filePath.StartsWith("http") && !attachmentProperty.Name.StartsWith("{REF_ATTACHMENT_TEXT}"))
                         {
                             // Части вложения в ссылке находятся разделены символом '|'. Например,
                             //   http://192.168.56.1:8011/MessageFileService.aspx?filename=Макет_СМС_1564238.doc|TestUser|TestPassword
                             // Поэтому разбиваем и выбираем только ссылку для отправки файла.
-                            string[] s1 = filePath.Split('|');
+                            string[] urlParts = filePath.Split('|');
                             // With a pack the downloaded bytes stay in memory. Without one they
                             // are written to a random file in TempDir so the upload has a path,
                             // which then also supplies the default name.
-                            string fileLink = s1[0];
-                            if (p.Name.Length > 16)
-                                fileName = p.Name.Substring(17);
+                            string fileLink = urlParts[0];
+                            if (attachmentProperty.Name.Length > 16)
+                                fileName = attachmentProperty.Name.Substring(17);
 
                             // пытаемся извлечь кредитальные данные из ссылки
                             System.Net.NetworkCredential downloadCredentials = null;
-                            if (s1.Length > 1)
-                                downloadCredentials = new System.Net.NetworkCredential(s1[1], s1.Length > 2 ? s1[2] : "");
+                            if (urlParts.Length > 1)
+                                downloadCredentials = new System.Net.NetworkCredential(urlParts[1], urlParts.Length > 2 ? urlParts[2] : "");
 
                             // скачываем данные по ссылке из услуги
-                            NameValueCollection reqHttpHeaders;
-                            fileData = Channel.GetWebAdapter().DownloadBin(fileLink, null, null, out reqHttpHeaders, downloadCredentials);
+                            NameValueCollection downloadHeaders;
+                            fileData = Channel.GetWebAdapter().DownloadBin(fileLink, null, null, out downloadHeaders, downloadCredentials);
 
                             // если не отправляем  в зип, то сохраняем данные под новым именем отдельно
                             if (zipFile == null )
@@ -369,10 +369,10 @@ namespace Smev3Producer.Addin
                                 tempFiles.Add(filePath);
                             }
                         }
-                        else if (p.Name.StartsWith("{REF_ATTACHMENT_TEXT}"))
+                        else if (attachmentProperty.Name.StartsWith("{REF_ATTACHMENT_TEXT}"))
                         {
-                            if (p.Name.Length > 21)
-                                fileName = p.Name.Substring(22);
+                            if (attachmentProperty.Name.Length > 21)
+                                fileName = attachmentProperty.Name.Substring(22);
                             string textFilePath = Path.Combine(service.Config.TempDir, Path.GetRandomFileName());
                             tempFiles.Add(textFilePath);
                             // The property value is the attachment text itself and becomes UTF-8
@@ -383,9 +383,9 @@ namespace Smev3Producer.Addin
                                 File.WriteAllBytes(textFilePath, fileData);
                             filePath = textFilePath;
                         }
-                        else if (p.Name.StartsWith("{REF_ATTACHMENT}") && p.Name.Length > 16)
+                        else if (attachmentProperty.Name.StartsWith("{REF_ATTACHMENT}") && attachmentProperty.Name.Length > 16)
                         {
-                            fileName = p.Name.Substring(17);
+                            fileName = attachmentProperty.Name.Substring(17);
                         }
 
                         fileName = fileName ?? Path.GetFileName(filePath);
@@ -411,15 +411,15 @@ namespace Smev3Producer.Addin
                         if (placeAttach_contentIds.ContainsKey(fileName))
                         {
                             /* расстановка хэша и MIME */
-                            PlaceAttachType pat = placeAttachType[placeAttach_contentIds[fileName]];
-                            if (!String.IsNullOrEmpty(pat.PlaceHashTag))
+                            PlaceAttachType placeAttach = placeAttachType[placeAttach_contentIds[fileName]];
+                            if (!String.IsNullOrEmpty(placeAttach.PlaceHashTag))
                             {
                                 if (fileData == null)
                                     fileData = File.ReadAllBytes(filePath);
-                                pat.Hash = System.Text.Encoding.UTF8.GetString(GetHash(fileData));
+                                placeAttach.Hash = System.Text.Encoding.UTF8.GetString(GetHash(fileData));
                             }
-                            if (!String.IsNullOrEmpty(pat.PlaceMimeTag))
-                                pat.Mime = MimeTypes.GetMimeType(fileName);
+                            if (!String.IsNullOrEmpty(placeAttach.PlaceMimeTag))
+                                placeAttach.Mime = MimeTypes.GetMimeType(fileName);
                         }
 
                         // The rewritten XML replaces fileData, so the archive or upload below gets
@@ -428,19 +428,19 @@ namespace Smev3Producer.Addin
                         {
                             // расстановка хэша и MIME в xml
                             XmlDocument doc = new XmlDocument();
-                            PlaceAttachType pat = placeAttachType[placeAttach_fileNames[fileName]];
+                            PlaceAttachType placeAttach = placeAttachType[placeAttach_fileNames[fileName]];
                             if (fileData == null)
                                 fileData = File.ReadAllBytes(filePath);
                             using (MemoryStream ms = new MemoryStream(fileData))
                             {
-                                using (var wr = new MemoryStream())
+                                using (var output = new MemoryStream())
                                 {
                                     doc.Load(ms);
-                                    pat.ReplaceFirstEmptyNodeWithHash(doc);
-                                    pat.ReplaceFirstEmptyNodeWithMime(doc);
+                                    placeAttach.ReplaceFirstEmptyNodeWithHash(doc);
+                                    placeAttach.ReplaceFirstEmptyNodeWithMime(doc);
 
-                                    doc.Save(wr);
-                                    fileData = wr.ToArray();
+                                    doc.Save(output);
+                                    fileData = output.ToArray();
                                 }
                             }
                         }
@@ -516,8 +516,8 @@ namespace Smev3Producer.Addin
                 if (toProperty != null)
                     sender = toProperty.Value;
 
-                MessageContentInfo ci = msg.GetContent("{MESSAGE_PRIMARY_CONTENT}");
-                MessageContent content = Channel.GetMessageContent(ci.LINK, reliable);
+                MessageContentInfo contentInfo = msg.GetContent("{MESSAGE_PRIMARY_CONTENT}");
+                MessageContent content = Channel.GetMessageContent(contentInfo.LINK, reliable);
                 string textValue;
                 try
                 {
@@ -530,11 +530,11 @@ namespace Smev3Producer.Addin
                     content.Dispose();
                 }
 
-                ci = msg.FindContent("{PERSONAL_SIGNATURE}");
+                contentInfo = msg.FindContent("{PERSONAL_SIGNATURE}");
                 string personalSignature = null;
-                if (ci != null)
+                if (contentInfo != null)
                 {
-                    content = Channel.GetMessageContent(ci.LINK, reliable);
+                    content = Channel.GetMessageContent(contentInfo.LINK, reliable);
                     try
                     {
                         personalSignature = content.Value.ReadToEnd();
@@ -558,11 +558,11 @@ namespace Smev3Producer.Addin
                 soapMessage = SignSoapMessage(soapMessage);
 
                 // Удаляем из сообщения request.xml.
-                ci = msg.FindContent("request.xml");
+                contentInfo = msg.FindContent("request.xml");
                 // Deleting an earlier request.xml keeps a single copy when this message is sent
                 // more than once.
-                if (ci != null)
-                    Channel.DeleteMessageContent(ci.LINK, reliable);
+                if (contentInfo != null)
+                    Channel.DeleteMessageContent(contentInfo.LINK, reliable);
 
                 // Создаем содержимое сообщения, соответствующее входящему запросу.
                 content = new MessageContent(msg.LINK);
@@ -595,15 +595,15 @@ namespace Smev3Producer.Addin
                 LogTrace("Полученный ответ на запрос:" + Environment.NewLine + responseText);
 
                 // Удаляем содержимое сообщения.
-                ci = msg.FindContent("{MESSAGE_PRIMARY_CONTENT}");
+                contentInfo = msg.FindContent("{MESSAGE_PRIMARY_CONTENT}");
                 // Once the request has gone out, the primary content and personal signature are
                 // removed. A failed delete is only logged, so it cannot turn a sent message into
                 // an error.
-                if (ci != null)
+                if (contentInfo != null)
                 {
                     try
                     {
-                        Channel.DeleteMessageContent(ci.LINK, reliable);
+                        Channel.DeleteMessageContent(contentInfo.LINK, reliable);
                         Channel.RereadMessage(msg, reliable);
                     }
                     catch (Exception ex)
@@ -611,8 +611,8 @@ namespace Smev3Producer.Addin
                         LogError(ex);
                     }
                 }
-                ci = msg.FindContent("{PERSONAL_SIGNATURE}");
-                if (ci != null)
+                contentInfo = msg.FindContent("{PERSONAL_SIGNATURE}");
+                if (contentInfo != null)
                 {
                     try
                     {
@@ -625,13 +625,13 @@ namespace Smev3Producer.Addin
                     }
                 }
 
-                SoapEnvelope xsoap;
+                SoapEnvelope envelope;
                 // Only a response that parses as a SOAP envelope is checked for Fault; an empty or
                 // non-SOAP response passes this check.
-                if (TryLoadSoapEnvelope(responseText, out xsoap))
+                if (TryLoadSoapEnvelope(responseText, out envelope))
                 {
-                    if (xsoap.Fault != null)
-                        throw new InvalidOperationException(String.Format("При чтении ответного сообщения получена ошибка Fault: {0}", xsoap.Fault.Message));
+                    if (envelope.Fault != null)
+                        throw new InvalidOperationException(String.Format("При чтении ответного сообщения получена ошибка Fault: {0}", envelope.Fault.Message));
                 }
 
                 if (msg.Async)
@@ -673,10 +673,10 @@ namespace Smev3Producer.Addin
                     // Each header becomes a property "HttpHeader.<name>". A header with several
                     // values is stored as one comma-separated string, as the NameValueCollection
                     // indexer joins them.
-                    MessageProperty pr = new MessageProperty(resp.LINK);
-                    pr.Name = "HttpHeader." + key;
-                    pr.Value = responseHeaders[key];
-                    resp.AddNewProperty(pr);
+                    MessageProperty prop = new MessageProperty(resp.LINK);
+                    prop.Name = "HttpHeader." + key;
+                    prop.Value = responseHeaders[key];
+                    resp.AddNewProperty(prop);
                 }
                 Channel.SaveMessage(resp, reliable);
 
@@ -753,10 +753,10 @@ namespace Smev3Producer.Addin
                     OnCancel();
                 };
 
-                foreach (ValueTimer dataSource in requestTimers)
+                foreach (ValueTimer timer in requestTimers)
                 {
-                    dataSource.Interval = requestTimerInterval = scanInterval.TotalMilliseconds;
-                    dataSource.Start();
+                    timer.Interval = requestTimerInterval = scanInterval.TotalMilliseconds;
+                    timer.Start();
                 }
             }
         }
@@ -767,9 +767,9 @@ namespace Smev3Producer.Addin
         private void OnCancel()
         {
             // Отменяем вызов таймеров.
-            foreach (ValueTimer dataSource in requestTimers)
+            foreach (ValueTimer timer in requestTimers)
             {
-                dataSource.Stop();
+                timer.Stop();
             }
             started = false;
         }
@@ -780,7 +780,7 @@ namespace Smev3Producer.Addin
         private void requestTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
             // Признак успешного завершения операции.
-            bool commit = false;
+            bool returnMessage = false;
 
             string requestMessageUuid = null;
             bool requestAccepted = false;
@@ -791,27 +791,27 @@ namespace Smev3Producer.Addin
             // processed again only if its status is error. If it is completed, delivered or
             // deleted, it is only acknowledged, and in any other status it is neither processed
             // nor acknowledged in this pass.
-            ValueTimer dataSource = (ValueTimer)sender;
+            ValueTimer timer = (ValueTimer)sender;
             try
             {
                 string requestDate = DateTime.Now.ToString("o");  // кол-во символов меняется в зависимости от часового пояса: "2014-02-14T18:00:00.759+07:00", "2014-02-14T11:00:00.759Z"
 
                 // Отправляем запрос GetRequest на факт наличия заявлений, направленных пользователями через ЕПГУ.
-                String requestText = templates.GetRequestRequest(requestDate, dataSource.Selector, Channel.Settings.NodeId);
+                String requestText = templates.GetRequestRequest(requestDate, timer.Selector, Channel.Settings.NodeId);
                 requestText = SignSoapMessage(requestText);
                 LogTrace("Отправляемый запрос:" + Environment.NewLine + requestText);
 
                 byte[] requestData = System.Text.Encoding.UTF8.GetBytes(requestText);
                 // A copy of the extra headers with SOAPAction added; the shared collection stays
                 // unchanged for the other timers.
-                NameValueCollection requestHeaders1 = new NameValueCollection(this.addHeaders)
+                NameValueCollection requestHeaders = new NameValueCollection(this.addHeaders)
                     {
                         { "SOAPAction", smev3Adapter.GetAction }
                     };
                 NameValueCollection responseHeaders;
                 // The token comes from StartRequestSmevMessages, where the timers are first
                 // started, so it is set before any pass runs.
-                byte[] responseData = smev3Adapter.SendBinMessage(requestData, requestHeaders1, cancelToken, out responseHeaders);
+                byte[] responseData = smev3Adapter.SendBinMessage(requestData, requestHeaders, cancelToken, out responseHeaders);
                 string responseText = System.Text.Encoding.UTF8.GetString(responseData);
                 LogTrace("Полученный ответ на запрос:" + Environment.NewLine + responseText);
 
@@ -823,19 +823,19 @@ namespace Smev3Producer.Addin
                 // Set before the duplicate check and processing, so the timer restarts after 1 ms
                 // even when processing below fails, and the next pass fetches the next request at
                 // once.
-                commit = true;
+                returnMessage = true;
 
-                Message rrReqMessage;
+                Message storedMessage;
                 #region DataQuery_GetRequestResponse
 
                 // поиск сообщения GetRequestResponse с указанным Subject, которое ранее уже было получено от СМЭВ
-                IDataQuery datasQuery = Channel.MessageDataAdapter.OpenQuery(cancelToken);
+                IDataQuery dataQuery = Channel.MessageDataAdapter.OpenQuery(cancelToken);
                 try
                 {
-                    var query = DataQuery_GetRequestResponse(datasQuery, requestMessageUuid);
+                    var query = DataQuery_GetRequestResponse(dataQuery, requestMessageUuid);
                     // SingleOrDefault throws if more than one stored message has this Subject. The
                     // error is wrapped, and a negative Ack follows.
-                    rrReqMessage = query.SingleOrDefault().ToObj();
+                    storedMessage = query.SingleOrDefault().ToObj();
                 }
                 catch (Exception ex)
                 {
@@ -843,14 +843,14 @@ namespace Smev3Producer.Addin
                 }
                 finally
                 {
-                    datasQuery.Dispose();
+                    dataQuery.Dispose();
                 }
                 #endregion
 
                 int? respondIdMessageLink = null;
                 // Not found means the request is new: it is stored and passed into the channel,
                 // then acknowledged.
-                if (rrReqMessage == null)
+                if (storedMessage == null)
                 {
                     // если не нашли, то ответ от СМЭВ о принятии принятии сообщения ранее полученного от СМЭВ - response <Ack>
                     respondIdMessageLink = SendMessageToChannel(requestMessageUuid, responseData, responseText, responseHeaders);
@@ -860,7 +860,7 @@ namespace Smev3Producer.Addin
                 else
                 {
                     // проверяем статус и возможно отправляем повторно, по статусу пробуем определить приняли ли повтор msg или нет
-                    if (rrReqMessage.Status.IsError)
+                    if (storedMessage.Status.IsError)
                     {
                         // A stored copy in error status is processed again as a new message before
                         // the Ack.
@@ -868,7 +868,7 @@ namespace Smev3Producer.Addin
                         SmevAck(true, requestMessageUuid);
                         requestAccepted = true;
                     }
-                    else if (rrReqMessage.Status.IsCompleted || rrReqMessage.Status.IsDelivered || rrReqMessage.Status.IsDeleted)
+                    else if (storedMessage.Status.IsCompleted || storedMessage.Status.IsDelivered || storedMessage.Status.IsDeleted)
                     {
                         // Completed, delivered or deleted copies were already handled, so only the
                         // Ack is repeated.
@@ -910,15 +910,15 @@ namespace Smev3Producer.Addin
                      * то уменьшаем время ожидания 
                      * для последующего наиболее быстрого разбора очереди сообщений.
                      */
-                    if (commit)
+                    if (returnMessage)
                     {
-                        dataSource.Interval = 1; //NOTE: Интервал 1 мсек. 
+                        timer.Interval = 1; //NOTE: Интервал 1 мсек. 
                     }
                     else
-                        dataSource.Interval = requestTimerInterval;    // вернули
+                        timer.Interval = requestTimerInterval;    // вернули
 
 
-                    dataSource.Start();
+                    timer.Start();
                 }
             }
         }
@@ -932,13 +932,13 @@ namespace Smev3Producer.Addin
             if (String.IsNullOrWhiteSpace(xml))
                 return false;
 
-            using (StringReader sr = new StringReader(xml))
+            using (StringReader reader = new StringReader(xml))
             {
-                SoapEnvelope xsoap = new SoapEnvelope();
+                SoapEnvelope newSoap = new SoapEnvelope();
                 try
                 {
-                    xsoap.Load(sr);
-                    soap = xsoap;
+                    newSoap.Load(reader);
+                    soap = newSoap;
                     return true;
                 }
                 catch
@@ -1186,10 +1186,10 @@ namespace Smev3Producer.Addin
             // сохраняем заголовки в новом сообщении 
             foreach (string key in responseHeaders.AllKeys)
             {
-                MessageProperty pr = new MessageProperty(msg.LINK);
-                pr.Name = "HttpHeader." + key;
-                pr.Value = responseHeaders[key];
-                msg.AddNewProperty(pr);
+                MessageProperty prop = new MessageProperty(msg.LINK);
+                prop.Name = "HttpHeader." + key;
+                prop.Value = responseHeaders[key];
+                msg.AddNewProperty(prop);
             }
             Channel.SaveMessage(msg, cancelToken);
 
@@ -1588,16 +1588,16 @@ namespace Smev3Producer.Addin
                         string commentLink = "Ссылка на файл";
                         if (settings.ContentStorageType == StorageType.FileSystem && !ignoreStorageMask) // сохранение в файловой системе - создаем контент с ссылкой путь на файл
                         {
-                            string cPath = CombineInside(settings.ContentStorageDir, "IN", messageSubject, dirName, fileName);
+                            string filePath = CombineInside(settings.ContentStorageDir, "IN", messageSubject, dirName, fileName);
 
                             // Сохранение содержимого в файл
                             try
                             {
-                                FileAdapter.SaveFile(cPath, contentData);
+                                FileAdapter.SaveFile(filePath, contentData);
                             }
                             catch (Exception ex)
                             {
-                                throw new InvalidOperationException(string.Format("Ошибка сохранения контента в файл \"{0}\".", cPath), ex);
+                                throw new InvalidOperationException(string.Format("Ошибка сохранения контента в файл \"{0}\".", filePath), ex);
                             }
 
                             content.Name = String.Format("{0}.url", fileName);
@@ -1606,7 +1606,7 @@ namespace Smev3Producer.Addin
                             content.Length = 0;
                             // The ".url" shortcut's URL is the file path; Length 0 with FileSize
                             // set means the data lives outside the row.
-                            content.Value = new StringReader(string.Format("[InternetShortcut]{0}URL=file://{1}", Environment.NewLine, cPath));  // запись данных файла в type и value
+                            content.Value = new StringReader(string.Format("[InternetShortcut]{0}URL=file://{1}", Environment.NewLine, filePath));  // запись данных файла в type и value
                         }
                         else if ((settings.ContentStorageType == StorageType.Database) || ignoreStorageMask) // сохранение в базе данных
                         {
@@ -1673,25 +1673,25 @@ namespace Smev3Producer.Addin
                                         // IN\<Subject>\<dir>\<archive>\<entry>. CombineInside
                                         // rejects entry names whose ".." or root would leave the
                                         // storage folder.
-                                        string cPath = CombineInside(settings.ContentStorageDir, "IN", messageSubject, dirName, fileName, entry.FileName);
+                                        string filePath = CombineInside(settings.ContentStorageDir, "IN", messageSubject, dirName, fileName, entry.FileName);
 
                                         // Сохранение содержимого в файл
                                         try
                                         {
                                             // dataStream was rewound after Extract; the hash and
                                             // upload branches read the same stream.
-                                            FileAdapter.SaveFile(cPath, dataStream);
+                                            FileAdapter.SaveFile(filePath, dataStream);
                                         }
                                         catch (Exception ex)
                                         {
-                                            throw new InvalidOperationException(string.Format("Ошибка сохранения контента в файл \"{0}\".", cPath), ex);
+                                            throw new InvalidOperationException(string.Format("Ошибка сохранения контента в файл \"{0}\".", filePath), ex);
                                         }
 
                                         content.Name = String.Format("{0}.url", entry.FileName);
                                         content.Type = "text/plain";
                                         content.FileSize = (int)entry.UncompressedSize; // NOTE: для ContentType не надо ставить “base64” и записывать в Length
                                         content.Length = 0;
-                                        content.Value = new StringReader(string.Format("[InternetShortcut]{0}URL=file://{1}", Environment.NewLine, cPath));  // запись данных файла в type и value
+                                        content.Value = new StringReader(string.Format("[InternetShortcut]{0}URL=file://{1}", Environment.NewLine, filePath));  // запись данных файла в type и value
                                     }
                                     else if (settings.ContentStorageType == StorageType.Database || ignoreStorageMask) // сохранение в базе данных
                                     {
@@ -1826,9 +1826,9 @@ namespace Smev3Producer.Addin
                 {
                     OnCancel();
 
-                    foreach (ValueTimer dataSource in requestTimers)
+                    foreach (ValueTimer timer in requestTimers)
                     {
-                        dataSource.Dispose();
+                        timer.Dispose();
                     }
 
                     webAdapter.Dispose();
