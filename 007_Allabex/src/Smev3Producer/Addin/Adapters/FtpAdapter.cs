@@ -330,23 +330,23 @@ namespace Smev3Producer.Addin.Adapters
 				ftp.PassiveMode = true;
 				ftp.UsedEncoding = System.Text.Encoding.UTF8;
 
-				var proxy = WebProxy;
+				var webProxy = WebProxy;
 				// The web proxy is reused as a SOCKS5 proxy. Only its host, port and
 				// NetworkCredential are taken.
-				if (proxy != null && proxy.Address != null)
+				if (webProxy != null && webProxy.Address != null)
 				{
-					var pi = new FtpProxyInfo();
-					pi.Type = FtpProxyType.Socks5;
-					pi.Server = proxy.Address.Host;
-					pi.Port = proxy.Address.Port;
-					var nc = proxy.Credentials as NetworkCredential;
-					if (nc != null)
+					var proxyInfo = new FtpProxyInfo();
+					proxyInfo.Type = FtpProxyType.Socks5;
+					proxyInfo.Server = webProxy.Address.Host;
+					proxyInfo.Port = webProxy.Address.Port;
+					var proxyNetworkCredential = webProxy.Credentials as NetworkCredential;
+					if (proxyNetworkCredential != null)
 					{
-						pi.User = nc.UserName;
-						pi.Password = nc.Password;
+						proxyInfo.User = proxyNetworkCredential.UserName;
+						proxyInfo.Password = proxyNetworkCredential.Password;
 					}
 
-					ftp.ProxyInfo = pi;
+					ftp.ProxyInfo = proxyInfo;
 				}
 
 				response = ftp.Connect(Timeout, Url.Host, Url.Port);

@@ -72,7 +72,7 @@ namespace Smev3Producer.Addin.Commands
                 if (msg.Name != Name)
                     throw new MessageException(string.Format("Неправильное имя \"{0}\" сообщения.", msg.Name));
 
-                NetworkCredential share = null;
+                NetworkCredential domainCredential = null;
 
                 var filePath = msg.GetProperty("FileName").Value;
                 if (filePath.StartsWith("\\\\"))
@@ -80,10 +80,10 @@ namespace Smev3Producer.Addin.Commands
                     var login = msg.GetProperty("Share.Login").Value;
                     var password = msg.GetProperty("Share.Password").Value;
                     if (!string.IsNullOrWhiteSpace(login))
-                        share = new NetworkCredential(login, password);
+                        domainCredential = new NetworkCredential(login, password);
                 }
 
-                result = ftpAdapter.UploadFile(filePath, share, reliable, null, null);
+                result = ftpAdapter.UploadFile(filePath, domainCredential, reliable, null, null);
 
                 if (msg.Async == true)
                     msg.SetStatus("COMPLETED", "Загружено: 100%");
@@ -102,31 +102,31 @@ namespace Smev3Producer.Addin.Commands
             
             // Создание результирующего сообщения ---> 
 
-            var msg2 = new Message("OUT", "RESPONSE", "COMMAND");
+            var resp = new Message("OUT", "RESPONSE", "COMMAND");
 
-            msg2.Name = NAME;
+            resp.Name = NAME;
 
-            Channel.SaveMessage(msg2);
+            Channel.SaveMessage(resp);
 
-            var p = new MessageProperty(msg2.LINK)
+            var prop = new MessageProperty(resp.LINK)
             {
                 Name = "File.FtpDir",
                 Value = result.FtpDir,
             };
-            msg2.AddNewProperty(p);
+            resp.AddNewProperty(prop);
 
-            p = new MessageProperty(msg2.LINK)
+            prop = new MessageProperty(resp.LINK)
             {
                 Name = "File.SignHash",
                 Value = "",
             };
-            msg2.AddNewProperty(p);
+            resp.AddNewProperty(prop);
 
-            Channel.SaveMessage(msg2);
+            Channel.SaveMessage(resp);
 
             // <-- Создание результирующего сообщения
 
-            return msg2;
+            return resp;
         }
 
         /// <summary>
@@ -145,20 +145,20 @@ namespace Smev3Producer.Addin.Commands
 
             Channel.SaveMessage(message, reliable);
 
-            Message message2;
+            Message respMsg;
             try
             {
-                message2 = ReceiveMessage(message, reliable);
+                respMsg = ReceiveMessage(message, reliable);
             }
             finally
             {
                 message.Dispose();
             }
 
-            if (message2 == null)
+            if (respMsg == null)
                 return null;
             else
-                return message2.DisposeGetLink();
+                return respMsg.DisposeGetLink();
         }
 
         /// <summary>
