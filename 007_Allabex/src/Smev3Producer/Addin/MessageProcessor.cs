@@ -141,20 +141,19 @@ namespace Smev3Producer.Addin
         {
             NameValueCollection headers = new NameValueCollection();
             string[] split = Channel.Settings.Headers.Split('\\');
-            string[] ss = split;
             if (split.Length > 1)
             {
                 string key = "";
-                for (int i = 0; i < ss.Length; i++)
+                for (int i = 0; i < split.Length; i++)
                 {
                     if (i % 2 == 0)
                     {
-                        key = ss[i];
+                        key = split[i];
                         continue;
                     }
                     // An empty name skips the value that follows it.
                     if (!String.IsNullOrEmpty(key))
-                        headers[key] = ss[i] ?? "";
+                        headers[key] = split[i] ?? "";
                 }
             }
             return headers;
