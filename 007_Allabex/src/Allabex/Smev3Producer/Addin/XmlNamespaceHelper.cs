@@ -23,16 +23,16 @@ namespace Allabex.Smev3Producer.Addin
             {
                 if (string.IsNullOrWhiteSpace(xml)) return (null, null);
 
-                int bodyStart = xml.IndexOf("<soap:Envelope", StringComparison.OrdinalIgnoreCase);
-                if (bodyStart < 0) bodyStart = xml.IndexOf('<');
-                if (bodyStart > 0)
-                    xml = xml.Substring(bodyStart);
+                int envelopeStart = xml.IndexOf("<soap:Envelope", StringComparison.OrdinalIgnoreCase);
+                if (envelopeStart < 0) envelopeStart = xml.IndexOf('<');
+                if (envelopeStart > 0)
+                    xml = xml.Substring(envelopeStart);
 
-                int bodyEnd = xml.IndexOf("</soap:Envelope>", StringComparison.OrdinalIgnoreCase);
-                if (bodyEnd > 0)
+                int envelopeEnd = xml.IndexOf("</soap:Envelope>", StringComparison.OrdinalIgnoreCase);
+                if (envelopeEnd > 0)
                 {
-                    bodyEnd += "</soap:Envelope>".Length;
-                    xml = xml.Substring(0, bodyEnd);
+                    envelopeEnd += "</soap:Envelope>".Length;
+                    xml = xml.Substring(0, envelopeEnd);
                 }
 
                 logger?.LogTrace("Полученный XML для вытягивание namespace и version: " + xml);
