@@ -76,16 +76,16 @@ namespace Allabex.Smev3Producer.Addin
             if (!String.IsNullOrEmpty(PlaceHashTag)) //если содержит элемент - замена хэша
             {
                 //если указан namespace ищем им, если нет - без него
-                XmlNodeList refSignedIdNodes = !String.IsNullOrEmpty(_placeHashNs)
+                XmlNodeList targetNodes = !String.IsNullOrEmpty(_placeHashNs)
                     ? xmlDocument.GetElementsByTagName(PlaceHashTag, _placeHashNs)
                     : xmlDocument.GetElementsByTagName(PlaceHashTag);
 
-                foreach (XmlNode refSignedIdNode in refSignedIdNodes)
+                foreach (XmlNode targetNode in targetNodes)
                 {
-                    if (string.IsNullOrEmpty(refSignedIdNode.InnerText) &&
-                        (_placeHashCondition.Equals(".") || refSignedIdNode.SelectSingleNode(_placeHashCondition) != null))
+                    if (string.IsNullOrEmpty(targetNode.InnerText) &&
+                        (_placeHashCondition.Equals(".") || targetNode.SelectSingleNode(_placeHashCondition) != null))
                     {
-                        refSignedIdNode.InnerXml = Hash;
+                        targetNode.InnerXml = Hash;
                         break;
                     }
                 }
@@ -98,16 +98,16 @@ namespace Allabex.Smev3Producer.Addin
             if (!String.IsNullOrEmpty(PlaceMimeTag)) //если содержит элемент - замена MIME-Type
             {
                 //если указан namespace ищем им, если нет - без него
-                XmlNodeList refSignedIdNodes = !String.IsNullOrEmpty(_placeMimeNs)
+                XmlNodeList targetNodes = !String.IsNullOrEmpty(_placeMimeNs)
                     ? xmlDocument.GetElementsByTagName(PlaceMimeTag, _placeMimeNs)
                     : xmlDocument.GetElementsByTagName(PlaceMimeTag);
 
-                foreach (XmlNode refSignedIdNode in refSignedIdNodes)
+                foreach (XmlNode targetNode in targetNodes)
                 {
-                    if (string.IsNullOrEmpty(refSignedIdNode.InnerText) &&
-                        (_placeMimeCondition.Equals(".") || refSignedIdNode.SelectSingleNode(_placeMimeCondition) != null))
+                    if (string.IsNullOrEmpty(targetNode.InnerText) &&
+                        (_placeMimeCondition.Equals(".") || targetNode.SelectSingleNode(_placeMimeCondition) != null))
                     {
-                        refSignedIdNode.InnerXml = Mime;
+                        targetNode.InnerXml = Mime;
                         break;
                     }
                 }
