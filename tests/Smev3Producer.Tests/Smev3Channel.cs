@@ -18,7 +18,7 @@ namespace Smev3Producer.Tests
     /// <summary>
     /// The SMEV3 channel wired as the bus host wires it (message store with its header database,
     /// a FOLDER producer channel), polling the SMEV3 stand-in server that runs in this process.
-    /// The test certificate of 007_Allabex/host/make-cert.sh must be in the store.
+    /// The test certificate of Allabex.Smev3Producer.Addin/host/make-cert.sh must be in the store.
     /// </summary>
     sealed class Smev3Channel : IDisposable
     {
@@ -72,7 +72,7 @@ namespace Smev3Producer.Tests
         /// <summary>The repository's root folder.</summary>
         public static readonly string Repo = FindRepo(AppDomain.CurrentDomain.BaseDirectory);
         /// <summary>The add-in's message templates where no build writes them (a build beside a test run may rewrite the copies in bin).</summary>
-        public static readonly string TemplatesDir = Path.Combine(Repo, "007_Allabex", "Templates");
+        public static readonly string TemplatesDir = Path.Combine(Repo, "Allabex.Smev3Producer.Addin", "Templates");
 
         static string FindRepo(string dir) => File.Exists(Path.Combine(dir, "BackEnd.sln")) ? dir : FindRepo(Path.GetDirectoryName(dir.TrimEnd('/')));
 

@@ -102,7 +102,7 @@ namespace Smev3Producer.Tests
                     new XElement("channel", new XAttribute("sid", "6"), new XAttribute("type", "FOLDER"), new XAttribute("addin", Path.Combine(bin, "BusHost.exe")), new XAttribute("virtAddress", "PRODUCER")),
                     new XElement("channel", new XAttribute("sid", "7"), new XAttribute("type", "SMEV3PROD"), new XAttribute("addin", Path.Combine(bin, "Allabex.Smev3Producer.Addin.dll")),
                         new XAttribute("virtAddress", "SMEV3"), new XAttribute("realAddress", $"http://127.0.0.1:{Smev3Channel.ServerPort}/smev/v1.2/ws"),
-                        new XAttribute("logLevel", "TRACE"), new XAttribute("webPort", 0), new XAttribute("content", Path.Combine(Smev3Channel.Repo, "007_Allabex", "www")),
+                        new XAttribute("logLevel", "TRACE"), new XAttribute("webPort", 0), new XAttribute("content", Path.Combine(Smev3Channel.Repo, "Allabex.Smev3Producer.Addin", "www")),
                         new[] { ("CHANNEL", "PRODUCER"), ("CERT_NUMBER", "5E3A0001"), ("SMEV.TEMPLATES", Smev3Channel.TemplatesDir),
                                 ("SCAN.INTERVAL", "01:00:00"), ("SMEV.QUEUE_STATUS.ENABLED", "Yes"), ("SCAN.MAX_MESSAGES", "1000") }
                             .Select(p => new XElement("property", new XAttribute("name", "SMEV3PROD." + p.Item1), new XAttribute("value", p.Item2)))))
