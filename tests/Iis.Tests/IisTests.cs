@@ -13,7 +13,7 @@ using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
-// The IIS step of 002 over the IIS stand-in: each test has its own metabase file; the folder to
+// The IIS application setup over the IIS stand-in: each test has its own metabase file; the folder to
 // publish is the current folder, where stubs/Iis/setup.sh has placed the aspnet_regiis stand-in.
 public class IisTests
 {

@@ -63,7 +63,7 @@ namespace Allabex.RMS.Install
     }
 
     /// <summary>
-    /// The IIS application setup package (002), as SqlScriptsSetup.
+    /// The IIS application setup package, as SqlScriptsSetup.
     /// </summary>
     public class IisappSetup : GenericSetup
     {
@@ -83,7 +83,7 @@ namespace Allabex.RMS.Install
     }
 
     /// <summary>
-    /// The wakeup ping service package (005), as SqlScriptsSetup.
+    /// The wakeup ping service package, as SqlScriptsSetup.
     /// </summary>
     public class WakeupSetup : GenericSetup
     {
