@@ -64,8 +64,7 @@ namespace Allabex.Smev4Podd.Addin
         /// <returns></returns>
         public override Message ReceiveMessage(Message msg, ReliableToken reliable)
         {
-            var message = this.SendMessageToSmevAgent(msg.LINK, reliable);
-            return message;
+            return this.SendMessageToSmevAgent(msg.LINK, reliable);
         }
 
         public Message SendMessageToSmevAgent(int msgLink, ReliableToken reliable)

@@ -35,8 +35,7 @@ namespace Allabex.Smev4Podd.Addin
         {
             try
             {
-                var response = await _httpClient.PostAsync(requestUri, contentString);
-                return response;
+                return await _httpClient.PostAsync(requestUri, contentString);
             }
             catch (Exception ex)
             {

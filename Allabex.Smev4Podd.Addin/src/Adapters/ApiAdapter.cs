@@ -24,8 +24,7 @@ namespace Allabex.Smev4Podd.Addin.Adapters
             {
                 try
                 {
-                    string contentAsString = XmlToJson(rawContent, omitRoot);
-                    return contentAsString;
+                    return XmlToJson(rawContent, omitRoot);
                 }
                 catch (Exception ex)
                 {
@@ -108,8 +107,7 @@ namespace Allabex.Smev4Podd.Addin.Adapters
 
             // With omitRoot the outer XML element is dropped, leaving its children as the
             // top-level object.
-            var result = JsonConvert.SerializeXmlNode(xmlDocument, Newtonsoft.Json.Formatting.None, omitRoot);
-            return result;
+            return JsonConvert.SerializeXmlNode(xmlDocument, Newtonsoft.Json.Formatting.None, omitRoot);
         }
 
         public string SetQueryName()

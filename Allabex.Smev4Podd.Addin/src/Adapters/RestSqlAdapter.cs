@@ -63,8 +63,7 @@ namespace Allabex.Smev4Podd.Addin.Adapters
             // Throws if the response is not a JSON object. Returns null when there is no
             // "query_id" key. The guid argument is not used.
             var json = JObject.Parse(responseText);
-            var queryId = json["query_id"]?.ToString();
-            return queryId;
+            return json["query_id"]?.ToString();
         }
 
 

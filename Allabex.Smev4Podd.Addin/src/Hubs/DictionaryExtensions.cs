@@ -19,8 +19,7 @@ namespace Allabex.Smev4Podd.Addin.Hubs
             {
                 sb.AppendLine($"{key.PadRight(maxLength)} = {dict[key]}");
             }
-            var rc = sb.ToString();
-            return rc;
+            return sb.ToString();
         }
 
         /// <summary>
@@ -35,8 +34,7 @@ namespace Allabex.Smev4Podd.Addin.Hubs
             {
                 sb.AppendLine(key.PadRight(maxLength) + " = " + dict[key]);
             }
-            var rc = sb.ToString();
-            return rc;
+            return sb.ToString();
         }
     }
 }
