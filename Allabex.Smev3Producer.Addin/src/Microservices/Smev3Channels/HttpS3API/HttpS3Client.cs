@@ -43,8 +43,7 @@ namespace Microservices.Smev3Channels.HttpS3API
                 ResponseUnmarshaller = ListFilesResponseUnmarshaller.Instance,
             };
 
-            ListFilesResponse result = Invoke<ListFilesResponse>(request, options);
-            return result;
+            return Invoke<ListFilesResponse>(request, options);
         }
         public DownloadFileResponse DownloadFile(string fileKey)
         {
@@ -57,8 +56,7 @@ namespace Microservices.Smev3Channels.HttpS3API
                 ResponseUnmarshaller = DownloadFileResponseUnmarshaller.Instance,
             };
 
-            DownloadFileResponse result = Invoke<DownloadFileResponse>(request, options);
-            return result;
+            return Invoke<DownloadFileResponse>(request, options);
         }
         public UploadFileResponse UploadFile(string fileKey, Stream fileStream)
         {
@@ -72,8 +70,7 @@ namespace Microservices.Smev3Channels.HttpS3API
                 ResponseUnmarshaller = UploadFileResponseUnmarshaller.Instance,
             };
 
-            UploadFileResponse result = Invoke<UploadFileResponse>(request, options);
-            return result;
+            return Invoke<UploadFileResponse>(request, options);
         }
         public DeleteFilesResponse DeleteFiles(IEnumerable<string> fileKeys)
         {
@@ -88,8 +85,7 @@ namespace Microservices.Smev3Channels.HttpS3API
                 ResponseUnmarshaller = DeleteFilesResponseUnmarshaller.Instance,
             };
 
-            DeleteFilesResponse result = Invoke<DeleteFilesResponse>(request, options);
-            return result;
+            return Invoke<DeleteFilesResponse>(request, options);
         }        
     }
 }
